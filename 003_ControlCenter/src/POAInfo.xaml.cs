@@ -1,0 +1,38 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using Microsoft.Win32;
+
+//Disable missing comment warnings for non user-code. i.e, XAML related classes.
+#pragma warning disable 1591
+
+namespace ControlCenter
+{
+    public partial class POAInfo : Window
+    {
+        public POAInfo()
+        {
+            InitializeComponent();
+
+            InfraTools.PrepareForDragging(this);
+        }
+
+        private void OnClose(object sender, RoutedEventArgs e)
+        {
+            // Nothing is written when the box is unchecked, so an earlier choice is never cleared
+            // here.
+            if (NotShowAgain.IsChecked == true)
+            {
+                RegistryKey reg = Registry.CurrentUser;
+                // CreateSubKey opens the key if it exists or creates it, so the first close also
+                // works.
+                reg = reg.CreateSubKey(
+                  "Software\\Protector Suite QL\\1.0\\settings");
+                if (reg != null)
+                    reg.SetValue("DoNotShowPOAInfo", 1, RegistryValueKind.DWord);
+            }
+            // False is returned whether or not the choice was saved.
+            DialogResult = false;
+        }
+    }
+}

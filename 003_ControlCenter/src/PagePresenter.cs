@@ -8,7 +8,7 @@ using System.Windows.Controls;
 
 namespace ControlCenter
 {
-    public delegate void ReleasedEventHandler(object sender);
+    public delegate void ReleasedEventHandler(IPagePresenter sender);
     /// <summary>
     /// Signature of OnRelease; the handler receives only the presenter being released.
     /// </summary>

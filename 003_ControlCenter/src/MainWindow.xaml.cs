@@ -638,11 +638,11 @@ namespace ControlCenter
 				string[] exceptions = { "Logon", "W7Logon", "HandsPage", "Status", "TBXPassword", "TBXSettings", "EnrollPage", "EnrollmentType", "Settings", "Help", "HelpTutorial", "Welcome", "AccountOperations", "LogonAnimation" };
 				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.ctlcntrv,
 														PageCache.AssemblySource.PageFilter.CreateStandardWithSomeNoSensor(exceptions)));
-				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.ctlpwdmgr,
+				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.apwdbank,
 														PageCache.AssemblySource.PageFilter.CreateStandardWithSomeNoSensor("PasswordBankAnimation")));
-				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.ctlaplnch,
+				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.aalaunch,
 														PageCache.AssemblySource.PageFilter.CreateStandardWithSomeNoSensor("AppLauncherAnimation")));
-				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.ctlcsfcr,
+				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.asafe,
 														PageCache.AssemblySource.PageFilter.CreateStandardWithSomeNoSensor("FileSafeAnimation")));
 				// A null filter is passed for these assemblies.
 				sources.Add(PageCache.GetAssemblySource(PageCache.AssemblyInfo.AssemblyType.aewallet, null));

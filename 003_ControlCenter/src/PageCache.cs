@@ -237,7 +237,7 @@ namespace ControlCenter
 						AddItem( s, otherPreload );
 				}
 
-				static public PageFilter CreateStandardWithSomeNoSensor( string[] noSensorPages )
+				static public PageFilter CreateStandardWithSomeNoSensor( params string[] noSensorPages )
 				{
 					return new PageFilter( PreloadType.StandardPreload, PreloadType.NoSensorPreload, noSensorPages );
 				}
@@ -674,7 +674,7 @@ namespace ControlCenter
 				IPage p = pr.Page;
 
 				if ( p != null )
-					InfraTools.ReportDebug( pr.PageId + ".xaml: " + p.DependencyObject.GetValue( System.Windows.FrameworkElement.FlowDirectionProperty ) );
+					InfraTools.ReportDebug( pr.PageId + ".xaml: " + ( p as System.Windows.DependencyObject ).GetValue( System.Windows.FrameworkElement.FlowDirectionProperty ) );
 			}
 
 			OnPreloadCompleted();

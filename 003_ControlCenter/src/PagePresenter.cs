@@ -230,7 +230,7 @@ namespace ControlCenter
         {
             base.OnMouseLeftButtonUp(e);
             // Old value is always null; handlers read the mounted page from NewValue.
-            RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage);
+            RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage as UIElement);
             args.RoutedEvent = PagePresenter.ActivateEvent;
             RaiseEvent(args);
         }
@@ -241,7 +241,7 @@ namespace ControlCenter
             // Return and Space activate the page the same way a mouse click does.
             if (e.Key == Key.Return | e.Key == Key.Space)
             {
-                RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage);
+                RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage as UIElement);
                 args.RoutedEvent = PagePresenter.ActivateEvent;
                 RaiseEvent(args);
             }
@@ -280,7 +280,7 @@ namespace ControlCenter
         /// </summary>
         public virtual void Activate(object sender, ExecutedRoutedEventArgs e)
         {
-            RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage);
+            RoutedPropertyChangedEventArgs<UIElement> args = new RoutedPropertyChangedEventArgs<UIElement>(null, ChildPage as UIElement);
             args.RoutedEvent = PagePresenter.ActivateEvent;
             RaiseEvent(args);
         }

@@ -6,7 +6,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.ComponentModel;
 using ControlCenter;
-using ControlCenter.PageCache;
+using static ControlCenter.PageCache;
 
 namespace PgLoader
 {
@@ -74,14 +74,14 @@ namespace PgLoader
 							assemblyName = assemblyInfo;
 						else {
 							assemblyName = assemblyParams[0];
-							// The filter starts as PreloadType.all. With ":null" it stays that
-							// way, otherwise each listed page is added as exactly.
-							filter = new AssemblySource.PageFilter(AssemblySource.PageFilter.PreloadType.all);
+							// The filter starts as StandardPreload. With ":null" it stays that
+							// way, otherwise each listed page is added as PriorityPreload.
+							filter = new AssemblySource.PageFilter(AssemblySource.PageFilter.PreloadType.StandardPreload);
 							if (assemblyParams[1] != "null") {
 								char[] splitter1 = {','};
 								List<string> pages = new List<string>(assemblyParams[1].Split(splitter1));
 								foreach (string pageN in pages)
-									filter.AddItem(pageN, AssemblySource.PageFilter.PreloadType.exactly);
+									filter.AddItem(pageN, AssemblySource.PageFilter.PreloadType.PriorityPreload);
 							}
 						}
 						// Enum.Parse is case-sensitive and throws on an unknown name; the catch
@@ -151,10 +151,10 @@ namespace PgLoader
         {
             if (_ds != null)
             {
-                KeyValuePair<String, CC.InvokeAction[]> newPageInfo = new KeyValuePair<string, CC.InvokeAction[]>();
+                object nv = null;
                 // Closing is cancelled when the current page reports that leaving it is not
-                // possible. The returned page info is not used.
-                if (_ds.CurrentPage != null && !_ds.CurrentPage.IsChangePossible(out newPageInfo))
+                // possible.
+                if (_ds.CurrentPage != null && !_ds.CurrentPage.IsChangePossible(ref nv))
                     e.Cancel = true;
             }
         }

@@ -4,7 +4,6 @@ namespace PasswordBankAsm
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using QuickLogonUtils_NET;
     using ControlCenter;
     using PasswordBankClr;
     using System.Windows.Media.Imaging;
@@ -316,7 +315,7 @@ namespace PasswordBankAsm
                 string legalname = value;
 
                 // legalname may come back rewritten to an acceptable name.
-                ValidationResult rc = _pbclr.GetValidRegistrationName(RegistrationStuff.ParentGuid, _registration.mName, ref legalname);
+                PasswordBankClr.ValidationResult rc = _pbclr.GetValidRegistrationName(RegistrationStuff.ParentGuid, _registration.mName, ref legalname);
 
                 if (PbHelper.ProcessValidationResult(rc, null, _registration.mName, legalname))
                 {
@@ -462,16 +461,16 @@ namespace PasswordBankAsm
             bool hasPasswdValue = true;
             foreach (RegistrationField pc in Registration.mFields)
             {
-                if (pc.mFillType == FillType.Otp || pc.mFillType == FillType.Challengeresponse)
+                if (pc.mFillType == FillType.FILL_OTP || pc.mFillType == FillType.FILL_PROMPT_OTP)
                     hasOtp = true;
 
                 // Except NO_PWDVALUE
                 if (HasNoPwdFields &&
-                    pc.mFillType == FillType.OtherPlainText)
+                    pc.mFillType == FillType.FILL_UNIQUE)
                 {
-                    if (pc.mFieldType == FieldType.TextInput ||
-                        pc.mFieldType == FieldType.PasswordInput ||
-                        pc.mFieldType == FieldType.ComboBoxInput)
+                    if (pc.mFieldType == FieldType.FT_TEXT ||
+                        pc.mFieldType == FieldType.FT_PASSWORD ||
+                        pc.mFieldType == FieldType.FT_IECOMBOBOX)
                     {
                         if (String.IsNullOrEmpty(pc.mFieldText))
                             hasPasswdValue = false;

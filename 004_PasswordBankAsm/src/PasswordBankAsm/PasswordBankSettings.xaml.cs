@@ -539,7 +539,7 @@ namespace PasswordBankAsm
         void SetPwdSetting(SettingItem item, int value)
         {
             RegistryKey basekey = Registry.CurrentUser;
-            RegistryKey pwkey = basekey.OpenSubKey(@"Software\Protector Suite QL\1.0\settings", true); // This key can come only from PB and is so allowed.
+            RegistryKey pwkey = basekey.CreateSubKey(@"Software\Protector Suite QL\1.0\settings"); // This key can come only from PB and is so allowed.
             pwkey.SetValue(GetInternalAttrName(item), value);
         }
 

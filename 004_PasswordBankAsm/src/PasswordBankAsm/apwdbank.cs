@@ -11,13 +11,11 @@ using VistaBridge.UI;
 using Microsoft.Win32;
 using System.Drawing;
 using ControlCenter;
-using ControlCenter.Pages;
 using ControlCenter.EnhancedListBox;
 using PasswordBankClr;
 using ControlCenter.Controls;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using UXF;
 
 namespace PasswordBankAsm {
 	/// <summary>
@@ -227,9 +225,9 @@ namespace PasswordBankAsm {
 				bi.EndInit();
 				return bi;
 			} else {
-				if (registration.mType == RegType.RegTypeWeb) {
+				if (registration.mType == RegType.RT_WEBREGISTRATION) {
 					return _webRegIcon;
-				} else if (registration.mType == RegType.RegTypeDlg) {
+				} else if (registration.mType == RegType.RT_DIALOGREGISTRATION) {
 					return _dlgRegIcon;
 				} else {
 					throw new ArgumentException("inv-reg-tpe");
@@ -243,9 +241,9 @@ namespace PasswordBankAsm {
 		/// <param name="type"></param>
 		/// <returns>Operations object.</returns>
 		public Operations GetRegOperations(RegType type) {
-			if (type == RegType.RegTypeWeb) {
+			if (type == RegType.RT_WEBREGISTRATION) {
 				return _webRegOps;
-			} else if (type == RegType.RegTypeDlg) {
+			} else if (type == RegType.RT_DIALOGREGISTRATION) {
 				return _dlgRegOps;
 			} else {
 				throw new ArgumentException("inv-reg-tpe");
@@ -581,7 +579,7 @@ namespace PasswordBankAsm {
 		}
 
 		public void RefreshFavIcon() {
-			if (PbClrRegistration.mType != RegType.RegTypeWeb) {
+			if (PbClrRegistration.mType != RegType.RT_WEBREGISTRATION) {
 				return;
 			}
 			// An icon that is already stored is refreshed only when PasswordBank says refreshes
@@ -788,10 +786,8 @@ namespace PasswordBankAsm {
 				}
 				elFields.AppendChild(elField);
 			}
-			// A registration without fields writes no Fields element at all.
-			if (PbClrRegistration.mFields.Count > 0) {
-				result.Add(elFields);
-			}
+			// Fields is written even when empty: the import requires it.
+			result.Add(elFields);
 
 			return result;
 		}

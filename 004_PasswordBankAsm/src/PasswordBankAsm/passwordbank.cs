@@ -22,7 +22,7 @@ using VistaBridge.UI;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading;
-using ControlCenter.Localization;
+using EnhancedListBox = ControlCenter.EnhancedListBox;
 
 namespace PasswordBankAsm
 {
@@ -230,7 +230,7 @@ namespace PasswordBankAsm
             // root means a deeper nesting, which is rejected by throwing.
             if (target != null && target != Registrations.Root)
             {
-                int idx = target.ParentIndex;
+                int idx = (int)target.ParentIndex;
                 target = (PbFolder)target.Parent;
                 if (target != Registrations.Root)
                     throw new Exception("nest-fol");
@@ -249,7 +249,7 @@ namespace PasswordBankAsm
             if (target == null)
             {
                 target = (PbFolder)dropTarget.Parent;
-                targetIdx = ((PbRegistration)dropTarget).ParentIndex;
+                targetIdx = (int)((PbRegistration)dropTarget).ParentIndex;
             }
 
             foreach (PbRegistration r in regs)
@@ -764,7 +764,7 @@ namespace PasswordBankAsm
 
         void DoRawExport(string fileName, PbFolder exportRoot)
         {
-            PasswordDlg pd = new PasswordDlg(true, InfraTools.GetString("PbExportPassword"));
+            ControlCenter.PasswordDlg pd = new ControlCenter.PasswordDlg(true, InfraTools.GetString("PbExportPassword"));
             pd.Owner = Application.Current.MainWindow;
             if (pd.ShowDialog() != true)
                 return;
@@ -1066,7 +1066,7 @@ namespace PasswordBankAsm
             byte[] byteData = br.ReadBytes((int)fs.Length);
             fs.Close();
 
-            PasswordDlg pd = new PasswordDlg(false, InfraTools.GetString("PbImportPassword"));
+            ControlCenter.PasswordDlg pd = new ControlCenter.PasswordDlg(false, InfraTools.GetString("PbImportPassword"));
             pd.Owner = Application.Current.MainWindow;
             pd.ShowDialog();
             if (pd.DialogResult != true)

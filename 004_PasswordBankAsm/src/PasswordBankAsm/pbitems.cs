@@ -44,8 +44,8 @@ namespace PasswordBankAsm
     {
       _pbHelper = pbHelper;
 
-      _maxWebRegs -= realRoot.Root.GetRegistrationsCount(RegType.WEB);
-      _maxDlgRegs -= realRoot.Root.GetRegistrationsCount(RegType.DLGAPP);
+      _maxWebRegs -= realRoot.Root.GetRegistrationsCount(RegType.RT_WEBREGISTRATION);
+      _maxDlgRegs -= realRoot.Root.GetRegistrationsCount(RegType.RT_DIALOGREGISTRATION);
 
       int mwr = _maxWebRegs, mdr = _maxDlgRegs;
       LimitRegistrations(pbRoot, ref _maxWebRegs, ref _maxDlgRegs, false);
@@ -90,12 +90,12 @@ namespace PasswordBankAsm
       ArrayList toRemove = new ArrayList();
 
       foreach (Registration r in folder.mRegistrations)
-        if (r.mType == RegType.WEB)
+        if (r.mType == RegType.RT_WEBREGISTRATION)
         {
           if (allowedWebRegs-- <= 0)
             toRemove.Add(r);
         }
-        else if (r.mType == RegType.DLGAPP)
+        else if (r.mType == RegType.RT_DIALOGREGISTRATION)
         {
           if (allowedDlgRegs-- <= 0)
             toRemove.Add(r);

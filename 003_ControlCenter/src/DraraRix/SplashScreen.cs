@@ -342,7 +342,7 @@ namespace DraraRix
 
                     // The pixel data starts directly after the header, which is the packed-DIB
                     // layout that CreateDIBPatternBrush reads from the HGLOBAL.
-                    IntPtr pIStreamBits = (IntPtr)((int)pvImageBits + Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
+                    IntPtr pIStreamBits = IntPtr.Add(pvImageBits, Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
 
                     // Create BITMAPINFOHEADER.
                     ZeroMemory(pvImageBits, Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
@@ -494,7 +494,7 @@ namespace DraraRix
         /// Builds the splash window. The image is decoded first because the window size and
         /// position depend on its dimensions.
         /// </summary>
-        public void Open()
+        public void Open(string file)
         {
             // The class is registered against this module's instance, and the window is then
             // created with the same instance so the class lookup succeeds.
@@ -504,9 +504,7 @@ namespace DraraRix
             
             int cx, cy;
 
-            // The relative path resolves against the process's current directory, not the
-            // executable's folder.
-            IStream resourceStream = GetHBitmapFromFile("rsc/splash.png");
+            IStream resourceStream = GetHBitmapFromFile(file);
             // Get bitmap bits from resource stream
             CreateBitmapBits(resourceStream, out hGlobal, out cx, out cy);
 

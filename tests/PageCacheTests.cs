@@ -36,14 +36,15 @@ namespace ControlCenter.Tests
 			Assert.Throws<ArgumentException>( () => filter.AddItem( "Status", PreloadType.NoLoad ) );
 		}
 
+		// The sources are cached for the process: no other test may ask for aalaunch's.
 		[Fact]
 		public void TheFirstFilterGivenForAModuleWins()
 		{
-			AssemblySource first = GetAssemblySource( AssemblyInfo.AssemblyType.aewallet, new AssemblySource.PageFilter( PreloadType.NoPreload ) );
-			AssemblySource second = GetAssemblySource( AssemblyInfo.AssemblyType.aewallet, new AssemblySource.PageFilter( PreloadType.PriorityPreload ) );
+			AssemblySource first = GetAssemblySource( AssemblyInfo.AssemblyType.aalaunch, new AssemblySource.PageFilter( PreloadType.NoPreload ) );
+			AssemblySource second = GetAssemblySource( AssemblyInfo.AssemblyType.aalaunch, new AssemblySource.PageFilter( PreloadType.PriorityPreload ) );
 
 			Assert.Same( first, second );
-			Assert.Equal( PreloadType.NoPreload, second.GetPagePreloadType( "EWallet" ) );
+			Assert.Equal( PreloadType.NoPreload, second.GetPagePreloadType( "AppLauncher" ) );
 		}
 
 		[Fact]

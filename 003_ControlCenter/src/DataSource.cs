@@ -176,7 +176,6 @@ namespace ControlCenter
 				value.OnActivated( lastPage );
 
 				OnPropertyChanged( "CurrentPage", "LastPage", "NavigatorList" );
-				CommandManager.InvalidateRequerySuggested();
 			}
 		}
 
@@ -426,7 +425,6 @@ namespace ControlCenter
 				_identifiedUser = value;
 				_isUserUsingBackupPassword = value != null && !string.IsNullOrEmpty( value.BackupPassword );
 				OnPropertyChanged( "IdentifiedUser", "IsUserVerified", "IsUserUsingBackupPassword" );
-				CommandManager.InvalidateRequerySuggested();
 			}
 		}
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using ControlCenter;
-using ControlCenter.NotificationService;
 using System.Threading;
 using System.Windows.Media;
 using System.Windows.Input;
@@ -17,10 +16,17 @@ namespace ControlCenter
     public partial class Scrolling : UserControl, IPage, INotifyPropertyChanged
     {
         /// <summary>
-        /// Registered in the constructor, once per instance, rather than as static fields.
+        /// Registered once for the type; the change callbacks set the dirty flag of the instance
+        /// that changed.
         /// </summary>
-        public DependencyProperty HotkeyProperty;
-        public DependencyProperty ModifiersProperty;
+        public static readonly DependencyProperty HotkeyProperty = DependencyProperty.Register(
+                    "Hotkey", typeof(Key), typeof(Scrolling),
+                    new FrameworkPropertyMetadata(Key.None,
+                        new PropertyChangedCallback(OnHotkeyChanged)));
+        public static readonly DependencyProperty ModifiersProperty = DependencyProperty.Register(
+                    "Modifiers", typeof(ModifierKeys), typeof(Scrolling),
+                    new FrameworkPropertyMetadata(ModifierKeys.None,
+                        new PropertyChangedCallback(OnModifiersChanged)));
 
         private bool mIsDirty;
         private double mScrollSpeed;
@@ -74,19 +80,6 @@ namespace ControlCenter
         public Scrolling()
         {
             mIsDirty = false;
-
-            // Registering the same name and owner twice throws, so constructing a second Scrolling
-            // fails here.
-            HotkeyProperty = DependencyProperty.Register(
-                    "Hotkey", typeof(Key), typeof(Scrolling),
-                    new FrameworkPropertyMetadata(Key.None,
-                        new PropertyChangedCallback(OnHotkeyChanged)));
-
-            ModifiersProperty = DependencyProperty.Register(
-                    "Modifiers", typeof(ModifierKeys), typeof(Scrolling),
-                    new FrameworkPropertyMetadata(ModifierKeys.None,
-                        new PropertyChangedCallback(OnModifiersChanged)));
-            
             InitializeComponent();
         }
         public void LinkFired(byte number)
@@ -278,14 +271,14 @@ namespace ControlCenter
         /// Also fires when OnActivated loads the stored hotkey; OnActivated clears the flag
         /// afterwards.
         /// </summary>
-        private void OnHotkeyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnHotkeyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            IsDirty = true;
+            ((Scrolling)sender).IsDirty = true;
         }
 
-        private void OnModifiersChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnModifiersChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            IsDirty = true;
+            ((Scrolling)sender).IsDirty = true;
         }
 
         public bool IsElevated

@@ -11,21 +11,17 @@ namespace ControlCenter
 	/// <summary> Interaction logic for Sound.xaml </summary>
 	public partial class Sound : UserControl, IPage, INotifyPropertyChanged
 	{
-		/// <summary>
-		/// Each instance registers its own two dependency properties, so the change callbacks are
-		/// bound to this instance's dirty flag.
-		/// </summary>
 		public Sound()
 		{
-			SuccessSoundProperty = DependencyProperty.Register("SuccessSoundFile", typeof(string), typeof(Sound), new FrameworkPropertyMetadata(null, new PropertyChangedCallback(OnSuccessSoundFileChanged)));
-			FailureSoundProperty = DependencyProperty.Register("FailureSoundFile", typeof(string), typeof(Sound), new FrameworkPropertyMetadata(null, new PropertyChangedCallback(OnFailureSoundFileChanged)));
-			// The properties are registered before InitializeComponent so any XAML that touches
-			// them finds them in place.
 			InitializeComponent();
 		}
 
-		public DependencyProperty SuccessSoundProperty;
-		public DependencyProperty FailureSoundProperty;
+		/// <summary>
+		/// Registered once for the type; the change callbacks set the dirty flag of the instance
+		/// that changed.
+		/// </summary>
+		public static readonly DependencyProperty SuccessSoundProperty = DependencyProperty.Register("SuccessSoundFile", typeof(string), typeof(Sound), new FrameworkPropertyMetadata(null, new PropertyChangedCallback(OnSuccessSoundFileChanged)));
+		public static readonly DependencyProperty FailureSoundProperty = DependencyProperty.Register("FailureSoundFile", typeof(string), typeof(Sound), new FrameworkPropertyMetadata(null, new PropertyChangedCallback(OnFailureSoundFileChanged)));
 		bool mIsDirty = false;
 		public bool IsDirty
 		{
@@ -201,10 +197,10 @@ namespace ControlCenter
 		public virtual bool IsAvailable() { return true; } /// <summary> Returns whether this page is available to the user. </summary>
 
 		#region Functions
-		private void OnSuccessSoundFileChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
-		{ IsDirty = true; }
-		private void OnFailureSoundFileChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
-		{ IsDirty = true; }
+		private static void OnSuccessSoundFileChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+		{ ((Sound)sender).IsDirty = true; }
+		private static void OnFailureSoundFileChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+		{ ((Sound)sender).IsDirty = true; }
 
 		/// <summary>
 		/// Handles both Checked and Unchecked, so switching between two options raises this twice;

@@ -1,6 +1,5 @@
-// Stand-in for StockIcons of the outside VistaBridge library: the shell's stock icons (folder,
-// information, warning) as WPF images, read once through SHGetStockIconInfo (Windows Vista and
-// later).
+// Stand-in for the outside VistaBridge library's StockIcons: the shell's stock icons (Windows
+// Vista and later, SHGetStockIconInfo) as small bitmaps.
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -11,25 +10,25 @@ namespace VistaBridge.UI
 {
 	public static class StockIcons
 	{
-		const uint SIID_FOLDER = 3, SIID_WARNING = 78, SIID_INFO = 79;
-		const uint SHGSI_ICON = 0x100, SHGSI_LARGEICON = 0x0;
-
-		static BitmapSource _folder, _info, _warning;
+		static BitmapSource _folder, _warning, _info;
 
 		public static BitmapSource Folder
 		{
-			get { return _folder ?? (_folder = Load(SIID_FOLDER)); }
-		}
-
-		public static BitmapSource Info
-		{
-			get { return _info ?? (_info = Load(SIID_INFO)); }
+			get { return _folder ?? (_folder = GetIcon(SIID_FOLDER)); }
 		}
 
 		public static BitmapSource Warning
 		{
-			get { return _warning ?? (_warning = Load(SIID_WARNING)); }
+			get { return _warning ?? (_warning = GetIcon(SIID_WARNING)); }
 		}
+
+		public static BitmapSource Info
+		{
+			get { return _info ?? (_info = GetIcon(SIID_INFO)); }
+		}
+
+		const uint SIID_FOLDER = 3, SIID_WARNING = 78, SIID_INFO = 79;
+		const uint SHGSI_ICON = 0x100, SHGSI_SMALLICON = 0x1;
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 		struct SHSTOCKICONINFO
@@ -42,20 +41,17 @@ namespace VistaBridge.UI
 			public string szPath;
 		}
 
-		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-		static extern int SHGetStockIconInfo(uint siid, uint flags, ref SHSTOCKICONINFO info);
+		[DllImport("shell32.dll")]
+		static extern int SHGetStockIconInfo(uint siid, uint uFlags, ref SHSTOCKICONINFO psii);
 
 		[DllImport("user32.dll")]
-		static extern bool DestroyIcon(IntPtr icon);
+		static extern bool DestroyIcon(IntPtr hIcon);
 
-		/// <summary>
-		/// The large stock icon, frozen so any thread may use it.
-		/// </summary>
-		static BitmapSource Load(uint siid)
+		static BitmapSource GetIcon(uint id)
 		{
 			SHSTOCKICONINFO info = new SHSTOCKICONINFO();
 			info.cbSize = (uint)Marshal.SizeOf(typeof(SHSTOCKICONINFO));
-			Marshal.ThrowExceptionForHR(SHGetStockIconInfo(siid, SHGSI_ICON | SHGSI_LARGEICON, ref info));
+			Marshal.ThrowExceptionForHR(SHGetStockIconInfo(id, SHGSI_ICON | SHGSI_SMALLICON, ref info));
 			try
 			{
 				BitmapSource icon = Imaging.CreateBitmapSourceFromHIcon(info.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());

@@ -29,7 +29,7 @@ namespace PasswordBankClr
 
 	/// <summary>
 	/// Works on the store of the user whose passport (QlClr User.GetPassport(), an opaque key) was
-	/// set; IntPtr.Zero, the default, is the store of the current user. All instances with the same
+	/// set; IntPtr.Zero, the default, is the store of the user QlClr has identified now. All instances with the same
 	/// passport share one store. Folders are named by GUID, the root by "", and indices are positions
 	/// in the store's lists. Every tree handed out or taken in is copied, so callers hold detached
 	/// snapshots.
@@ -55,14 +55,18 @@ namespace PasswordBankClr
 			_passport = passport;
 		}
 
-		// Callers hold _sync.
+		// Callers hold _sync. IntPtr.Zero is the passport of the user identified now, if any.
 		Store Current
 		{
 			get
 			{
+				IntPtr passport = _passport;
+				QlClr.User identified = passport == IntPtr.Zero ? QlClr.BioFrame.GetBioFrame().CurrentIdentifiedUser : null;
+				if (identified != null)
+					passport = identified.GetPassport();
 				Store s;
-				if (!_stores.TryGetValue(_passport, out s))
-					_stores[_passport] = s = new Store();
+				if (!_stores.TryGetValue(passport, out s))
+					_stores[passport] = s = new Store();
 				return s;
 			}
 		}

@@ -10,6 +10,7 @@ using System.Security;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using QlClr;
 
 namespace ControlCenter
@@ -43,6 +44,7 @@ namespace ControlCenter
 		bool _isUserPrepared, _isUserUsingBackupPassword;
 		bool _isValidLicense, _isFullVersion, _isProductRegistered;
 		bool _forceEnrollment, _isPreloadMode, _isAutomaticUpdateCheckMode;
+		Event _bioEvent;
 
 		Size _viewSize;
 		Delegate _viewSizeChanged;	// SizeChangedEventHandler
@@ -63,6 +65,7 @@ namespace ControlCenter
 			_currentUserId = _bioFrame.CurrentUser;
 			_isValidLicense = _bioFrame.IsLicenseValid;
 			_isFullVersion = _isValidLicense;
+			_bioFrame.OnBioEvent += OnBioEvent;
 
 			_pageCache = new PageCache( sources, Dispatcher.CurrentDispatcher, this );
 		}
@@ -534,6 +537,81 @@ namespace ControlCenter
 			return _identifiedUser != null && _identifiedUser.EnrolledFingers.Count > 0;
 		}
 
+		/// <summary>
+		/// The last notification of the sensor, for the feedback display. It may come on any
+		/// thread.
+		/// </summary>
+		public Event BioEvent { get { return _bioEvent; } }
+
+		void OnBioEvent( Event e )
+		{
+			_bioEvent = e;
+			OnPropertyChanged( "BioEvent" );
+		}
+
+		#endregion
+
+		#region PRE-BOOT
+
+		/// <summary>
+		/// The sensor has its pre-boot (TBX) part, so pre-boot fingers are shown.
+		/// </summary>
+		public bool IsTBXVisible { get { return _bioFrame.IsTBXPresent; } }
+
+		/// <summary>
+		/// The frame's pre-boot authentication switch; the unlicensed version turns it off.
+		/// </summary>
+		public bool IsTBXEnabled
+		{
+			get { return _bioFrame.IsTBXEnabled; }
+			set { _bioFrame.IsTBXEnabled = value; OnPropertyChanged( "IsTBXEnabled" ); }
+		}
+
+		/// <summary>
+		/// Power-on authentication runs on the pre-boot part.
+		/// </summary>
+		public bool IsPOAVisible { get { return IsTBXVisible; } }
+
+		/// <summary>
+		/// The frame's power-on authentication switch; the unlicensed version turns it off.
+		/// Switching it on shows the notice on it, until the user asks not to see it again.
+		/// </summary>
+		public bool IsPOAEnabled
+		{
+			get { return _bioFrame.IsPOAEnabled; }
+			set
+			{
+				_bioFrame.IsPOAEnabled = value;
+				OnPropertyChanged( "IsPOAEnabled" );
+				if ( value )
+					ShowPOAInfo();
+			}
+		}
+
+		void ShowPOAInfo()
+		{
+			using ( RegistryKey key = Registry.CurrentUser.OpenSubKey( POAInfo.SettingsKey ) )
+				if ( key != null && 1.Equals( key.GetValue( "DoNotShowPOAInfo" ) ) )
+					return;
+			POAInfo info = new POAInfo();
+			info.Owner = Application.Current.MainWindow;
+			info.ShowDialog();
+		}
+
+		/// <summary>
+		/// The BIOS has password slots the pre-boot logon can take over for the user.
+		/// </summary>
+		public bool IsTBXPassword
+		{
+			get { return IsTBXVisible && _bioFrame.TBXPasswordStatuses.Exists( s => s != TBXPasswordStatus.Unassigned ); }
+		}
+
+		/// <summary>
+		/// No update check runs in this program (the Update page is absent), so the state stays
+		/// "not checked".
+		/// </summary>
+		public NativeMethods.UPDATESTATE IsUpdateAvailable { get { return NativeMethods.UPDATESTATE.UpdateIsChecked; } }
+
 		#endregion
 
 		#region LICENCE
@@ -642,6 +720,24 @@ namespace ControlCenter
 
 			try
 			{
+				// The user is asked before each backup until "do not show again" keeps the answer
+				// as the AutoExport setting, which the Status page shows (missing: on).
+				using ( RegistryKey key = Registry.CurrentUser.CreateSubKey( POAInfo.SettingsKey ) )
+				{
+					object autoExport = key.GetValue( "AutoExport" );
+					if ( autoExport == null )
+					{
+						ExportQuestion question = new ExportQuestion();
+						question.Owner = Application.Current.MainWindow;
+						bool export = question.ShowDialog() == true;
+						if ( question.DoNotShow )
+							key.SetValue( "AutoExport", export ? 1 : 0, RegistryValueKind.DWord );
+						if ( !export )
+							return;
+					}
+					else if ( !1.Equals( autoExport ) )
+						return;
+				}
 				File.WriteAllBytes( AutoExportPath, _identifiedUser.Export( _identifiedUser.BackupPassword ) );
 			}
 			catch ( Exception ex )

@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ControlCenter.Infrastructure.Tools;
 using QlClr;
-using ControlCenter.WinBio.CustomWizard;
 
 
 namespace ControlCenter
@@ -703,7 +702,7 @@ Dispatcher _dispatcher;
 			foreach (IPage page in ds.NavigatorList)
 			{
 				IPage proxylessPage = ProxyPage.NoProxy(page);
-                if (proxylessPage is AuthentifyPage || proxylessPage is EnrollPage)
+                if (proxylessPage is EnrollPage)
 				{
 					skippedTry = true;
 					IPage start = ds.GetPageNoProxy("StartPage");
@@ -722,7 +721,7 @@ Dispatcher _dispatcher;
             IPage lastPageNoProxy = ProxyPage.NoProxy(ds.LastPage);
             if (lastPageNoProxy != null && lastPageNoProxy != this)
 			{
-                if (lastPageNoProxy is AuthentifyPage || lastPageNoProxy is EnrollPage)
+                if (lastPageNoProxy is EnrollPage)
 				{
 					skippedTry = true;
 					IPage start = ds.GetPageNoProxy("StartPage");
@@ -760,7 +759,7 @@ Dispatcher _dispatcher;
             if (!ds.IsUserPrepared)
             {
                 if (ds.IsUserEnrolled)
-                    ds.CurrentPage = ds.GetPage("AuthentifyPage");
+                    ds.CurrentPage = ds.GetPage("EnrollPage");
                 else
                     ds.CurrentPage = ds.GetPage("EnrollPage");
             }

@@ -10,6 +10,11 @@ namespace ControlCenter
 {
     public partial class POAInfo : Window
     {
+        /// <summary>
+        /// The user's settings of the program: DoNotShowPOAInfo here, AutoExport (read by Status).
+        /// </summary>
+        public const string SettingsKey = "Software\\Protector Suite QL\\1.0\\settings";
+
         public POAInfo()
         {
             InitializeComponent();
@@ -26,8 +31,7 @@ namespace ControlCenter
                 RegistryKey reg = Registry.CurrentUser;
                 // CreateSubKey opens the key if it exists or creates it, so the first close also
                 // works.
-                reg = reg.CreateSubKey(
-                  "Software\\Protector Suite QL\\1.0\\settings");
+                reg = reg.CreateSubKey(SettingsKey);
                 if (reg != null)
                     reg.SetValue("DoNotShowPOAInfo", 1, RegistryValueKind.DWord);
             }

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Collections.ObjectModel;
 
 using ControlCenter;
-using ControlCenter.NotificationService;
 
 namespace ControlCenter
 {

@@ -580,14 +580,6 @@ namespace ControlCenter
                 // below already show it as set.
                 ds.IdentifiedUser.BackupPassword = UserPassword.Password;
                 ds.IsUserUsingBackupPassword = true;
-                if (ds.GetPage("AccountOperations") != null)
-                {
-                    AccountOperations aop = (AccountOperations)ds.GetPageNoProxy("AccountOperations");
-                    if (aop != null)
-                    {                        
-                        aop.SetLinks();
-                    }
-                }
                 // Auto export runs only when its command can execute; the AutoBackup LED is
                 // refreshed either way, since it depends on the backup password.
                 if (MainWindow.AutoExportUser.CanExecute(null))

@@ -50,17 +50,17 @@ namespace ControlCenter
             WaitWindow.WaitFor(new DoWorkEventHandler((sender, e) => passwordList = BioFrame.GetBioFrame().TBXPasswordStatuses), null); 
 
             List<TBXPasswordItem> temptbxPasswordList = new List<TBXPasswordItem>();
-            // Slots reporting Undefined are skipped, but Index keeps the device slot number i, so
+            // Absent (Unassigned) slots are skipped, but Index keeps the device slot number i, so
             // list position and slot index can differ.
             for (int i = 0; i < passwordList.Count; i++)
-                if (passwordList[i] != QlClr.TBXPasswordStatus.TBXPasswordUndefined)
+                if (passwordList[i] != QlClr.TBXPasswordStatus.Unassigned)
                 {
                     TBXPasswordItem tbxpwditem = new TBXPasswordItem();
                     tbxpwditem.Index = i;
-                    tbxpwditem.IsAssigned = (passwordList[i] == QlClr.TBXPasswordStatus.TBXPasswordDefined);
-                    // The caption also depends on whether slot 0 is undefined, so the same index
+                    tbxpwditem.IsAssigned = (passwordList[i] == QlClr.TBXPasswordStatus.Available);
+                    // The caption also depends on whether slot 0 is absent, so the same index
                     // can be labelled differently on devices without a first slot.
-                    tbxpwditem.Description = TBXPasswordItem.GetPasswordCaption(i, passwordList[0] == QlClr.TBXPasswordStatus.TBXPasswordUndefined);
+                    tbxpwditem.Description = TBXPasswordItem.GetPasswordCaption(i, passwordList[0] == QlClr.TBXPasswordStatus.Unassigned);
                     temptbxPasswordList.Add(tbxpwditem);
                 }
             TBXPasswordList = temptbxPasswordList.ToArray();

@@ -105,7 +105,7 @@ namespace ControlCenter
             ds.BioFrame.DeviceBio = (_device.IsChecked == true) ? 1U : 0U;
 
 			if (ds.IsUserEnrolled)
-				ds.CurrentPage = ds.GetPage("AuthentifyPage");
+				ds.CurrentPage = ds.GetPage("EnrollPage");
 			else
 				ds.CurrentPage = ds.GetPage("EnrollPage");
         }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace ControlCenter.EnhancedListBox
 {
@@ -64,6 +66,17 @@ namespace ControlCenter.EnhancedListBox
 			DependencyObject source = element as DependencyObject;
 			DependencyObject container = source == null ? null : ContainerFromElement(source);
 			return container == null ? null : ItemContainerGenerator.ItemFromContainer(container) as Item;
+		}
+
+		/// <summary>
+		/// True within a text box, e.g. of an item being renamed, where the mouse selects text.
+		/// </summary>
+		static bool IsInTextBox(object element)
+		{
+			for (DependencyObject e = element as DependencyObject; e is Visual; e = VisualTreeHelper.GetParent(e))
+				if (e is TextBoxBase)
+					return true;
+			return false;
 		}
 
 		/// <summary>
@@ -135,7 +148,7 @@ namespace ControlCenter.EnhancedListBox
 		{
 			base.OnMouseDoubleClick(e);
 			Item item = ItemAt(e.OriginalSource);
-			if (item == null || item.Operations == null)
+			if (item == null || item.Operations == null || IsInTextBox(e.OriginalSource))
 				return;
 			foreach (EnhancedListBoxOperation operation in item.Operations)
 				if (operation.IsOnDoubleClick && operation.Command != null)
@@ -160,7 +173,7 @@ namespace ControlCenter.EnhancedListBox
 		{
 			base.OnPreviewMouseLeftButtonDown(e);
 			_dragStart = e.GetPosition(this);
-			_dragItem = ItemAt(e.OriginalSource);
+			_dragItem = IsInTextBox(e.OriginalSource) ? null : ItemAt(e.OriginalSource);
 		}
 
 		/// <summary>

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -12,27 +11,7 @@ namespace ControlCenter
 		public Content()
 		{
 			Focusable = false;
-			DataContextChanged += OnDataContextChanged;
-		}
-
-		void OnDataContextChanged( object sender, DependencyPropertyChangedEventArgs e )
-		{
-			DataSource ds = e.OldValue as DataSource;
-			if ( ds != null )
-				ds.PropertyChanged -= OnDataSourceChanged;
-
-			ds = e.NewValue as DataSource;
-			if ( ds != null )
-			{
-				ds.PropertyChanged += OnDataSourceChanged;
-				ShowPage( ds );
-			}
-		}
-
-		void OnDataSourceChanged( object sender, PropertyChangedEventArgs e )
-		{
-			if ( e.PropertyName == "CurrentPage" )
-				ShowPage( (DataSource)sender );
+			DataSourceFollower.Follow( this, ShowPage, "CurrentPage" );
 		}
 
 		void ShowPage( DataSource ds )

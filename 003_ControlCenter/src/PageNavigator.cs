@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -16,27 +15,7 @@ namespace ControlCenter
 		{
 			Focusable = false;
 			ItemsPanel = new ItemsPanelTemplate( new FrameworkElementFactory( typeof( WrapPanel ) ) );
-			DataContextChanged += OnDataContextChanged;
-		}
-
-		void OnDataContextChanged( object sender, DependencyPropertyChangedEventArgs e )
-		{
-			DataSource ds = e.OldValue as DataSource;
-			if ( ds != null )
-				ds.PropertyChanged -= OnDataSourceChanged;
-
-			ds = e.NewValue as DataSource;
-			if ( ds != null )
-			{
-				ds.PropertyChanged += OnDataSourceChanged;
-				Refresh( ds );
-			}
-		}
-
-		void OnDataSourceChanged( object sender, PropertyChangedEventArgs e )
-		{
-			if ( e.PropertyName == "NavigatorList" || e.PropertyName == "CurrentPage" || e.PropertyName == "IsSinglePage" )
-				Refresh( (DataSource)sender );
+			DataSourceFollower.Follow( this, Refresh, "NavigatorList", "CurrentPage", "IsSinglePage" );
 		}
 
 		void Refresh( DataSource ds )

@@ -231,11 +231,23 @@ namespace ControlCenter
 	}
 
 	/// <summary>
-	/// The licence page and, as its last link, the help file.
+	/// The licence page and, as its last link, the help file. Its link bar also offers to
+	/// register the product and, in the not-full version, to upgrade it.
 	/// </summary>
 	public class Help : HubPage
 	{
 		public Help() : base( "Help", "Help", "chelp.png", "LicensePage" ) { }
+
+		public override void OnActivated( IPage lastPage )
+		{
+			base.OnActivated( lastPage );
+
+			DataSource ds = (DataSource)DataContext;
+			if ( !ds.IsProductRegistered )
+				ds.Links += "\r\r/" + InfraTools.GetString( "RegisterProduct" ) + "|RegisterProduct/";
+			if ( !ds.IsFullVersion )
+				ds.Links += "\r/" + InfraTools.GetString( "UpgradeProduct" ) + "|UpgradeProduct/";
+		}
 
 		protected override void AddLinks( int index )
 		{

@@ -28,6 +28,11 @@ namespace ControlCenter
 			{
 				get { return _record.Password; }
 			}
+
+			public string WebSite
+			{
+				get { return _record.WebSite; }
+			}
 		}
 
 		/// <summary>

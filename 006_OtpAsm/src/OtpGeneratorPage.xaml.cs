@@ -154,7 +154,7 @@ namespace OtpAsm
 
 
             // run the generator
-            string strPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string strPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             String fullpath = strPath + "\\otpgen.exe";
             Process.Start(fullpath);
         }

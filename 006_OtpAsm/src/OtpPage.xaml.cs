@@ -60,8 +60,8 @@ namespace OtpAsm
 		private void OnAdd(object sender, RoutedEventArgs e)
 		{
 			DataSource ds = (DataSource)this.DataContext;
-			// If the page found is not an OtpImport, Add does nothing.
-			OtpImport page = ds.GetPage("OtpImport") as OtpImport;
+			// Without an OtpImport page, Add does nothing.
+			IPage page = ds.GetPage("OtpImport");
 			if (page != null)
 			{
 				ds.CurrentPage = page;

@@ -27,4 +27,12 @@ namespace AlaunchAsm
             return path.ToString();
         }
     }
+
+    /// <summary>
+    /// Shell special folder ids (CSIDL values).
+    /// </summary>
+    public enum SpecialFolders
+    {
+        Personal = 0x0005
+    }
 }

@@ -112,7 +112,7 @@ namespace AlaunchAsm
 
             _stuff = new ObservableCollection<Stuff>();
 
-            String pbAssemblyName = (string)PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.PasswordBank);
+            String pbAssemblyName = (string)PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.apwdbank);
             Assembly pbAssembly = Assembly.Load(new AssemblyName(pbAssemblyName));
             Type typeOfPasswordBank = pbAssembly.GetType("PasswordBankAsm.PasswordBank");
             _importTemplates = typeOfPasswordBank.GetMethod("ImportTemplatesFolder");
@@ -326,7 +326,7 @@ namespace AlaunchAsm
             {
                 if (interactive)
                 {
-                    new AppList(_appLauncher._dataSource) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
+                    new NotAvailable(_appLauncher._dataSource) { Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
                 }
                 return null;
             }

@@ -200,7 +200,7 @@ namespace ControlCenter.EnhancedListBox
 
 			DataObject data = new DataObject();
 			data.SetData(DataFormats.DragDropItems, items);
-			DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
+			System.Windows.DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
 		}
 
 		protected override void OnPreviewDrop(DragEventArgs e)

@@ -109,6 +109,10 @@ namespace AlaunchAsm
             if (_fingerIds.Count > 0)
                 _fingerList.SelectedIndex = Math.Min(selected, _fingerIds.Count - 1);
 
+            // The list is a window that is never shown; the one it replaces is closed, or the
+            // application would keep it.
+            if (_webRegList != null)
+                _webRegList.Close();
             _webRegList = new WebRegList(this);
             _palette.Clear();
             foreach (DragIcon icon in _actionIcons)

@@ -265,7 +265,7 @@ namespace ControlCenter
 			return a == b || ( a.GetId() == b.GetId() && ProxyPage.NoProxy( a ) == ProxyPage.NoProxy( b ) );
 		}
 
-		static int IndexOfPage( List<IPage> pages, IPage page )
+		static int IndexOfPage( IList<IPage> pages, IPage page )
 		{
 			for ( int i = 0; i < pages.Count; i++ )
 				if ( pages[i] != null && IsSamePage( pages[i], page ) )
@@ -322,7 +322,7 @@ namespace ControlCenter
 			if ( e.Parameter != null )
 				index = Convert.ToInt32( e.Parameter );
 			else
-				index = ( IndexOfPage( new List<IPage>( siblings ), _currentPage ) + 1 ) % siblings.Count;
+				index = ( IndexOfPage( siblings, _currentPage ) + 1 ) % siblings.Count;
 
 			if ( index >= 0 && index < siblings.Count )
 				CurrentPage = siblings[index];

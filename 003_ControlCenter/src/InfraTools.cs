@@ -100,7 +100,7 @@ namespace ControlCenter
 
 		#region POLICIES AND LOCAL SETTINGS
 
-		const string PolicyKey = @"SOFTWARE\Policies\ControlCenter";
+		internal const string PolicyKey = @"SOFTWARE\Policies\ControlCenter";
 		const string LocalKey = @"SOFTWARE\ControlCenter";
 
 		/// <summary>
@@ -141,7 +141,7 @@ namespace ControlCenter
 				key.SetValue(name, value);
 		}
 
-		static T ReadValue<T>(RegistryKey root, string path, string name, T defaultValue)
+		internal static T ReadValue<T>(RegistryKey root, string path, string name, T defaultValue)
 		{
 			try
 			{

@@ -15,7 +15,6 @@ namespace ControlCenter
 	public class SettingsStorage
 	{
 		const string SettingsKey = @"SOFTWARE\ControlCenter\Settings";
-		const string PolicyKey = @"SOFTWARE\Policies\ControlCenter";
 		const int ERROR_CANCELLED = 1223;
 
 		public enum TLogonType { WINDOWS }
@@ -28,32 +27,20 @@ namespace ControlCenter
 
 		public SettingsStorage()
 		{
-			using(RegistryKey key = Registry.LocalMachine.OpenSubKey(SettingsKey))
-			{
-				// The masks are kept as DWORDs, so bit 31 reads back as a negative int.
-				_adminSecurity = unchecked((uint)Read<int>(key, "AdminSecurity", 0));
-				_userSecurity = unchecked((uint)Read<int>(key, "UserSecurity", 0));
-				_scrollSpeed = Read<int>(key, "ScrollSpeed", 5);
-				_scrollAccel = Read<int>(key, "ScrollAccel", 5);
-				_scrollHotkey = Read<int>(key, "ScrollHotkey", 0);
-				_successSound = Read<string>(key, "SuccessSound", Constants.SoundSystem);
-				_failureSound = Read<string>(key, "FailureSound", Constants.SoundSystem);
-				_logonType = (TLogonType)Read<int>(key, "LogonType", (int)TLogonType.WINDOWS);
-			}
+			// The masks are kept as DWORDs, so bit 31 reads back as a negative int.
+			_adminSecurity = unchecked((uint)Read<int>("AdminSecurity", 0));
+			_userSecurity = unchecked((uint)Read<int>("UserSecurity", 0));
+			_scrollSpeed = Read<int>("ScrollSpeed", 5);
+			_scrollAccel = Read<int>("ScrollAccel", 5);
+			_scrollHotkey = Read<int>("ScrollHotkey", 0);
+			_successSound = Read<string>("SuccessSound", Constants.SoundSystem);
+			_failureSound = Read<string>("FailureSound", Constants.SoundSystem);
+			_logonType = (TLogonType)Read<int>("LogonType", (int)TLogonType.WINDOWS);
 		}
 
-		static T Read<T>(RegistryKey key, string name, T defaultValue)
+		static T Read<T>(string name, T defaultValue)
 		{
-			object value = key != null ? key.GetValue(name) : null;
-			try
-			{
-				if(value != null)
-					return (T)Convert.ChangeType(value, typeof(T));
-			}
-			catch(Exception)
-			{
-			}
-			return defaultValue;
+			return InfraTools.ReadValue(Registry.LocalMachine, SettingsKey, name, defaultValue);
 		}
 
 		/// <summary>
@@ -139,7 +126,7 @@ namespace ControlCenter
 			}
 
 			if(_customPolicies.Count > 0)
-				using(RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey))
+				using(RegistryKey key = Registry.LocalMachine.CreateSubKey(InfraTools.PolicyKey))
 				{
 					foreach(KeyValuePair<string, int> policy in _customPolicies)
 						key.SetValue(policy.Key, policy.Value, RegistryValueKind.DWord);

@@ -37,6 +37,30 @@ namespace ControlCenter.Tests
 		}
 
 		[Fact]
+		public void AnotherAccountEndsTheIdentificationButTheSameAccountKeepsIt()
+		{
+			DataSource ds = NewDataSource();
+			ds.CurrentUserId = ds.BioFrame.GetUserId( "verified", "CORP" );
+			ds.IdentifiedUser = ds.CurrentUserId.Enroll();
+			ds.IsUserPrepared = true;
+			ds.WindowsPassword = new System.Security.SecureString();
+			try
+			{
+				ds.CurrentUserId = ds.BioFrame.GetUserId( "VERIFIED", "corp" );
+				Assert.True( ds.IsUserVerified );
+
+				ds.CurrentUserId = ds.BioFrame.GetUserId( "other", "CORP" );
+				Assert.Null( ds.IdentifiedUser );
+				Assert.False( ds.IsUserPrepared );
+				Assert.Null( ds.WindowsPassword );
+			}
+			finally
+			{
+				ds.BioFrame.GetUserId( "verified", "CORP" ).Delete();
+			}
+		}
+
+		[Fact]
 		public void NoLicenceVerifiesSoTheProgramStaysUnlicensedAndNotFull()
 		{
 			BioFrame.GetBioFrame().SaveLicense( new byte[] { 1, 2, 3 } );

@@ -162,7 +162,7 @@ namespace ControlCenter
 						value = (IPage)target;
 				}
 
-				if ( !value.WillActivate() )
+				if ( !value.WillActivate() || !IsVerifiedFor( value ) )
 					return;
 
 				// The navigator holds the path to the current page: going to a page on the path
@@ -412,6 +412,13 @@ namespace ControlCenter
 			get { return _currentUserId; }
 			set
 			{
+				// Another account: what was known of the one identified no longer applies.
+				if ( _identifiedUser != null && _identifiedUser.UserIdentity != value )
+				{
+					IdentifiedUser = null;
+					IsUserPrepared = false;
+					WindowsPassword = null;
+				}
 				_currentUserId = value;
 				OnPropertyChanged( "CurrentUserId", "UserName", "FriendlyName", "IsUserEnrolled" );
 			}
@@ -442,6 +449,19 @@ namespace ControlCenter
 		}
 
 		public bool IsUserVerified { get { return _identifiedUser != null; } }
+
+		/// <summary>
+		/// A page that needs a verified user is shown once someone is verified: with nobody
+		/// verified, the enrolled current account is asked for a finger.
+		/// </summary>
+		bool IsVerifiedFor( IPage page )
+		{
+			if ( _identifiedUser != null || !ProxyPage.NoProxy( page ).NeedsUserVerified() )
+				return true;
+			if ( IsUserEnrolled )
+				IdentifiedUser = InfraTools.IdentifyUser( _currentUserId );
+			return _identifiedUser != null;
+		}
 
 		/// <summary>
 		/// The Windows password of a user about to enrol is known.

@@ -12,7 +12,7 @@ namespace ControlCenter
 	/// <summary>
 	/// A page that leads to other pages, as SettingsAdvanced does: a dashboard of the child pages'
 	/// presenters, one link per child, and the common link bar. Children that GetPage does not
-	/// give (absent, hidden or unavailable) are left out, so indexes stay dense.
+	/// give (absent, hidden or unavailable) are left out, so link indexes stay dense.
 	/// </summary>
 	public abstract class HubPage : UserControl, IPage, INotifyPropertyChanged
 	{
@@ -21,6 +21,7 @@ namespace ControlCenter
 		/// removes itself on release.
 		/// </summary>
 		List<IPagePresenter> _pagePresenters;
+		List<IPage> _children;
 		ObservableCollection<UIElement> _presenters;
 		Dashboard _dash;
 		string _id, _nameId, _icon;
@@ -34,6 +35,7 @@ namespace ControlCenter
 			_icon = icon;
 			_childIds = childIds;
 			_presenters = new ObservableCollection<UIElement>();
+			_children = new List<IPage>();
 			_pagePresenters = new List<IPagePresenter>();
 			_links = new string[10];
 
@@ -50,7 +52,7 @@ namespace ControlCenter
 
 		protected int ChildCount
 		{
-			get { return _presenters.Count; }
+			get { return _children.Count; }
 		}
 
 		public bool NeedsUserVerified()
@@ -64,8 +66,8 @@ namespace ControlCenter
 		public virtual void LinkFired( byte number )
 		{
 			DataSource ds = (DataSource)DataContext;
-			if ( _presenters.Count > number )
-				ds.CurrentPage = ( (PagePresenter)(object)_presenters[number] ).ChildPage;
+			if ( _children.Count > number )
+				ds.CurrentPage = _children[number];
 		}
 
 		public bool IsChangePossible( ref object page )
@@ -124,7 +126,11 @@ namespace ControlCenter
 				IPage page = ds.GetPage( id );
 				if ( page != null && index < _links.Length )
 				{
-					_presenters.Add( page.GetPresenter() );
+					// A child with no tile (SelectUser, EnrollmentType) still gets its link.
+					PagePresenter presenter = page.GetPresenter();
+					if ( presenter != null )
+						_presenters.Add( presenter );
+					_children.Add( page );
 					_links[index++] = page.GetName();
 				}
 			}

@@ -248,13 +248,14 @@ namespace ControlCenter
 		#region WINDOWS AND TREES
 
 		/// <summary>
-		/// A borderless window is moved by dragging any part that does not handle the mouse itself.
+		/// A borderless window is moved by dragging any part that does not hold the mouse itself.
+		/// The move starts once the mouse moves, so a click still reaches the element under it.
 		/// </summary>
 		public static void PrepareForDragging(Window window)
 		{
-			window.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e)
+			window.MouseMove += delegate(object sender, MouseEventArgs e)
 			{
-				if(e.ButtonState == MouseButtonState.Pressed)
+				if(e.LeftButton == MouseButtonState.Pressed && Mouse.Captured == null)
 					window.DragMove();
 			};
 		}
@@ -366,6 +367,18 @@ namespace ControlCenter
 		/// </summary>
 		public static bool VerifyUser(QlClr.UserId userId)
 		{
+			QlClr.User user = IdentifyUser(userId);
+			if(user == null)
+				return false;
+			user.Dispose();
+			return true;
+		}
+
+		/// <summary>
+		/// As VerifyUser; the user verified, or null.
+		/// </summary>
+		public static QlClr.User IdentifyUser(QlClr.UserId userId)
+		{
 			QlClr.User user = null;
 			try
 			{
@@ -378,11 +391,7 @@ namespace ControlCenter
 			{
 				ShowError(Application.Current.MainWindow, ex);
 			}
-
-			if(user == null)
-				return false;
-			user.Dispose();
-			return true;
+			return user;
 		}
 
 		#endregion

@@ -28,7 +28,7 @@ namespace ControlCenter.Tests
 		[Fact]
 		public void StringsComeFromTheAssemblyTablesAndUnknownKeysFromThemselves()
 		{
-			InfraTools.LoadStringsFromAssembly(typeof(InfraTools).Assembly);
+			// ctlcntrv's own table is loaded on the first miss, though no source lists it.
 			Assert.Equal("Code", InfraTools.GetString("ErrorCodeTitle"));
 
 			// A module's table is loaded on the first miss, through its source.

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 using static ControlCenter.PageCache;
@@ -24,6 +26,20 @@ namespace ControlCenter.Tests
 			}
 
 			Assert.Throws<NotSupportedException>( () => AssemblyInfo.GetLongAssemblyName( (AssemblyInfo.AssemblyType)99 ) );
+		}
+
+		// The list of sources is the preloader's queue, emptied as it goes; the absent aewallet,
+		// listed as the main window lists it, must not stop it.
+		[Fact]
+		public void ThePreloaderPassesOverAnAbsentModule()
+		{
+			AssemblySource present = new AssemblySource( typeof( Assert ).Assembly, null );
+			present.LoadStrings();		// so the preloader needs no GUI thread at its end
+			List<AssemblySource> sources = new List<AssemblySource> { GetAssemblySource( AssemblyInfo.AssemblyType.aewallet, null ), present };
+
+			new DataSource( "ctlcntrv", sources );
+
+			Assert.True( SpinWait.SpinUntil( () => sources.Count == 0, 10000 ) );
 		}
 
 		[Fact]

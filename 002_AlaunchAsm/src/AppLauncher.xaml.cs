@@ -140,7 +140,11 @@ namespace AlaunchAsm
         {
             WebRegList dlg = new WebRegList(_webRegList);
             dlg.Owner = Application.Current.MainWindow;
-            if (dlg.ShowDialog(guid) != true)
+            bool? ok = dlg.ShowDialog(guid);
+            // A known guid resolves without showing the list; it is closed, or the application
+            // would keep it.
+            dlg.Close();
+            if (ok != true)
                 return;
             ApplicationRecord ar = new ApplicationRecord(ApplicationRecordType.ActionWebReg);
             ar.mApplication = "WebReg";

@@ -1,4 +1,5 @@
 using System.Windows;
 
-// The default looks of PagePresenter, Dashboard and Error are in Themes/Generic.xaml.
+// The default looks of PagePresenter, Dashboard, Error, StatusControl, BioFeedback, DragIcon and
+// EnhancedTree are in Themes/Generic.xaml.
 [assembly: ThemeInfo( ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly )]

@@ -34,6 +34,7 @@ namespace ControlCenter
 
 		static List<PageCache.AssemblySource> _stringSources = new List<PageCache.AssemblySource>();
 		static HashSet<PageCache.AssemblySource> _triedSources = new HashSet<PageCache.AssemblySource>();
+		static bool _ownStringsTried;
 
 		/// <summary>
 		/// The module sources whose tables GetString loads on a miss.
@@ -68,8 +69,8 @@ namespace ControlCenter
 		}
 
 		/// <summary>
-		/// On a miss every module source not yet loaded loads its table, once; an unknown key
-		/// comes back as itself.
+		/// On a miss this assembly's own table and every module source not yet loaded load their
+		/// tables, once; an unknown key comes back as itself.
 		/// </summary>
 		public static string GetString(string key)
 		{
@@ -79,6 +80,9 @@ namespace ControlCenter
 
 			lock(_triedSources)
 			{
+				if(!_ownStringsTried)
+					LoadStringsFromAssembly(typeof(InfraTools).Assembly);
+				_ownStringsTried = true;
 				foreach(PageCache.AssemblySource source in _stringSources)
 				{
 					if(source.IsLoaded || !_triedSources.Add(source))

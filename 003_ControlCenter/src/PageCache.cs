@@ -852,7 +852,7 @@ namespace ControlCenter
 				_enumeratedAssemblies.RemoveAt( 0 );
 			}
 
-			if ( asm.IsHidden )
+			if ( asm.IsHidden || !asm.TestPresence() )
 				return;
 
 			// The false flag skips LoadStrings, because string loading touches the GUI and this

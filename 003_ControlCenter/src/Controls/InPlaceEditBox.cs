@@ -72,13 +72,11 @@ namespace ControlCenter.Controls
 			_editing = false;
 			_box.Visibility = Visibility.Collapsed;
 			_label.Visibility = Visibility.Visible;
-			if (!commit)
+			if (!commit || _box.Text == _originalText)
 			{
 				Text = _originalText;
 				return;
 			}
-			if (_box.Text == Text)
-				return;
 
 			RevertChange = CancelChange = false;
 			Text = _box.Text;

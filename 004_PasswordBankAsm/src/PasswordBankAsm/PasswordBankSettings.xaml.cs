@@ -534,7 +534,7 @@ namespace PasswordBankAsm
         }
 
         /// <summary>
-        /// Needs the settings key to exist already. It is opened for writing, not created.
+        /// The settings key is created when it does not exist yet.
         /// </summary>
         void SetPwdSetting(SettingItem item, int value)
         {

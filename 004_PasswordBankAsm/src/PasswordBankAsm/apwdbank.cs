@@ -777,8 +777,7 @@ namespace PasswordBankAsm {
 						elSelection.SetAttribute("Index", selection.ToString());
 						elSelected.AppendChild(elSelection);
 					}
-					// SelectedItems is written only when the list is non-empty, which matches the
-					// Options and Fields rule.
+					// SelectedItems is written only when the list is non-empty, as Options is.
 					if (df.mSelectedItems.Count > 0) {
 						elDialogData.AppendChild(elSelected);
 					}

@@ -866,7 +866,6 @@ namespace PasswordBankAsm
             // root's subfolders and registrations are added straight into the current root instead
             // of the whole import being nested as one folder.
             rootRegFolder.mGuid = "";   // to mark the irrelevance of the guid
-            PbItems items = new PbItems(_pbHelper, rootRegFolder, Registrations);
             if (mbr == MessageBoxResult.No)
             {
                 // The root's children are copied to a list first, because Delete changes the
@@ -881,6 +880,7 @@ namespace PasswordBankAsm
                 foreach (IPbItem ipbi in delList)
                     ipbi.Delete();
             }
+            PbItems items = new PbItems(_pbHelper, rootRegFolder, Registrations);
 
             if (String.IsNullOrEmpty(rootRegFolder.mGuid))
             {

@@ -1,14 +1,17 @@
 // Stand-in for PbClr and PbClrImpl of the outside PasswordBankClr library, the store of saved
-// logons. It keeps one store per user in memory for the process (a working tree and the tree last
-// written), works on the real folder tree, exports and imports password-encrypted files and, for a
-// replay, opens the web page of a web registration in the default browser; it fills no forms and
-// watches no browser or dialog.
+// logons. It keeps one store per user (a working tree for the process and the tree last written,
+// which lasts between runs in one file, PasswordBankClr.state, beside QlClr's: in the folder
+// CONTROLCENTER_STATE_DIR names, else ControlCenter in the user's local application data), works
+// on the real folder tree, exports and imports password-encrypted files and, for a replay, opens
+// the web page of a web registration in the default browser; it fills no forms and watches no
+// browser or dialog.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Serialization;
@@ -42,7 +45,9 @@ namespace PasswordBankClr
 			public RegistrationFolder Saved = new RegistrationFolder();
 		}
 
-		static readonly Dictionary<IntPtr, Store> _stores = new Dictionary<IntPtr, Store>();
+		static readonly string StateFile = Path.Combine(Environment.GetEnvironmentVariable("CONTROLCENTER_STATE_DIR")
+			?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ControlCenter"), "PasswordBankClr.state");
+		static readonly Dictionary<IntPtr, Store> _stores = Load();
 		static readonly object _sync = new object();
 		static XmlSerializer _serializer;
 		const string Magic = "PBX1";
@@ -89,10 +94,32 @@ namespace PasswordBankClr
 			}
 		}
 
+		/// <summary>
+		/// Keeps a copy of the working tree as the tree last written, and writes the trees last
+		/// written of all stores to the file.
+		/// </summary>
 		public void WriteChanges()
 		{
 			lock (_sync)
+			{
 				Current.Saved = Current.Work.Copy();
+				Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+				using (FileStream stream = File.Create(StateFile))
+					new BinaryFormatter().Serialize(stream, _stores.ToDictionary(s => s.Key, s => s.Value.Saved));
+			}
+		}
+
+		/// <summary>
+		/// The stores of the file, by passport: the trees last written, and working trees copied from them.
+		/// </summary>
+		static Dictionary<IntPtr, Store> Load()
+		{
+			Dictionary<IntPtr, Store> stores = new Dictionary<IntPtr, Store>();
+			if (File.Exists(StateFile))
+				using (FileStream stream = File.OpenRead(StateFile))
+					foreach (KeyValuePair<IntPtr, RegistrationFolder> saved in (Dictionary<IntPtr, RegistrationFolder>)new BinaryFormatter().Deserialize(stream))
+						stores[saved.Key] = new Store { Work = saved.Value.Copy(), Saved = saved.Value };
+			return stores;
 		}
 
 		public void CancelChanges()

@@ -1,12 +1,14 @@
 // Stand-in for the data classes of the outside PasswordBankClr library: a saved logon (web or
 // dialog registration) with its fields, and the folders that hold them. As in the library, the
 // data are public "m" fields (the app launcher reads them by reflection). Copy() makes the
-// detached deep copies the store hands out and keeps.
+// detached deep copies the store hands out and keeps; the store's file holds them serialized.
+using System;
 using System.Collections;
 using System.Drawing;
 
 namespace PasswordBankClr
 {
+	[Serializable]
 	public abstract class Registration
 	{
 		public string mName = "";
@@ -34,6 +36,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public class WebRegistration : Registration
 	{
 		public string mBrowser = "";
@@ -50,6 +53,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public class DlgRegistration : Registration
 	{
 		public string mCaption = "";
@@ -65,6 +69,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public abstract class RegistrationField
 	{
 		public string mFieldName = "";
@@ -80,6 +85,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public class WebField : RegistrationField
 	{
 		public ArrayList mOptions = new ArrayList();
@@ -94,6 +100,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public class DlgField : RegistrationField
 	{
 		public uint mDlgCode;
@@ -109,6 +116,7 @@ namespace PasswordBankClr
 		}
 	}
 
+	[Serializable]
 	public class WebOptionElement
 	{
 		public string mName = "";
@@ -119,6 +127,7 @@ namespace PasswordBankClr
 	/// <summary>
 	/// A folder of registrations; the root folder of a store has the GUID "".
 	/// </summary>
+	[Serializable]
 	public class RegistrationFolder
 	{
 		public string mName = "";

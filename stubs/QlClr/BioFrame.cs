@@ -1,10 +1,9 @@
 // Stand-in for the outside QlClr library: the biometric frame over one simulated fingerprint
 // sensor, its pre-boot (TBX) and BIOS password slots, the TPM, settings and the licence calls
-// (which always refuse).
+// (which always refuse, whatever is saved). The state lasts between runs (Store.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using System.Threading;
 
@@ -62,7 +61,7 @@ namespace QlClr
 			return _frame;
 		}
 
-		// Releases this handle only; the state stays for the process.
+		// Releases this handle only; the state stays.
 		public void Dispose()
 		{
 		}
@@ -129,7 +128,7 @@ namespace QlClr
 
 		public void DeleteAllUsers()
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				Store.Users.Clear();
 				Store.DeviceTemplates.Clear();
@@ -153,7 +152,7 @@ namespace QlClr
 		public void ImportAll(byte[] data, string password, bool unused1, bool withBiometricData, bool unused2, bool unused3)
 		{
 			List<UserRecord> records = Store.Open(data, password);
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				Store.Users.Clear();
 				foreach (UserRecord record in records)
@@ -172,7 +171,7 @@ namespace QlClr
 			List<UserRecord> records = Store.Open(data, password);
 			if (records.Count != 1)
 				throw new BioException(Store.BadData, "The file does not hold the backup of one user.");
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				if (!overwrite && Store.Users.ContainsKey(records[0].Key))
 					throw new BioException(Store.UserExists, "The user " + records[0].Key + " already exists.");
@@ -183,7 +182,7 @@ namespace QlClr
 		public uint DeviceBio
 		{
 			get { lock (Store.Sync) return Store.DeviceBio; }
-			set { lock (Store.Sync) Store.DeviceBio = value; }
+			set { using (Store.Change()) Store.DeviceBio = value; }
 		}
 
 		// The simulated sensor is unit 1; a fixed unit selection (AutoSelect 0) of another unit
@@ -235,7 +234,7 @@ namespace QlClr
 
 		public void SetValue(string name, uint value)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Store.Settings[name] = value;
 		}
 
@@ -247,13 +246,13 @@ namespace QlClr
 		public bool IsTBXEnabled
 		{
 			get { lock (Store.Sync) return Store.TbxEnabled; }
-			set { lock (Store.Sync) Store.TbxEnabled = value; }
+			set { using (Store.Change()) Store.TbxEnabled = value; }
 		}
 
 		public bool IsPOAEnabled
 		{
 			get { lock (Store.Sync) return Store.PoaEnabled; }
-			set { lock (Store.Sync) Store.PoaEnabled = value; }
+			set { using (Store.Change()) Store.PoaEnabled = value; }
 		}
 
 		public List<TBXPasswordStatus> TBXPasswordStatuses
@@ -280,7 +279,7 @@ namespace QlClr
 		// old password follow it.
 		public void SetPBAPassword(int slot, string newPwd, string oldPwd)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				if (BiosPassword(slot) != (oldPwd ?? ""))
 					throw new BioException(Store.WrongPassword, "The current BIOS password is wrong.");
@@ -318,7 +317,7 @@ namespace QlClr
 
 		public void InitializeTPM(int mode, string ownerPassword, string newOwnerPassword)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				if (Store.TpmStatus == 0)
 					throw new BioException(Store.TpmFailed, "The TPM cannot be used.");
@@ -326,9 +325,10 @@ namespace QlClr
 			}
 		}
 
+		// English: the language of the only string tables and policies.xml installed.
 		public int LanguageId
 		{
-			get { return CultureInfo.InstalledUICulture.LCID; }
+			get { return 0x0409; }
 		}
 
 		// The policy bits overridden at admin or user level, from the settings.
@@ -341,7 +341,7 @@ namespace QlClr
 		public bool ShowLicense
 		{
 			get { lock (Store.Sync) return Store.ShowLicense; }
-			set { lock (Store.Sync) Store.ShowLicense = value; }
+			set { using (Store.Change()) Store.ShowLicense = value; }
 		}
 
 		// The stand-in holds no licence key: no licence verifies.
@@ -352,7 +352,7 @@ namespace QlClr
 
 		public void SaveLicense(byte[] license)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Store.License = license;
 		}
 
@@ -374,7 +374,7 @@ namespace QlClr
 
 		public void SaveLimitations(byte[] limitations)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Store.Limitations = limitations;
 		}
 
@@ -403,7 +403,7 @@ namespace QlClr
 
 		public void RegisterProduct()
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Store.Registered = true;
 		}
 	}

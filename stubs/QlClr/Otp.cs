@@ -49,7 +49,7 @@ namespace QlClr.Otp
 			{
 				if (string.IsNullOrEmpty(value) || value.Trim().Length == 0)
 					throw new BioException(Store.BadName, "A token needs a name.");
-				lock (Store.Sync)
+				using (Store.Change())
 					_name = value;
 			}
 		}

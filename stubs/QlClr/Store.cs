@@ -1,6 +1,8 @@
-// Stand-in for the outside QlClr library: the state it keeps for the process (users, the
-// simulated sensor's memory, BIOS password slots, TPM, settings, licence) and its
-// password-protected backup format.
+// Stand-in for the outside QlClr library: the state it keeps (users, the simulated sensor's
+// memory, BIOS password slots, TPM, settings, licence) and its password-protected backup format.
+// The state lasts between runs in one file, QlClr.state, read on first use in a process and
+// written after each change; its folder is the one CONTROLCENTER_STATE_DIR names, else
+// ControlCenter in the user's local application data.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +10,7 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using QlClr.Otp;
 
 namespace QlClr
@@ -31,7 +34,7 @@ namespace QlClr
 		public List<uint> PbaFingers = new List<uint>();
 		[NonSerialized] public List<uint> WorkFingers;
 		[NonSerialized] public List<uint> WorkPbaFingers;
-		[NonSerialized] public int Passport;
+		public int Passport;
 		[NonSerialized] public bool SafeUnlocked;
 		public string WindowsPassword = "";
 		public string BackupPassword = "";
@@ -92,16 +95,20 @@ namespace QlClr
 		public const uint SensorUnit = 1;
 		public const uint SensorVersion = 0x04020000;
 
-		public static readonly object Sync = new object();
-		public static readonly Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>(StringComparer.OrdinalIgnoreCase);
+		static readonly string StateFile = Path.Combine(Environment.GetEnvironmentVariable("CONTROLCENTER_STATE_DIR")
+			?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ControlCenter"), "QlClr.state");
+
+		// The public static fields are the state the file keeps, but for those marked NonSerialized.
+		[NonSerialized] public static readonly object Sync = new object();
+		public static Dictionary<string, UserRecord> Users = new Dictionary<string, UserRecord>(StringComparer.OrdinalIgnoreCase);
 		// Templates held in the simulated sensor's memory (DeviceBio 1), by user key.
-		public static readonly Dictionary<string, List<uint>> DeviceTemplates = new Dictionary<string, List<uint>>(StringComparer.OrdinalIgnoreCase);
-		public static readonly Dictionary<string, uint> Settings = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
+		public static Dictionary<string, List<uint>> DeviceTemplates = new Dictionary<string, List<uint>>(StringComparer.OrdinalIgnoreCase);
+		public static Dictionary<string, uint> Settings = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
 		// BIOS password slots: supervisor, power-on, hard disk 1, hard disk 2 (absent: null).
-		public static readonly string[] BiosPasswords = { "", "", "", null };
+		public static string[] BiosPasswords = { "", "", "", null };
 		// Backup passwords written into file safes, by file-safe GUID.
-		public static readonly Dictionary<string, string> FileSafePasswords = new Dictionary<string, string>();
-		public static readonly List<Module> OtpModules = new List<Module> { new Module("Simulated OTP module") };
+		public static Dictionary<string, string> FileSafePasswords = new Dictionary<string, string>();
+		[NonSerialized] public static readonly List<Module> OtpModules = new List<Module> { new Module("Simulated OTP module") };
 		public static string Identified;
 		public static int LastPassport;
 		public static uint DeviceBio;
@@ -110,9 +117,46 @@ namespace QlClr
 		public static bool ShowLicense = true;
 		public static bool Registered;
 		public static int TpmStatus = 2;
-		public static int Pauses;
+		[NonSerialized] public static int Pauses;
 		public static byte[] License;
 		public static byte[] Limitations;
+
+		static Store()
+		{
+			if (!File.Exists(StateFile))
+				return;
+			using (FileStream stream = File.OpenRead(StateFile))
+				foreach (KeyValuePair<string, object> field in (Dictionary<string, object>)new BinaryFormatter().Deserialize(stream))
+					typeof(Store).GetField(field.Key).SetValue(null, field.Value);
+		}
+
+		// Takes Sync like lock (Sync) around a change, and writes the state to the file on Dispose.
+		public static IDisposable Change()
+		{
+			Monitor.Enter(Sync);
+			return new Changed();
+		}
+
+		class Changed : IDisposable
+		{
+			public void Dispose()
+			{
+				try
+				{
+					Dictionary<string, object> state = new Dictionary<string, object>();
+					foreach (System.Reflection.FieldInfo field in typeof(Store).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+						if (!field.IsLiteral && !field.IsNotSerialized)
+							state[field.Name] = field.GetValue(null);
+					Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+					using (FileStream stream = File.Create(StateFile))
+						new BinaryFormatter().Serialize(stream, state);
+				}
+				finally
+				{
+					Monitor.Exit(Sync);
+				}
+			}
+		}
 
 		public static string Key(string userName, string domainName)
 		{

@@ -1,6 +1,7 @@
 // Stand-in for the outside QlClr library: user ids and user handles over the records it keeps
-// in memory (fingers with pending enrolment operations, passwords, pre-boot fingers and
-// passwords, OTP tokens, generated passwords, e-wallet, personal safe and file safes).
+// (fingers with pending enrolment operations, passwords, pre-boot fingers and passwords, OTP
+// tokens, generated passwords, e-wallet, personal safe and file safes). Each change is written to
+// the state file (Store.cs); pending finger operations and an unlocked safe last for the process.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,7 +53,7 @@ namespace QlClr
 		// Creates the record, taking the fingers the sensor holds for this account, or opens it.
 		public User Enroll()
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				if (!Store.Users.ContainsKey(Key))
 				{
@@ -75,7 +76,7 @@ namespace QlClr
 			frame.Swipe("Swipe your finger to verify " + UserName);
 			uint finger = 0;
 			bool matched = false;
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				UserRecord record;
 				if (Store.Users.TryGetValue(Key, out record) && record.Fingers.Count > 0)
@@ -96,7 +97,7 @@ namespace QlClr
 
 		public User Verify(string password)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				if (Store.Find(Key).WindowsPassword != password)
 					throw new BioException(Store.WrongPassword, "The Windows password is wrong.");
@@ -108,7 +109,7 @@ namespace QlClr
 		// Removes the record and the sensor's templates of this account.
 		public void Delete()
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Store.Remove(Key);
 		}
 
@@ -165,13 +166,13 @@ namespace QlClr
 		public string WindowsPassword
 		{
 			get { lock (Store.Sync) return Record.WindowsPassword; }
-			set { lock (Store.Sync) Record.WindowsPassword = value ?? ""; }
+			set { using (Store.Change()) Record.WindowsPassword = value ?? ""; }
 		}
 
 		public string BackupPassword
 		{
 			get { lock (Store.Sync) return Record.BackupPassword; }
-			set { lock (Store.Sync) Record.BackupPassword = value ?? ""; }
+			set { using (Store.Change()) Record.BackupPassword = value ?? ""; }
 		}
 
 		public IntPtr GetPassport()
@@ -274,7 +275,7 @@ namespace QlClr
 		// sensor's memory too when templates are kept on the device (DeviceBio 1).
 		public void FinishEnrollmentOperations(bool commit)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				UserRecord record = Record;
 				if (commit && record.WorkFingers != null)
@@ -289,10 +290,12 @@ namespace QlClr
 			}
 		}
 
-		// Finger id to the ApplicationRecords launched by it; the record's own dictionary.
+		// Finger id to the ApplicationRecords launched by it; the record's own dictionary, which
+		// callers change in place: each reading writes the state, so such a change is kept from the
+		// next reading on.
 		public Dictionary<uint, ArrayList> Applications
 		{
-			get { lock (Store.Sync) return Record.Applications; }
+			get { using (Store.Change()) return Record.Applications; }
 		}
 
 		public List<bool> AssignedPBAPasswords
@@ -313,7 +316,7 @@ namespace QlClr
 		// Assigns the slot's BIOS password to the user; "" takes the assignment back.
 		public void AssignPBAPassword(int slot, string pwd)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				UserRecord record = Record;
 				if (string.IsNullOrEmpty(pwd))
@@ -334,7 +337,7 @@ namespace QlClr
 
 		public void DeleteGeneratedPassword(GenPwd.GeneratedPassword password)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Record.GeneratedPasswords.Remove(password);
 		}
 
@@ -345,7 +348,7 @@ namespace QlClr
 
 		public void DeleteOtpToken(Token token)
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 				Record.OtpTokens.Remove(token);
 		}
 
@@ -369,7 +372,7 @@ namespace QlClr
 		// Unlocks the safe, creating it on first use.
 		public void OpenPersonalSafe()
 		{
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				UserRecord record = Record;
 				record.SafeInitialized = true;
@@ -386,19 +389,19 @@ namespace QlClr
 		public bool IsPersonalSafeOnDesktop
 		{
 			get { lock (Store.Sync) return Record.SafeOnDesktop; }
-			set { lock (Store.Sync) Record.SafeOnDesktop = value; }
+			set { using (Store.Change()) Record.SafeOnDesktop = value; }
 		}
 
 		public bool IsPersonalSafeInMyComputer
 		{
 			get { lock (Store.Sync) return Record.SafeInMyComputer; }
-			set { lock (Store.Sync) Record.SafeInMyComputer = value; }
+			set { using (Store.Change()) Record.SafeInMyComputer = value; }
 		}
 
 		public List<MyFileSafeRecord> MyFileSafes
 		{
 			get { lock (Store.Sync) return new List<MyFileSafeRecord>(Record.FileSafes); }
-			set { lock (Store.Sync) Record.FileSafes = new List<MyFileSafeRecord>(value); }
+			set { using (Store.Change()) Record.FileSafes = new List<MyFileSafeRecord>(value); }
 		}
 
 		// The stand-in's file safe (*.uea, *.ueaf) starts with its 16-byte GUID, followed by the
@@ -430,7 +433,7 @@ namespace QlClr
 		{
 			if (!IsFileSafeOwned(path))
 				return false;
-			lock (Store.Sync)
+			using (Store.Change())
 			{
 				string backup = Record.BackupPassword;
 				if (backup.Length == 0)

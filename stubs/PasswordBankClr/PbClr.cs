@@ -45,8 +45,7 @@ namespace PasswordBankClr
 			public RegistrationFolder Saved = new RegistrationFolder();
 		}
 
-		static readonly string StateFile = Path.Combine(Environment.GetEnvironmentVariable("CONTROLCENTER_STATE_DIR")
-			?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ControlCenter"), "PasswordBankClr.state");
+		static readonly string StateFile = Path.Combine(QlClr.Store.StateFolder, "PasswordBankClr.state");
 		static readonly Dictionary<IntPtr, Store> _stores = Load();
 		static readonly object _sync = new object();
 		static XmlSerializer _serializer;

@@ -95,8 +95,10 @@ namespace QlClr
 		public const uint SensorUnit = 1;
 		public const uint SensorVersion = 0x04020000;
 
-		static readonly string StateFile = Path.Combine(Environment.GetEnvironmentVariable("CONTROLCENTER_STATE_DIR")
-			?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ControlCenter"), "QlClr.state");
+		// The folder of the state files, this one's and PasswordBankClr's.
+		internal static readonly string StateFolder = Environment.GetEnvironmentVariable("CONTROLCENTER_STATE_DIR")
+			?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ControlCenter");
+		static readonly string StateFile = Path.Combine(StateFolder, "QlClr.state");
 
 		// The public static fields are the state the file keeps, but for those marked NonSerialized.
 		[NonSerialized] public static readonly object Sync = new object();

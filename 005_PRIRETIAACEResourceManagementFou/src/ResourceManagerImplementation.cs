@@ -240,8 +240,8 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
             try
             {
                 LoadCultureDictionaryIfNeeded();
-                // The picture dictionary is loaded once per instance. If it loaded empty or
-                // invalid, it stays null and is retried on the next call.
+                // The picture dictionary is loaded once per instance. If it loaded empty, it
+                // stays null and is retried on the next call.
                 LoadPictureDictionaryIfNeeded();               
                 ApplyResourcesToControl(obj);
             }
@@ -563,6 +563,7 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
                     // The registry Location value is taken as the full file path, not a folder. A
                     // missing or non-string value leaves the result null.
                     cultureDictionaryPath = key.GetValue(Location_Name) as string;
+                    key.Close();
                 }
             }
 
@@ -645,16 +646,15 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
                     // arguments that pass the same check. Any other type in the stream aborts
                     // deserialization with a SerializationException.
                     formatter.Binder = new CultureDictionaryBinder();
-                    // FileShare.None opens the file exclusively. If another process holds it open,
-                    // the open throws and the caller logs the exception.
-                    using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                    // FileShare.Read lets another process read the same file at the same time.
+                    using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        // A stream holding some other root type makes "as" yield null. The culture
-                        // is still recorded and success is still reported, so callers that index
-                        // CultureDictionary_ then fail inside their own catch blocks.
+                        // A stream holding some other root type makes "as" yield null, which counts
+                        // as a failed load.
                         CultureDictionary_ = formatter.Deserialize(stream) as Dictionary<string, Dictionary<string, string>>;
-                        CurrentCulture_ = cultureName;
-                        success = true;
+                        success = CultureDictionary_ != null;
+                        if (success)
+                            CurrentCulture_ = cultureName;
                     }
                 }
                 else
@@ -684,8 +684,8 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
             Dictionary<string, PictureBoxInfo> pictureDictionary = new Dictionary<string, PictureBoxInfo>();
             List<PictureBoxInfo> pictureList = GetCombinedPicturesList();
 
-            // An invalid list throws here instead of returning false. LoadPictureDictionary does
-            // not catch this, so the exception passes to the caller.
+            // An invalid list leaves the dictionary empty, so it is not loaded again and the texts
+            // are still applied.
             if (IsPictureListValid(pictureList))
             {
                 try
@@ -829,11 +829,10 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
 
             foreach (PictureBoxInfo pictureBoxInfo in pictureList)
             {
-                if (null != pictureBoxInfo.categoryName)
+                if (null != pictureBoxInfo.categoryName && null != pictureBoxInfo.pbNames)
                 {
                     // Each name may belong to only one category across all pictures. Uncategorized
-                    // pictures are not checked, and pbNames is assumed to be non-null when a
-                    // category is present.
+                    // pictures and pictures without names are not checked.
                     foreach (string name in pictureBoxInfo.pbNames)
                     {
                         if (!names.TryGetValue(name, out nameCategory))
@@ -846,7 +845,7 @@ namespace PRIRETIA.ACE.ResourceManagement.Foundation.Implementation
                             {
                                 retVal = false;
 
-                                throw new Exception(string.Format("Picture box {0} is invalid - {1} is in more than one category.", pictureBoxInfo.pictureBox.Name, name));
+                                LogMessages.LogError(string.Format("Picture box {0} is invalid - {1} is in more than one category.", pictureBoxInfo.pictureBox.Name, name));
                             }
                         }
                     }

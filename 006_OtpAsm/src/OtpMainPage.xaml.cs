@@ -90,6 +90,10 @@ namespace OtpAsm
         public void Initialize(DataSource ds)
         {
             this.DataContext = ds;
+            // clear before reloading
+            foreach (IPagePresenter pp in _presenters)
+                pp.Release();
+            _presenters.Clear();
             // A fresh array on each call means pages missing from the DataSource leave trailing
             // null slots rather than old names. Three pages fit easily in ten slots, but an
             // eleventh AddPage would throw.

@@ -600,12 +600,13 @@ namespace VistaReg
 
             // Set Vista Registration Dialog Enabled state
             RegistryKey rootUserKey = Registry.CurrentUser;
-            // The settings key must already exist; OpenSubKey returns null otherwise.
-            RegistryKey settingsKey = rootUserKey.OpenSubKey("Software\\Protector Suite QL\\1.0\\settings", true);
+            // The settings key is created when it does not exist yet.
+            RegistryKey settingsKey = rootUserKey.CreateSubKey("Software\\Protector Suite QL\\1.0\\settings");
             // Stores 1 when Page1 has finish enabled and 0 otherwise, as a DWORD.
             settingsKey.SetValue("PbwizStatus",
                                    _page1.IsFinishEnabled ? 1 : 0,
                                    RegistryValueKind.DWord);
+            settingsKey.Close();
 
             _dlgWindow.Close();
             _dlgWindow.Shutdown();

@@ -107,6 +107,9 @@ namespace PgLoader
             {
                 InfraTools.ShowError(null, ex);
             }
+            // Without a data source there is no page to load, as with fewer than two arguments.
+            if (_ds == null)
+                return;
         
             // A separate block, so skin and page loading is still attempted after an error above.
             try

@@ -193,9 +193,9 @@ namespace SafeAsm
         }
 
         /// <summary>
-        /// No discards both pending edits. Yes saves the password first and saves the display
-        /// settings only if that succeeded. Cancel keeps the page. The fields are written directly,
-        /// so no PropertyChanged is raised for them.
+        /// No discards both pending edits. Yes saves the password first, when it was edited, and
+        /// saves the display settings only if that succeeded. Cancel keeps the page. The fields are
+        /// written directly, so no PropertyChanged is raised for them.
         /// </summary>
         public bool IsChangePossible(ref Object page)
         {
@@ -211,7 +211,7 @@ namespace SafeAsm
                         _isDirty2 = false;
                         return true;
                     case MessageBoxResult.Yes: {
-                        bool returnResult = Apply();
+                        bool returnResult = !_isDirty || Apply();
                         if (returnResult && _isDirty2)
                         {
                             OnApply2(null, null);
@@ -339,6 +339,7 @@ namespace SafeAsm
                 if (key != null)
                 {
                     Int32 run = (Int32)key.GetValue("SafeAnim", 0);
+                    key.Close();
                     if (run == 0)
                         return true;
                     else
@@ -356,7 +357,10 @@ namespace SafeAsm
                 // true.
                 key = key.OpenSubKey("Software\\Protector Suite QL\\1.0\\settings", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key != null)
+                {
                     key.SetValue("SafeAnim", value ? 0 : 1);
+                    key.Close();
+                }
 
             }
         } 

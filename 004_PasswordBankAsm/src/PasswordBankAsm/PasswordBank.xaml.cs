@@ -317,7 +317,7 @@ namespace PasswordBankAsm
                 // legalname may come back rewritten to an acceptable name.
                 PasswordBankClr.ValidationResult rc = _pbclr.GetValidRegistrationName(RegistrationStuff.ParentGuid, _registration.mName, ref legalname);
 
-                if (PbHelper.ProcessValidationResult(rc, null, _registration.mName, legalname))
+                if (PbHelper.ProcessValidationResult(rc, null, value, legalname))
                 {
                     _registration.mName = legalname;
                     OnPropertyChanged("RegistrationName");

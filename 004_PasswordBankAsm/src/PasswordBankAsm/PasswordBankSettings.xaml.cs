@@ -526,6 +526,7 @@ namespace PasswordBankAsm
             if (pwkey == null) return GetDefaultValue(item); // then there is a settings error in this page
 
             object regval = pwkey.GetValue(GetInternalAttrName(item), GetDefaultValue(item));
+            pwkey.Close();
             // Only a value stored as a DWORD comes back as int. A string or binary value falls
             // back to the default.
             if (regval.GetType() == typeof(int)) return (int)regval;
@@ -541,6 +542,7 @@ namespace PasswordBankAsm
             RegistryKey basekey = Registry.CurrentUser;
             RegistryKey pwkey = basekey.CreateSubKey(@"Software\Protector Suite QL\1.0\settings"); // This key can come only from PB and is so allowed.
             pwkey.SetValue(GetInternalAttrName(item), value);
+            pwkey.Close();
         }
 
         void LoadValues()

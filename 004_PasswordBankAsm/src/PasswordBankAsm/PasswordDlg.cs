@@ -31,6 +31,7 @@ namespace PasswordBankAsm
 				Bitmap b = new Bitmap(icon.StreamSource);
 				MemoryStream ms = new MemoryStream();
 				b.Save(ms, ImageFormat.Png);
+				b.Dispose();
 				// Rewind, since Save leaves the position at the end and the decoder must read the
 				// PNG from its first byte.
 				ms.Seek(0, SeekOrigin.Begin);

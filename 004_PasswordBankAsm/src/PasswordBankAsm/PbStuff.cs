@@ -156,7 +156,7 @@ namespace PasswordBankAsm
                 elem.SetAttribute("Flags", _registration.mFlags.ToString());
                 elem.SetAttribute("SubmitElementId", _registration.mSubmitElementId);
                 elem.SetAttribute("SubmitX", _registration.mSubmitX.ToString());
-                elem.SetAttribute("SubmitY", _registration.mSubmitX.ToString());
+                elem.SetAttribute("SubmitY", _registration.mSubmitY.ToString());
 
                 // Any registration that is not a web registration is cast to DlgRegistration.
                 // Another subtype would throw an InvalidCastException here.

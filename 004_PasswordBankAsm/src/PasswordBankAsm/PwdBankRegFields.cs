@@ -397,7 +397,7 @@ namespace PasswordBankAsm
 				_df = f as DlgField;
 				_ds = ds;
 				_showFieldNames = showFieldNames;
-				_lastFilledValue = "";
+				_lastFilledValue = _f.mFillType == FillType.FILL_UNIQUE ? _f.mFieldText : "";
 				_lastTemplateQuestion = "";
 
 				//
@@ -577,10 +577,9 @@ namespace PasswordBankAsm
 						option2 = UserOptions.EwalletField;
 						break;
 					case FillType.FILL_PROMPT:
-						// The question is set before IsTemplate, which leaves
-						// _lastTemplateQuestion null, so the IsTemplate setter restores nothing.
-						// In the reverse order the initial "" would be written into Value and
-						// mFieldText before they are read here.
+						// The question is set before IsTemplate, so the IsTemplate setter restores
+						// this same question. In the reverse order the initial "" would be written
+						// into Value and mFieldText before they are read here.
 						TemplateQuestion = _f.mFieldText;
 						IsSpecial = IsTemplate = true;
 						option2 = UserOptions.AskText;
@@ -1048,9 +1047,9 @@ namespace PasswordBankAsm
 				}
 				set
 				{
-					// The outgoing guid is kept so switching back to e-wallet can restore it. A
-					// null or empty guid never reaches Value.
-					_lastEWalletSelectedGuid = _ewalletSelectedGuid;
+					// The guid is kept so switching back to e-wallet can restore it. A null or
+					// empty guid never reaches Value.
+					_lastEWalletSelectedGuid = value;
 					_ewalletSelectedGuid = value;
 					if (!string.IsNullOrEmpty(_ewalletSelectedGuid) && IsEWallet)
 					{
@@ -1082,9 +1081,9 @@ namespace PasswordBankAsm
 				}
 				set
 				{
-					// The previous question is kept for IsTemplate to restore. Value follows the
-					// question only while IsTemplate is set.
-					_lastTemplateQuestion = _templateQuestion;
+					// The question is kept for IsTemplate to restore. Value follows the question
+					// only while IsTemplate is set.
+					_lastTemplateQuestion = value;
 					_templateQuestion = value;
 					if (IsTemplate)
 					{

@@ -255,7 +255,7 @@ namespace PasswordBankAsm {
 		/// sets RevertChange and No sets CancelChange on the edit box, when there is one.
 		/// </summary>
 		public static bool ProcessValidationResult(
-			ValidationResult result, InPlaceEditBox ipe, string oldName, string newName) {
+			ValidationResult result, InPlaceEditBox ipe, string typedName, string newName) {
 			if (result == ValidationResult.VR_OK) {
 				return true;
 			}
@@ -266,7 +266,7 @@ namespace PasswordBankAsm {
 					break;
 				case ValidationResult.VR_ALREADY_EXISTS: 
 					// Quotes the name the user tried to use, not the proposed replacement.
-					msg = msg + string.Format(InfraTools.GetString("PbVfAlreadyExists"), oldName);
+					msg = msg + string.Format(InfraTools.GetString("PbVfAlreadyExists"), typedName);
 					break;
 				case ValidationResult.VR_BAD_CHARS:
 					msg = msg + InfraTools.GetString("PbVfBadChars");
@@ -531,10 +531,11 @@ namespace PasswordBankAsm {
 		public bool Rename(string newName, InPlaceEditBox ipe) {
 			// GetValidRegistrationName may rewrite newName through ref into a proposed name. That
 			// proposed name is the one shown to the user and applied on Yes.
+			string typedName = newName;
 			ValidationResult result =
 				_pbHelper._pbclr.GetValidRegistrationName(ParentGuid, 
 				PbClrRegistration.mName, ref newName);
-			if (! PbHelper.ProcessValidationResult(result, ipe, PbClrRegistration.mName, newName)) {
+			if (! PbHelper.ProcessValidationResult(result, ipe, typedName, newName)) {
 				return false;
 			}
 			PbClrRegistration.mName = newName; // Set new name
@@ -555,9 +556,9 @@ namespace PasswordBankAsm {
 		public bool Clone(PasswordBank pwdPank, PbFolder targetFolder) {
 			Registration newReg;
 			bool isWeb = (PbClrRegistration is WebRegistration);
-			// Only the limit for the type being cloned is tested. Dialog clones pass allowWeb
-			// false and allowDlg false.
-			if (! pwdPank.Registrations.TestLimits(/*allowWeb*/ isWeb, /*allowDlg*/ false)) {
+			// Only the limit for the type being cloned is tested: a dialog clone tests the dialog
+			// limit.
+			if (! pwdPank.Registrations.TestLimits(/*forWebRegs*/ isWeb, /*shouldBeOver*/ false)) {
 				_pbHelper.ShowLimitMessage();
 				return false;
 			}

@@ -909,7 +909,8 @@ namespace PasswordBankAsm
 
             XmlReader reader = XmlReader.Create(fileName, rs);
             XmlDocument doc = new XmlDocument();
-            doc.Load(reader);
+            using (reader)
+                doc.Load(reader);
             // Only the first child of the document element is read. DoXmlExport writes exactly one
             // folder under PasswordBankRegistrations, so export and import line up. A missing node
             // or attribute throws; OnImport catches that, ImportTemplatesFolder does not.

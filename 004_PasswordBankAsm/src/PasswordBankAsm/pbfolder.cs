@@ -124,8 +124,8 @@ namespace PasswordBankAsm
     }
 
     /// <summary>
-    /// Only looks one level down: a last subfolder with its own nested subfolders is not followed
-    /// into.
+    /// The item that sits last in the last subfolder's block, at any depth; this folder itself
+    /// when it has no subfolders.
     /// </summary>
     public Item LastSubfolderItem
     {
@@ -134,7 +134,7 @@ namespace PasswordBankAsm
         if (Subfolders.Count > 0)
         {
           PbFolder sf = Subfolders[Subfolders.Count - 1];
-          return (sf.Registrations.Count > 0) ? sf.Registrations[sf.Registrations.Count - 1] : (Item)sf;
+          return sf.LastFolderItem;
         }
         else
         {
@@ -184,10 +184,14 @@ namespace PasswordBankAsm
       _pbHelper._moveToFolderOps.Remove(this.MoveToFolderOp);
       _masterCollection.Remove(this);
 
-      // Only direct children are removed from the master list; items nested deeper inside
-      // subfolders are not visited here.
+      // Each subfolder's whole block leaves the master list, its folders the move-to-folder menu.
       foreach (PbFolder sf in this.Subfolders)
-        _masterCollection.Remove(sf);
+        foreach (IPbItem item in sf.GetItemList())
+        {
+          _masterCollection.Remove((Item)item);
+          if (item is PbFolder)
+            _pbHelper._moveToFolderOps.Remove(((PbFolder)item).MoveToFolderOp);
+        }
 
       foreach (PbRegistration reg in this.Registrations)
         _masterCollection.Remove(reg);
@@ -198,10 +202,11 @@ namespace PasswordBankAsm
       PbFolder parent = (PbFolder)this.Parent;
 
       //validate
+      string typedName = newName;
       ValidationResult valResult = _pbHelper._pbclr.GetValidSubfolderName(parent.PbClrFolder.mGuid, this.PbClrFolder.mName, ref newName);
 
       // A false result means the name was rejected and nothing changed.
-      if (!PbHelper.ProcessValidationResult(valResult, ipe, this.PbClrFolder.mName, newName))
+      if (!PbHelper.ProcessValidationResult(valResult, ipe, typedName, newName))
         return false;
 
       //process the change
@@ -322,8 +327,8 @@ namespace PasswordBankAsm
 
       PbClrFolder.mSubfolders.Add(folder.PbClrFolder);
 
-      //add to the end of the folder 
-      int index = 1 + _masterCollection.IndexOf(this.LastFolderItem);
+      // Inserted after the last subfolder item, i.e. ahead of this folder's own registrations.
+      int index = 1 + _masterCollection.IndexOf(this.LastSubfolderItem);
 
       // Inserting at Subfolders.Count keeps subfolders ahead of registrations in Children.
       this.Children.Insert(Subfolders.Count, folder);
@@ -333,7 +338,10 @@ namespace PasswordBankAsm
       _masterCollection.Insert(index++, folder);
 
       foreach (PbRegistration registration in folder.Registrations)
+      {
+        registration._masterCollection = _masterCollection;
         _masterCollection.Insert(index++, registration);
+      }
 
       if (folder.Name != newName)
         folder.Name = newName;
@@ -416,7 +424,7 @@ namespace PasswordBankAsm
 
     public void Move(bool up)
     {
-      // Moving the first folder up gives -1, which fails when indexing Subfolders.
+      // Moving the first folder up gives -1, and the last one down Count; Move(int) refuses both.
       Move((int)this.ParentIndex + (up ? -1 : 1));
     }
 
@@ -429,8 +437,7 @@ namespace PasswordBankAsm
 
       PbFolder parentPbFolder = (PbFolder)this.Parent;
 
-      // targetIndex equal to Count passes this check but then fails on the indexer below.
-      if (targetIndex > parentPbFolder.Subfolders.Count)
+      if (targetIndex < 0 || targetIndex >= parentPbFolder.Subfolders.Count)
         throw new IndexOutOfRangeException();
 
       PbFolder targetFolder = parentPbFolder.Subfolders[targetIndex];
@@ -447,7 +454,7 @@ namespace PasswordBankAsm
       for (int i = 1; i <= Math.Abs(targetIndex - sourceIndex); i++)
       {
         PbFolder tmpFld = parentPbFolder.Subfolders[sourceIndex + coef * i];
-        shift += 1 + tmpFld.Subfolders.Count + tmpFld.Registrations.Count;
+        shift += 1 + tmpFld.GetTotalSubItems(true, true);
       }
       shift *= coef;
 
@@ -490,7 +497,7 @@ namespace PasswordBankAsm
       if (oldIndex != this.PbClrFolder.mRegistrations.IndexOf(registration.PbClrRegistration))
         throw new Exception("pb-index-mism");
 
-      if (newIndex > Registrations.Count)
+      if (newIndex < 0 || newIndex >= Registrations.Count)
         throw new IndexOutOfRangeException();
 
       if (oldIndex == newIndex)

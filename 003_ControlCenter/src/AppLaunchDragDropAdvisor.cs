@@ -38,6 +38,9 @@ namespace ControlCenter
             // Drag feedback is built from this entry. It is the enclosing DragIcon when there is
             // one, otherwise the dragged element.
             data.SetData("Visual", dragIcon ?? draggedElt);
+            // Without a DragIcon there is no image, action or launch record to carry.
+            if (dragIcon == null)
+                return data;
 
             data.SetImage(dragIcon.Image);
             // run application from off controle center drag drop.

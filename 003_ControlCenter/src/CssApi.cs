@@ -108,6 +108,7 @@ namespace ControlCenter
                     // The default is an empty string, so the null check below only covers a
                     // missing key. An empty value still combines into a bare file name.
                     var installationFolderKey = rk.GetValue("installPath", "", RegistryValueOptions.None);
+                    rk.Close();
                     if (installationFolderKey != null)
                     {
                         string cssCreadManager = System.IO.Path.Combine((string)installationFolderKey, "css_credprov_manager.dll");
@@ -140,6 +141,7 @@ namespace ControlCenter
                 if (rk != null)
                 {
                     var installationFolderKey = rk.GetValue("CSSInstall", 0, RegistryValueOptions.None);
+                    rk.Close();
                     if (installationFolderKey != null)
                     {
                         // The cast assumes a DWORD value. The default 0 keeps a missing value from
@@ -162,6 +164,7 @@ namespace ControlCenter
             if (rk != null)
             {
                 var installationFolderKey = rk.GetValue("installPath", "", RegistryValueOptions.None);
+                rk.Close();
                 if (installationFolderKey != null)
                 {
                     string cssEnrollDll = System.IO.Path.Combine((string)installationFolderKey, "css_enroll.dll");
@@ -185,6 +188,7 @@ namespace ControlCenter
             if (rk != null)
             {
                 var installationFolderKey = rk.GetValue("installPath", "", RegistryValueOptions.None);
+                rk.Close();
                 if (installationFolderKey != null)
                 {
                     string cssEnrollDll = System.IO.Path.Combine((string)installationFolderKey, "css_enroll.dll");
@@ -225,6 +229,7 @@ namespace ControlCenter
             if (rk != null)
             {
                 var installationFolderKey = rk.GetValue("installPath", "", RegistryValueOptions.None);
+                rk.Close();
                 if (installationFolderKey != null)
                 {
                     string cssEnrollDll = System.IO.Path.Combine((string)installationFolderKey, "css_enroll.dll");

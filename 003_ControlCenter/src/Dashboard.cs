@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows.Automation;
 using System.Windows.Input;
 
@@ -60,6 +61,7 @@ namespace ControlCenter
                 // are subscribed here.
                 if (Presenters == null)
                     return;
+                Presenters.CollectionChanged += OnPresentersChanged;
                 foreach(var el in Presenters)
                 {
                     // OnApplyTemplate can run again on a template change, which would add these
@@ -67,6 +69,20 @@ namespace ControlCenter
                     el.GotFocus += el_GotFocus;
                     el.MouseEnter += el_MouseEnter;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Presenters added to the collection after it was assigned are subscribed as they come.
+        /// </summary>
+        private void OnPresentersChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.NewItems == null)
+                return;
+            foreach (UIElement el in e.NewItems)
+            {
+                el.GotFocus += el_GotFocus;
+                el.MouseEnter += el_MouseEnter;
             }
         }
 
@@ -108,6 +124,7 @@ namespace ControlCenter
             {
                 // The old value is unsubscribed first so that replaced elements stop updating this
                 // dashboard's description.
+                (e.OldValue as ObservableCollection<UIElement>).CollectionChanged -= dashboard.OnPresentersChanged;
                 foreach(UIElement el in e.OldValue as ObservableCollection<UIElement>)
                 {
                     el.GotFocus -= dashboard.el_GotFocus;
@@ -120,6 +137,7 @@ namespace ControlCenter
 
             // A value that is not an ObservableCollection<UIElement> would make the cast null and
             // the loop throw.
+            (e.NewValue as ObservableCollection<UIElement>).CollectionChanged += dashboard.OnPresentersChanged;
             foreach (UIElement el in e.NewValue as ObservableCollection<UIElement>)
             {
                 el.GotFocus += dashboard.el_GotFocus;

@@ -415,7 +415,7 @@ EndFragment: {3:000000}
             // Width is capped at half the tree's width, with an ellipsis. Example: a 200-wide text
             // in a 300-wide tree gets 150. It is not hit-test visible, so it does not catch the
             // drop under the cursor.
-            tb.Width = tb.DesiredSize.Width < Width / 2 ? tb.DesiredSize.Width : Width/2;
+            tb.Width = tb.DesiredSize.Width < ActualWidth / 2 ? tb.DesiredSize.Width : ActualWidth/2;
             tb.Height = tb.DesiredSize.Height;
             tb.Opacity = 0.8;
             tb.IsHitTestVisible = false;
@@ -466,6 +466,11 @@ EndFragment: {3:000000}
                 target = rootStuffMoveAfter.Parent;
                 targetIndex = rootStuff.IndexOf(rootStuffMoveAfter);
             }
+
+            // A folder cannot move into itself or into a folder inside it.
+            for (Stuff t = target; t != null; t = t.Parent)
+                if (t == z)
+                    return false;
 
             ObservableCollection<Stuff> sourceStuffs = source != null ? source.MoreStuff : rootStuff;
             ObservableCollection<Stuff> targetStuffs = target != null ? target.MoreStuff : rootStuff;

@@ -36,8 +36,8 @@ namespace ControlCenter
 			Error ctlErr = (Error)sender;
 			Exception ex = (Exception)e.NewValue;
 
-			ctlErr.Description = ex.Message;
-			if(ex.Data.Contains("HINT")) {
+			ctlErr.Description = ex?.Message;
+			if(ex != null && ex.Data.Contains("HINT")) {
 				ctlErr.Hint = ex.Data["HINT"] as string;
 			}
 

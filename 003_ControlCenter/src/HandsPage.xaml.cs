@@ -358,8 +358,9 @@ Dispatcher _dispatcher;
 						}
 					}
 					ds.CheckWindowsPassword(null);
-					// This handler is detached again in OnAddFingerFinished, so each capture
-					// subscribes exactly once.
+					// This handler is detached again in OnAddFingerFinished; one left by a capture
+					// that failed to start is taken off first, so each capture subscribes once.
+					ds.IdentifiedUser.OnAddFingerFinished -= OnAddFingerFinished;
 					ds.IdentifiedUser.OnAddFingerFinished += OnAddFingerFinished;
 					ds.IdentifiedUser.AddFingerStart((uint) e.NewValue);
 					// Clearing AddFingerIdle disables the hands and blocks page changes until
@@ -547,11 +548,13 @@ Dispatcher _dispatcher;
             // block the UI while leaving the page.
             if (result && _bioNotificationHolder != null)
             {
+                // The worker releases this pause only, not one a later activation takes.
+                IDisposable holder = _bioNotificationHolder;
+                _bioNotificationHolder = null;
                 BackgroundWorker bw = new BackgroundWorker();
                 bw.DoWork += delegate(object sender, DoWorkEventArgs e)
                 {
-                    _bioNotificationHolder.Dispose();
-                    _bioNotificationHolder = null;
+                    holder.Dispose();
                 };
                 bw.RunWorkerAsync();
             }

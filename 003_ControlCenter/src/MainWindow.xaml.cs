@@ -551,7 +551,9 @@ namespace ControlCenter
 						list.Add(child.Properties["Name"].Value as string);
 					}
 				}
+				child.Dispose();
 			}
+			de.Dispose();
 			return list;
 		}
 
@@ -775,10 +777,9 @@ namespace ControlCenter
 					{
 						var splitLevel0 = arg.Split(':');
 						// Only the exact form /biounit:<number> is accepted. A value that does not
-						// parse throws and ends the constructor through the outer catch, and 0 is
-						// ignored.
+						// parse, and 0, are ignored.
 						if (splitLevel0.Length != 2 || splitLevel0[0] != BioUnit) continue;
-						var id = uint.Parse(splitLevel0[1]);
+						if (!uint.TryParse(splitLevel0[1], out uint id)) continue;
 						if (id == 0) continue;
 						// AutoSelect is set to 1 while UnitId is written and then set back to 0.
 						// The order of these three calls is kept as written.
@@ -1000,10 +1001,9 @@ namespace ControlCenter
 			if (ds != null)
 			{
 				object nv = null;
-				// The close is cancelled when there is no current page, as well as when the page
-				// refuses the change. This differs from the Close command, which allows a null
-				// page.
-				if ((ds.CurrentPage == null) || (!ds.CurrentPage.IsChangePossible(ref nv))) e.Cancel = true;
+				// The close is cancelled only when the current page refuses the change; like the
+				// Close command, it is allowed with no current page.
+				if ((ds.CurrentPage != null) && (!ds.CurrentPage.IsChangePossible(ref nv))) e.Cancel = true;
 			}
 		}
 

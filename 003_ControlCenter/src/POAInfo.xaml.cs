@@ -33,7 +33,10 @@ namespace ControlCenter
                 // works.
                 reg = reg.CreateSubKey(SettingsKey);
                 if (reg != null)
+                {
                     reg.SetValue("DoNotShowPOAInfo", 1, RegistryValueKind.DWord);
+                    reg.Close();
+                }
             }
             // False is returned whether or not the choice was saved.
             DialogResult = false;

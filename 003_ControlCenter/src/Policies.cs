@@ -234,6 +234,7 @@ namespace ControlCenter {
             XmlReader reader = XmlReader.Create(folderName + @"\policies.xml", set);
             XmlDocument doc = new XmlDocument();
             doc.Load(reader);
+            reader.Close();
 
             string translations = string.Format(InfraTools.GetString("PoliciesLang"), ds.BioFrame.LanguageId);
             // The language node name comes from a format string plus the language id. When that
@@ -259,7 +260,7 @@ namespace ControlCenter {
             // row's Index is its position in _items.
             FillListBox();
             OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("IsElevated"));
-            // Rebuilding the list raises SelectionChanged on the combo boxes, which sets IsDirty,
+            // Rebuilding the list raises SelectionChanged on the combo boxes, which can set IsDirty,
             // so it is cleared last.
             IsDirty = false;
         }
@@ -278,6 +279,7 @@ namespace ControlCenter {
             XmlReader reader = XmlReader.Create(folderName + @"\policies.xml", set);
             XmlDocument doc = new XmlDocument();
             doc.Load(reader);
+            reader.Close();
 
             // Only "category" children of the "policies" node are read. A category's own value is
             // also a bit position.
@@ -496,9 +498,6 @@ namespace ControlCenter {
                 _items[policy.Index].mNewValue[1] = (UInt32)((e.AddedItems[0].ToString() == InfraTools.GetString("PolicyEnable")) ? 1 : 0);
                 IsDirty = true;
             }
-            // This runs even when no item was updated, so any selection change in a user box marks
-            // the page dirty.
-            IsDirty = true;
         }
 
         private void OnComboBoxFocus(object sender, RoutedEventArgs e) {

@@ -244,6 +244,7 @@ namespace ControlCenter
             // Notification: nav_setchange
             EventWaitHandle hNavSetChgEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"PSQL::Gui::NavSetChgEvent");
             hNavSetChgEvent.Set();
+            hNavSetChgEvent.Close();
 
             FocusHelper.Focus(Button_3);
         }

@@ -194,6 +194,7 @@ namespace ControlCenter
                 // The cast assumes a DWORD value; a value stored under another type would throw
                 // here.
                 int res = (int)rkey.GetValue("AutoExport", 1);
+                rkey.Close();
                 if (res == 1)
                     return InfraTools.GetString("Set");
                 return InfraTools.GetString("NotSet");
@@ -207,6 +208,7 @@ namespace ControlCenter
                 Microsoft.Win32.RegistryKey rkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Protector Suite QL\\1.0\\settings");
                 DataSource ds = (DataSource)DataContext;
                 int value = (int)rkey.GetValue("AutoExport", 1);
+                rkey.Close();
                 if (value == 1)
                     return (ds != null && ds.IsUserUsingBackupPassword) ? 1 : 2;
                 return 0;
@@ -233,7 +235,7 @@ namespace ControlCenter
 
 						// An empty list is reloaded once more, since it may only mean the data was
 						// not loaded yet.
-						if (hp.Fingers.Count == 0)
+						if (hp.Fingers != null && hp.Fingers.Count == 0)
 						{
 							// Perhaps Us/Them hasn't loaded fingers yet - do it now
 							hp.LoadFingerData(ds);
@@ -524,8 +526,8 @@ namespace ControlCenter
 			// The reset must follow the password clearing above, or the page would look modified
 			// as soon as it opens.
 			_isDirty = false;
-            // A handler is added on every activation, so after N activations one change runs the
-            // handler N times; the flag result is the same.
+            // The handler is taken off before it is added, so each activation leaves one.
+            UserPassword.PasswordChanged -= new RoutedEventHandler(UserPassword_PasswordChanged);
             UserPassword.PasswordChanged += new RoutedEventHandler(UserPassword_PasswordChanged);
         }
 

@@ -88,7 +88,7 @@ namespace ControlCenter
             {
                 if (_moreStuff == null)
                 {
-                    _moreStuff = new ObservableCollection<Stuff>();
+                    _moreStuff = new StuffCollection();
                     _moreStuff.CollectionChanged += OnMoreStuffChanged;
                 }
                 return _moreStuff;
@@ -112,6 +112,26 @@ namespace ControlCenter
                 // elsewhere keeps its new parent.
                 if (stuff.Parent == this)
                     stuff.Parent = null;
+            }
+            else if (e.Action == NotifyCollectionChangedAction.Replace)
+            {
+                // The replaced child leaves and the new one takes its place.
+                stuff = (Stuff)e.OldItems[0];
+                if (stuff.Parent == this)
+                    stuff.Parent = null;
+                ((Stuff)e.NewItems[0]).Parent = this;
+            }
+        }
+
+        /// <summary>
+        /// Clear removes the children one at a time, so each is reported and loses its Parent.
+        /// </summary>
+        class StuffCollection : ObservableCollection<Stuff>
+        {
+            protected override void ClearItems()
+            {
+                while (Count > 0)
+                    RemoveAt(Count - 1);
             }
         }
 

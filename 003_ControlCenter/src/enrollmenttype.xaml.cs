@@ -148,9 +148,12 @@ namespace ControlCenter
 			// switches to disk when device mode is not possible.
 			_device.IsChecked = true;
 			ds.IsSinglePage = true;
+			// A new timer is created on each activation, so the one an earlier activation started
+			// is stopped and released first.
+			if (_timer != null)
+				_timer.Dispose();
 			_timer = new System.Windows.Forms.Timer();
-			// Interval of 3 * 1000 ms, which is 3 seconds between presence checks. A new timer is
-			// created on each activation.
+			// Interval of 3 * 1000 ms, which is 3 seconds between presence checks.
 			_timer.Interval = 3 * 1000;
 			_timer.Tick += new EventHandler(_timer_Tick);
 			_timer.Start();

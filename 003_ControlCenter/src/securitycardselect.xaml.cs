@@ -157,8 +157,8 @@ namespace ControlCenter
         {
             List<ReaderInfo> oldDeviceList = _deviceList;
             string oldSelectedDevice = "";
-            // The guard keeps a stale index from reading past a list that has since shrunk.
-            if (oldDeviceList != null && SelectedReader < oldDeviceList.Count)
+            // The guard keeps a stale or -1 (no selection) index from reading outside the list.
+            if (oldDeviceList != null && SelectedReader >= 0 && SelectedReader < oldDeviceList.Count)
                 oldSelectedDevice = oldDeviceList[SelectedReader].Id;
             _deviceList = _scManager.Readers;
             string[] DeviceStrings = new string[_deviceList.Count];

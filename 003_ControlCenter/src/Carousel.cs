@@ -79,8 +79,8 @@ namespace ControlCenter
         
 
         /// <summary>
-        /// The default collection instance is shared by every Carousel that does not assign its
-        /// own.
+        /// The default collection instance is shared by every Carousel, so each one assigns its
+        /// own in the constructor.
         /// </summary>
         public static readonly DependencyProperty VisualsProperty =
             DependencyProperty.Register("Visuals", typeof(ObservableCollection<Visual>), typeof(Carousel),
@@ -104,7 +104,7 @@ namespace ControlCenter
             Transform = transform;
 
             visualChangeHandler = new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Visuals_CollectionChanged);
-            Visuals.CollectionChanged += visualChangeHandler;
+            Visuals = new ObservableCollection<Visual>();
         }
 
         public void Load(bool clear, IEnumerable<Visual> visuals)
@@ -253,11 +253,7 @@ namespace ControlCenter
             // rather than 0.
             carousel.position = carousel.position + currentIndex - previousIndex;
             carousel.AnimateToPosition();
-            // The wrap is applied only to the local value that feeds _increasingIndex.
-            // SelectedIndex itself is left unwrapped, and the wrapped value also makes stepping
-            // from the last index to 0 count as decreasing.
-            if (currentIndex < 0) currentIndex = carousel.Visuals.Count - 1;
-            if (currentIndex > carousel.Visuals.Count - 1) currentIndex = 0;
+            // Like position, the direction follows the unwrapped step.
             carousel._increasingIndex = currentIndex > previousIndex;
         }
 
@@ -269,10 +265,9 @@ namespace ControlCenter
             ObservableCollection<Visual> oldViews = e.OldValue as ObservableCollection<Visual>;
             if (oldViews != null)
             {
+                // The old collection stays as it is: GenerateModel releases its visuals from the
+                // tiles before the new collection's tiles host them.
                 oldViews.CollectionChanged -= carousel.visualChangeHandler;
-                // Clearing the old collection releases its visuals so they can be hosted by the
-                // new collection's tiles.
-                oldViews.Clear();
             }
 
             // setup
@@ -288,10 +283,11 @@ namespace ControlCenter
             double frontZ = Double.MinValue;
             foreach (Viewport2DVisual3D visual in Children )
             {
-                // Only the Z of each tile's bounds corner is compared after both the tile's and
-                // the ring's rotation, and the tile whose corner has the largest Z is treated as
-                // the one at the front.
-                Point3D point = visual.Transform.Transform(visual.Geometry.Bounds.Location);
+                // Only the Z of each tile's centre is compared after both the tile's and the
+                // ring's rotation, and the tile whose centre has the largest Z is treated as the
+                // one at the front.
+                Rect3D bounds = visual.Geometry.Bounds;
+                Point3D point = visual.Transform.Transform(bounds.Location + new Vector3D(bounds.SizeX / 2, bounds.SizeY / 2, bounds.SizeZ / 2));
                 point = this.Transform.Transform(point);
                 if (point.Z > frontZ)
                 {

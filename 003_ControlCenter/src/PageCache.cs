@@ -384,34 +384,39 @@ namespace ControlCenter
 
 			public void Load( bool canTouchGui )
 			{
-				if ( !LoadPhase1( canTouchGui ) )
-					return;
-
-				if ( _assemblyTypes == null || _assemblyPages == null )
+				// The GUI thread and the preloader may load the same source at once: one of them
+				// scans the types while the other waits.
+				lock ( this )
 				{
-					Type[] types = _assembly.GetTypes();
+					if ( !LoadPhase1( canTouchGui ) )
+						return;
 
-					_assemblyTypes = new Dictionary<string, Type>( types.Length );
-					_assemblyPages = new Dictionary<string, PageRecord>( types.Length );
-
-					bool isOtherAssembly = _assembly.FullName != AssemblyInfo.GetLongAssemblyName( AssemblyInfo.AssemblyType.ctlcntrv );
-
-					foreach ( Type t in types )
+					if ( _assemblyTypes == null || _assemblyPages == null )
 					{
-						// Only IPage types pass here. The proxy and default page types of the main
-						// program are left out, and types filtered as NoLoad are never registered.
-						if ( t.GetInterface( "ControlCenter.IPage" ) != null &&
-							 ( _pageFilter == null || _pageFilter.GetPreloadType( t.Name ) != PageFilter.PreloadType.NoLoad ) &&
-							 ( isOtherAssembly || ( t.Name != "ProxyPage" && t.Name != "DefaultPage" ) ) )
+						Type[] types = _assembly.GetTypes();
+
+						_assemblyTypes = new Dictionary<string, Type>( types.Length );
+						_assemblyPages = new Dictionary<string, PageRecord>( types.Length );
+
+						bool isOtherAssembly = _assembly.FullName != AssemblyInfo.GetLongAssemblyName( AssemblyInfo.AssemblyType.ctlcntrv );
+
+						foreach ( Type t in types )
 						{
-							_assemblyTypes.Add( t.Name, t );
+							// Only IPage types pass here. The proxy and default page types of the main
+							// program are left out, and types filtered as NoLoad are never registered.
+							if ( t.GetInterface( "ControlCenter.IPage" ) != null &&
+								 ( _pageFilter == null || _pageFilter.GetPreloadType( t.Name ) != PageFilter.PreloadType.NoLoad ) &&
+								 ( isOtherAssembly || ( t.Name != "ProxyPage" && t.Name != "DefaultPage" ) ) )
+							{
+								_assemblyTypes.Add( t.Name, t );
 
-							PageRecord rec = CreateRecord( t.Name );
+								PageRecord rec = CreateRecord( t.Name );
 
-							// Types not listed in _compiledInfo, or hidden by policy, are still
-							// known by type but are not enumerated as pages.
-							if ( rec != null )
-								_assemblyPages.Add( rec.PageId, rec );
+								// Types not listed in _compiledInfo, or hidden by policy, are still
+								// known by type but are not enumerated as pages.
+								if ( rec != null )
+									_assemblyPages.Add( rec.PageId, rec );
+							}
 						}
 					}
 				}
@@ -656,13 +661,13 @@ namespace ControlCenter
 
 		/// <summary>
 		/// Completion is reported by CheckLoadedPagesIntegrity only after the no-sensor pass, when
-		/// one has been created, has also finished.
+		/// one has been created or waits for the user to leave the sensor page, has also finished.
 		/// </summary>
 		private void MainPreloadCompleted( object sender, RunWorkerCompletedEventArgs e )
 		{
 			if ( _noSensorPreloader != null )
 				_noSensorPreloader.RunWorkerAsync();
-			else
+			else if ( !_ds.IsCurrentPageUsingSensor )
 				CheckLoadedPagesIntegrity();
 		}
 
@@ -688,9 +693,9 @@ namespace ControlCenter
 
 			// The outer loop alternates between draining pages and enumerating one more assembly,
 			// so the pages of each assembly are loaded before the next assembly is opened.
-			while ( _enumeratedAssemblies.Count > 0 || _enumeratedPages.Count > 0 )
+			while ( _enumeratedAssemblies.Count > 0 || _enumeratedPages.Count > 0 || _requestedPages.Count > 0 )
 			{
-				while ( _enumeratedPages.Count > 0 )
+				while ( _enumeratedPages.Count > 0 || _requestedPages.Count > 0 )
 				{
 					if ( _abortPreload )
 						return;
@@ -776,7 +781,7 @@ namespace ControlCenter
 		{
 			// Hidden pages are checked again at load time because a policy may have changed since
 			// the page was enumerated.
-			if ( !rec.IsHidden && !_loadedPages.ContainsKey( rec.PageId ) )
+			if ( !rec.IsHidden && TryGetPage( rec.PageId ) == null )
 			{
 				rec.Construct( _guiDispatcher, _ds );
 
@@ -1017,8 +1022,10 @@ namespace ControlCenter
 
 			PageRecord rec;
 
-			if ( _loadedPages.TryGetValue( pageId, out rec ) )
-				return rec.Page;
+			// The preloader adds pages from its own thread.
+			lock ( _loadedPages )
+				if ( _loadedPages.TryGetValue( pageId, out rec ) )
+					return rec.Page;
 
 			return null;
 		}
@@ -1081,7 +1088,7 @@ namespace ControlCenter
 			if ( pr.Page == null )
 				return null;
 
-			return _loadedPages[pageId].Page;
+			return TryGetPage( pageId );
 		}
 
 		#endregion

@@ -20,7 +20,7 @@ namespace DraraRix
     {
         #region Internal Types
 
-        private delegate int WindowProc(IntPtr hWnd, int Msg, int wParam, int lParam);
+        private delegate IntPtr WindowProc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private class WNDCLASSEX
@@ -88,6 +88,7 @@ namespace DraraRix
         #region Private Fields
         
         private IntPtr _splashScreenHwnd;
+        private IntPtr _hGlobal;
 
         private static readonly IntPtr IDC_ARROW = new IntPtr(32512);
         /// <summary>
@@ -152,8 +153,11 @@ namespace DraraRix
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegisterClassExW")]
         private static extern short RegisterClassEx(WNDCLASSEX lpWndClass);
 
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "UnregisterClassW")]
+        private static extern bool UnregisterClass(string lpClassName, IntPtr hInstance);
+
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "DefWindowProcW")]
-        private static extern int DefWindowProc(IntPtr hWnd, int Msg, int wParam, int lParam);
+        private static extern IntPtr DefWindowProc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "LoadCursorW")]
         private static extern IntPtr LoadCursor(IntPtr hInstance, IntPtr lpCursorName);
@@ -185,8 +189,8 @@ namespace DraraRix
         [DllImport("kernel32.dll")]
         private static extern IntPtr GlobalUnlock(IntPtr hMem);
 
-        [DllImport("kernel32")]
-        public static extern void ZeroMemory(IntPtr pointer, int size);
+        [DllImport("kernel32", EntryPoint = "RtlZeroMemory")]
+        public static extern void ZeroMemory(IntPtr pointer, IntPtr size);
 
         [DllImport("kernel32.dll", SetLastError=true)]
         private static extern IntPtr LoadResource(IntPtr hModule, IntPtr hResInfo);
@@ -345,7 +349,7 @@ namespace DraraRix
                     IntPtr pIStreamBits = IntPtr.Add(pvImageBits, Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
 
                     // Create BITMAPINFOHEADER.
-                    ZeroMemory(pvImageBits, Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
+                    ZeroMemory(pvImageBits, (IntPtr)Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
                     // biSizeImage must equal the byte count that CopyPixels fills (stride *
                     // height). biHeight stays positive so the rows are read bottom-up, which the
                     // vertical flip above produces.
@@ -422,8 +426,8 @@ namespace DraraRix
             {
                 IntPtr _mem = GlobalLock(hgAlloc);
                 CopyMemory(_mem, hRes, size);
-                // As in the file path, the stream is created with fDeleteOnRelease false, so the
-                // HGLOBAL outlives the stream.
+                // The stream is created with fDeleteOnRelease false, so the HGLOBAL outlives the
+                // stream.
                 CreateStreamOnHGlobal(hgAlloc, false, out resourceStream);
             }
 
@@ -474,12 +478,14 @@ namespace DraraRix
                 GlobalUnlock(hgAlloc);
 
                 if (!success)
+                {
+                    GlobalFree(hgAlloc);
                     throw new Exception("BMP_READ");
+                }
 
                 IStream resourceStream = null;
-                // With fDeleteOnRelease false, releasing the stream does not free the HGLOBAL. The
-                // memory stays with this code.
-                CreateStreamOnHGlobal(hgAlloc, false, out resourceStream);
+                // With fDeleteOnRelease true, releasing the stream frees the HGLOBAL.
+                CreateStreamOnHGlobal(hgAlloc, true, out resourceStream);
                 return resourceStream;
             }
             finally
@@ -500,16 +506,15 @@ namespace DraraRix
             // created with the same instance so the class lookup succeeds.
             IntPtr hInstance = Marshal.GetHINSTANCE(typeof(SplashScreen).Module);
 
-            IntPtr hGlobal;
-            
             int cx, cy;
 
             IStream resourceStream = GetHBitmapFromFile(file);
             // Get bitmap bits from resource stream
-            CreateBitmapBits(resourceStream, out hGlobal, out cx, out cy);
+            CreateBitmapBits(resourceStream, out _hGlobal, out cx, out cy);
+            Marshal.ReleaseComObject(resourceStream); // frees the file's copy too
 
              // Create a pattern brush out of the bitmap described by the resource stream
-             IntPtr pattern = CreateDIBPatternBrush(hGlobal, 1);
+             IntPtr pattern = CreateDIBPatternBrush(_hGlobal, 1);
             WNDCLASSEX wndClass = new WNDCLASSEX();
 
             wndClass.style = CS_HREDRAW | CS_VREDRAW; // 3
@@ -550,12 +555,15 @@ namespace DraraRix
 
         /// <summary>
         /// Destroys the splash window. The handle is cleared afterwards so a later Close passes
-        /// Zero instead of a stale handle.
+        /// Zero instead of a stale handle. Unregistering the class deletes its background brush.
         /// </summary>
         public void Close()
         {
             DestroyWindow(_splashScreenHwnd);
             _splashScreenHwnd = IntPtr.Zero;
+            UnregisterClass(SplashScreenClassName, Marshal.GetHINSTANCE(typeof(SplashScreen).Module));
+            GlobalFree(_hGlobal);
+            _hGlobal = IntPtr.Zero;
         }
 
         #endregion Core Methods

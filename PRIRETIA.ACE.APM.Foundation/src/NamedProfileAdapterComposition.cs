@@ -140,8 +140,7 @@ namespace PRIRETIA.ACE.APM.Foundation
             this.AdapterName_ = sourceComposition.AdapterName_;
             this.FriendlyAdapterName_ = sourceComposition.FriendlyAdapterName_;
             this.CasteName_ = sourceComposition.CasteName_;
-            string[] aspects = sourceComposition.Aspects;
-            this.Aspects = aspects;
+            this.Aspects = sourceComposition.Aspects;
         }
 
         /// <summary>
@@ -151,8 +150,7 @@ namespace PRIRETIA.ACE.APM.Foundation
         /// <returns>True if the aspect is present on the current adapter, otherwise false.</returns>
         public bool ContainsAspect(string aspectName)
         {
-            bool aspectPresent = this.Aspects_.ContainsKey(aspectName);
-            return aspectPresent;
+            return this.Aspects_.ContainsKey(aspectName);
         }
 
         /// <summary>

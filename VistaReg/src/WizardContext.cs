@@ -380,8 +380,7 @@ namespace VistaReg
                     // DetectedOtpNameField null.
                     if (DetectedOtpField != null)
                     {
-                        List<Token> tokens = _ds.IdentifiedUser.OtpTokens;
-                        OtpTokens = CreateOtpList(tokens);
+                        OtpTokens = CreateOtpList(_ds.IdentifiedUser.OtpTokens);
                         return true;
                     }
                 }

@@ -133,7 +133,7 @@ namespace AlaunchAsm
                         _dragIcon.Dispatcher.Invoke(DispatcherPriority.Normal,
                             new DispatcherOperationCallback(delegate(object iconObject)
                             {
-                                _dragIcon.Image = (BitmapSource)CreateImage((byte[])iconObject);
+                                _dragIcon.Image = CreateImage((byte[])iconObject);
                                 return null;
                             }), iconData);
                     }
@@ -145,7 +145,7 @@ namespace AlaunchAsm
 
         private void iconLoader_ReportProgress(object sender, ProgressChangedEventArgs  e)
         {
-            Icon = (BitmapSource)CreateImage((byte[])e.UserState);
+            Icon = CreateImage((byte[])e.UserState);
         }
 
         /// <summary>

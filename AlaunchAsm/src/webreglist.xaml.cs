@@ -112,7 +112,7 @@ namespace AlaunchAsm
 
             _stuff = new ObservableCollection<Stuff>();
 
-            String pbAssemblyName = (string)PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.apwdbank);
+            String pbAssemblyName = PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.apwdbank);
             Assembly pbAssembly = Assembly.Load(new AssemblyName(pbAssemblyName));
             Type typeOfPasswordBank = pbAssembly.GetType("PasswordBankAsm.PasswordBank");
             _importTemplates = typeOfPasswordBank.GetMethod("ImportTemplatesFolder");

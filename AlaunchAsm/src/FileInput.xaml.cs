@@ -57,12 +57,12 @@ namespace AlaunchAsm
 
         void OnDelete(object sender, RoutedEventArgs e)
         {
-            bool bFirmed = (MessageBoxResult.Yes == System.Windows.MessageBox.Show(this,
+            bool bConfirmed = (MessageBoxResult.Yes == System.Windows.MessageBox.Show(this,
                 InfraTools.GetString("DeleteApplication"),
                     InfraTools.GetString("Caption"),
                     MessageBoxButton.YesNo, MessageBoxImage.Question));
 
-            if (bFirmed) 
+            if (bConfirmed) 
             {
                 // Short pause after the confirmation box closes, before this dialog closes too.
                 Thread.Sleep(150);

@@ -119,8 +119,8 @@ namespace AlaunchAsm
             _howto = typeOfPasswordBank.GetMethod("OnHowto");
             _addMoreGuid = new Guid((string)typeOfPasswordBank.GetField("AddMoreGuid").GetValue(null));
 
-            Type typeOfPbHelPer = pbAssembly.GetType("PasswordBankAsm.PbHelper");
-            _cloneRegistration = typeOfPbHelPer.GetMethod("CloneWebRegistration");
+            Type typeOfPbHelper = pbAssembly.GetType("PasswordBankAsm.PbHelper");
+            _cloneRegistration = typeOfPbHelper.GetMethod("CloneWebRegistration");
 
             bool bAllowTemplatesInAppLauncher = 1 == InfraTools.GetPolicy<int>(Constants.Policies.AllowTemplatesInAppLauncher, Constants.Defaults.AllowTemplatesInAppLauncher);
 

@@ -30,7 +30,7 @@ namespace OtpAsm
         {
             this._presenters = new ObservableCollection<UIElement>();
             this.InitializeComponent();
-            bralazoLink.Click += (e, x) => OnBralazoLink();
+            bralazoLink.Click += (sender, e) => OnBralazoLink();
 
         }
 

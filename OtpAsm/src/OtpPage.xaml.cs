@@ -37,8 +37,8 @@ namespace OtpAsm
             _dirty = false;
             _isSomeOtpAvailable = Module.IsSomeAvailable();
 			InitializeComponent();
-            otpLink.Click += (e, x) => OnOtpLink();
-            bralazoLink.Click += (e, x) => OnBralazoLink();
+            otpLink.Click += (sender, e) => OnOtpLink();
+            bralazoLink.Click += (sender, e) => OnBralazoLink();
 
 			RegisterCommands();
 		}
@@ -384,13 +384,13 @@ namespace OtpAsm
 		{
 			// A new collection is built and swapped in, so the binding sees one Tokens change.
 			// This replaces the list's items, so the details are rebuilt after.
-			TokenInfoData rd = new TokenInfoData();
+			TokenInfoData tokens = new TokenInfoData();
 			DataSource ds = this.DataContext as DataSource;
 			foreach (Token token in ds.IdentifiedUser.OtpTokens)
 			{
-				rd.Add(new TokenInfo(token, this.tokenList, this));
+				tokens.Add(new TokenInfo(token, this.tokenList, this));
 			}
-            this.Tokens = rd;
+            this.Tokens = tokens;
 			RefreshDetails();
 			// Only does anything when a rename or delete has marked the page dirty.
 			AutoExport();
@@ -398,17 +398,17 @@ namespace OtpAsm
 
 		private void RefreshDetails()
 		{
-			DetailsInfoData rd = new DetailsInfoData();
+			DetailsInfoData details = new DetailsInfoData();
 			TokenInfo ti = this.tokenList.SelectedItem as TokenInfo;
 			if (ti != null)
 			{
 				foreach (TokenDetail td in ti.OtpToken.Details)
 				{
 					// Every detail row gets the same stock info icon.
-					rd.Add(new DetailsInfo(td.mPropertyName, td.mPropertyValue, StockIcons.Info));
+					details.Add(new DetailsInfo(td.mPropertyName, td.mPropertyValue, StockIcons.Info));
 				}
 			}
-			this.Details = rd;
+			this.Details = details;
 		}
 
 		// automatically export/backup

@@ -167,7 +167,7 @@ namespace SafeAsm
             InitializeComponent();
             
             bralazoLink.Click += new RoutedEventHandler(
-                (object e, RoutedEventArgs a) =>
+                (object sender, RoutedEventArgs e) =>
                 {
                     OnBralazoLink();
                 }
@@ -179,11 +179,11 @@ namespace SafeAsm
             // Get the upgrade Web page
             CultureInfo ci = new CultureInfo(UnmanagedUtils.InfraGetLangId());
 
-            String Site = InfraTools.GetPolicy<String>(ControlCenter.Constants.UpgradeWebPage, ControlCenter.Constants.UpgradeWebPageDefault);
+            String site = InfraTools.GetPolicy<String>(ControlCenter.Constants.UpgradeWebPage, ControlCenter.Constants.UpgradeWebPageDefault);
 
             // CreateSpecificCulture turns a neutral culture into a specific one, so "fr" is sent
             // as "?lang=fr-FR".
-            Process.Start(Site + String.Format("?lang={0}", CultureInfo.CreateSpecificCulture(ci.Name).Name));
+            Process.Start(site + String.Format("?lang={0}", CultureInfo.CreateSpecificCulture(ci.Name).Name));
         }
         
         #region IPage Members

@@ -250,11 +250,11 @@ namespace SafeAsm
         public BitmapSource GetIcon()
         {
             // Actually returns the master icon
-            BitmapSource icon = new BitmapImage();
+            BitmapImage icon = new BitmapImage();
 
-            ((BitmapImage)icon).BeginInit();
-            ((BitmapImage)icon).UriSource = new Uri(Skin.GetSkinPath() + "/caperssf.png", UriKind.RelativeOrAbsolute);
-            ((BitmapImage)icon).EndInit();
+            icon.BeginInit();
+            icon.UriSource = new Uri(Skin.GetSkinPath() + "/caperssf.png", UriKind.RelativeOrAbsolute);
+            icon.EndInit();
 
             return icon;
         }
@@ -264,10 +264,10 @@ namespace SafeAsm
             // Actually returns the secondary icon, on basic edition only
             if (InfraTools.GetPolicy<int>("SimpleView", 0) == 1)
             {
-                BitmapSource icon2 = new BitmapImage();
-                ((BitmapImage)icon2).BeginInit();
-                ((BitmapImage)icon2).UriSource = new Uri(Skin.GetSkinPath() + "/capersga.png", UriKind.RelativeOrAbsolute);
-                ((BitmapImage)icon2).EndInit();       
+                BitmapImage icon2 = new BitmapImage();
+                icon2.BeginInit();
+                icon2.UriSource = new Uri(Skin.GetSkinPath() + "/capersga.png", UriKind.RelativeOrAbsolute);
+                icon2.EndInit();       
          
                 return icon2;
             }

@@ -429,7 +429,7 @@ namespace SpgAsm
       DataSource ds = (DataSource )this.DataContext;
       // Records are deleted only here. The pending list is cleared afterwards, so a second Apply
       // deletes nothing.
-      foreach (SpgSelector.PasswordInfo pi in (Collection<SpgSelector.PasswordInfo>) _toBeDeleted)
+      foreach (SpgSelector.PasswordInfo pi in _toBeDeleted)
       {
         ds.IdentifiedUser.DeleteGeneratedPassword(pi.Record);
       }

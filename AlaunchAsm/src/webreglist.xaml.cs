@@ -112,15 +112,15 @@ namespace AlaunchAsm
 
             _stuff = new ObservableCollection<Stuff>();
 
-            String pbAssemblyName = (string)PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.apwdbank);
+            String pbAssemblyName = PageCache.AssemblyInfo.GetLongAssemblyName(PageCache.AssemblyInfo.AssemblyType.apwdbank);
             Assembly pbAssembly = Assembly.Load(new AssemblyName(pbAssemblyName));
             Type typeOfPasswordBank = pbAssembly.GetType("PasswordBankAsm.PasswordBank");
             _importTemplates = typeOfPasswordBank.GetMethod("ImportTemplatesFolder");
             _howto = typeOfPasswordBank.GetMethod("OnHowto");
             _addMoreGuid = new Guid((string)typeOfPasswordBank.GetField("AddMoreGuid").GetValue(null));
 
-            Type typeOfPbHelPer = pbAssembly.GetType("PasswordBankAsm.PbHelper");
-            _cloneRegistration = typeOfPbHelPer.GetMethod("CloneWebRegistration");
+            Type typeOfPbHelper = pbAssembly.GetType("PasswordBankAsm.PbHelper");
+            _cloneRegistration = typeOfPbHelper.GetMethod("CloneWebRegistration");
 
             bool bAllowTemplatesInAppLauncher = 1 == InfraTools.GetPolicy<int>(Constants.Policies.AllowTemplatesInAppLauncher, Constants.Defaults.AllowTemplatesInAppLauncher);
 

@@ -167,7 +167,7 @@ namespace SafeAsm
             InitializeComponent();
             
             bralazoLink.Click += new RoutedEventHandler(
-                (object e, RoutedEventArgs a) =>
+                (object sender, RoutedEventArgs e) =>
                 {
                     OnBralazoLink();
                 }
@@ -179,11 +179,11 @@ namespace SafeAsm
             // Get the upgrade Web page
             CultureInfo ci = new CultureInfo(UnmanagedUtils.InfraGetLangId());
 
-            String Site = InfraTools.GetPolicy<String>(ControlCenter.Constants.UpgradeWebPage, ControlCenter.Constants.UpgradeWebPageDefault);
+            String site = InfraTools.GetPolicy<String>(ControlCenter.Constants.UpgradeWebPage, ControlCenter.Constants.UpgradeWebPageDefault);
 
             // CreateSpecificCulture turns a neutral culture into a specific one, so "fr" is sent
             // as "?lang=fr-FR".
-            Process.Start(Site + String.Format("?lang={0}", CultureInfo.CreateSpecificCulture(ci.Name).Name));
+            Process.Start(site + String.Format("?lang={0}", CultureInfo.CreateSpecificCulture(ci.Name).Name));
         }
         
         #region IPage Members
@@ -250,11 +250,11 @@ namespace SafeAsm
         public BitmapSource GetIcon()
         {
             // Actually returns the master icon
-            BitmapSource icon = new BitmapImage();
+            BitmapImage icon = new BitmapImage();
 
-            ((BitmapImage)icon).BeginInit();
-            ((BitmapImage)icon).UriSource = new Uri(Skin.GetSkinPath() + "/caperssf.png", UriKind.RelativeOrAbsolute);
-            ((BitmapImage)icon).EndInit();
+            icon.BeginInit();
+            icon.UriSource = new Uri(Skin.GetSkinPath() + "/caperssf.png", UriKind.RelativeOrAbsolute);
+            icon.EndInit();
 
             return icon;
         }
@@ -264,10 +264,10 @@ namespace SafeAsm
             // Actually returns the secondary icon, on basic edition only
             if (InfraTools.GetPolicy<int>("SimpleView", 0) == 1)
             {
-                BitmapSource icon2 = new BitmapImage();
-                ((BitmapImage)icon2).BeginInit();
-                ((BitmapImage)icon2).UriSource = new Uri(Skin.GetSkinPath() + "/capersga.png", UriKind.RelativeOrAbsolute);
-                ((BitmapImage)icon2).EndInit();       
+                BitmapImage icon2 = new BitmapImage();
+                icon2.BeginInit();
+                icon2.UriSource = new Uri(Skin.GetSkinPath() + "/capersga.png", UriKind.RelativeOrAbsolute);
+                icon2.EndInit();       
          
                 return icon2;
             }

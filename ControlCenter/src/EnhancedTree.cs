@@ -318,14 +318,13 @@ EndFragment: {3:000000}
             int HTMLlength = enc.GetByteCount(html);
             int Suffixlength = enc.GetByteCount(Suffix);
 
-            int a0 = HeaderLength;
-            int a1 = a0 + Prefixlength;
-            int a2 = a1 + HTMLlength;
-            int a3 = a2 + Suffixlength;
+            int startHtml = HeaderLength;
+            int startFragment = startHtml + Prefixlength;
+            int endFragment = startFragment + HTMLlength;
+            int endHtml = endFragment + Suffixlength;
 
-            // Argument order a0, a3, a1, a2 matches StartHTML, EndHTML, StartFragment, EndFragment
-            // in the header.
-            sb.AppendFormat(Header, a0, a3, a1, a2);
+            // Argument order matches StartHTML, EndHTML, StartFragment, EndFragment in the header.
+            sb.AppendFormat(Header, startHtml, endHtml, startFragment, endFragment);
             sb.Append(Prefix);
             sb.Append(html);
             sb.Append(Suffix);
@@ -395,11 +394,11 @@ EndFragment: {3:000000}
         private Stuff GetStuffData(IDataObject obj)
         {
             // Returns the first format whose data is a Stuff, or null when none is.
-            foreach (string s in obj.GetFormats())
+            foreach (string format in obj.GetFormats())
             {
-                Stuff other = obj.GetData(s) as Stuff;
-                if (other != null)
-                    return other;
+                Stuff stuff = obj.GetData(format) as Stuff;
+                if (stuff != null)
+                    return stuff;
             }
 
             return null;
@@ -430,8 +429,8 @@ EndFragment: {3:000000}
                 return false;
 
             Stuff dest = (Stuff)tviDest.Header;
-            Stuff z = GetStuffData(obj);
-            if (z == null || dest == null)
+            Stuff movedStuff = GetStuffData(obj);
+            if (movedStuff == null || dest == null)
                 return false;
 
             var rootStuff = ItemsSource as ObservableCollection<Stuff>;
@@ -440,7 +439,7 @@ EndFragment: {3:000000}
             if (SingleRootFolder && rootStuff.Count > 0)
                 rootStuff = rootStuff[0].MoreStuff;
 
-            Stuff source = z.Parent;
+            Stuff source = movedStuff.Parent;
             Stuff target = dest.IsContainer ? dest : dest.Parent;
 
             int targetIndex = -1;
@@ -456,7 +455,7 @@ EndFragment: {3:000000}
             // A dragged folder may not land inside another folder, so it is placed among the
             // top-level items instead. With SingleRootFolder, dropping straight into that single
             // root (whose Parent is null) stays allowed.
-            if (CanDragAndDropNestedFolders == false && z.IsContainer && target != null && (!SingleRootFolder || target.Parent != null))
+            if (CanDragAndDropNestedFolders == false && movedStuff.IsContainer && target != null && (!SingleRootFolder || target.Parent != null))
             {
                 // Not allowed to nest folders within each other: find the root folder after which the moved stuff was dropped.
                 Stuff rootStuffMoveAfter;
@@ -469,7 +468,7 @@ EndFragment: {3:000000}
 
             // A folder cannot move into itself or into a folder inside it.
             for (Stuff t = target; t != null; t = t.Parent)
-                if (t == z)
+                if (t == movedStuff)
                     return false;
 
             ObservableCollection<Stuff> sourceStuffs = source != null ? source.MoreStuff : rootStuff;
@@ -497,16 +496,16 @@ EndFragment: {3:000000}
 
             // Folders are kept ahead of files in each list. Example: [F1, F2, a, b] gives
             // firstFileIndex 2, so a folder aimed at 3 goes to 2 and a file aimed at 1 goes to 2.
-            targetIndex = z.IsContainer ? Math.Min(targetIndex, firstFileIndex) : Math.Max(targetIndex, firstFileIndex);
+            targetIndex = movedStuff.IsContainer ? Math.Min(targetIndex, firstFileIndex) : Math.Max(targetIndex, firstFileIndex);
 
-            DropStuffMovementEventArgs arg = new DropStuffMovementEventArgs(z, target, targetIndex);
+            DropStuffMovementEventArgs arg = new DropStuffMovementEventArgs(movedStuff, target, targetIndex);
             OnDropStuffMovement(arg);
             // A DropStuffMovement handler that sets MovementHandled takes over the move; the tree
             // then leaves both collections untouched but still reports success.
             if (!arg.MovementHandled)
             {
-                int removeIndex = sourceStuffs.IndexOf(z);
-                sourceStuffs.Remove(z);
+                int removeIndex = sourceStuffs.IndexOf(movedStuff);
+                sourceStuffs.Remove(movedStuff);
 
                 // In the same list, removing an item that sat before the target shifts later items
                 // down by one. Example: moving index 1 to index 3 inserts at 2, which is still
@@ -515,7 +514,7 @@ EndFragment: {3:000000}
                     --targetIndex;
 
                 targetIndex = Math.Min(targetIndex, targetStuffs.Count);
-                targetStuffs.Insert(targetIndex, z);
+                targetStuffs.Insert(targetIndex, movedStuff);
             }
             return true;
         }

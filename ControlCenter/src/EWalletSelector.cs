@@ -212,7 +212,7 @@ namespace ControlCenter
 				item.Click += new RoutedEventHandler(OnClick);
 				// A click selects this item on the selector it was most recently built for.
 				_selector = selector;
-				_selector._items++;
+				_selector._itemCount++;
 				menu.Items.Add(item);
 			}
 
@@ -233,8 +233,8 @@ namespace ControlCenter
 				_items = new System.Collections.ObjectModel.ObservableCollection<EWalletItem>();
 
 				// Every child node must be an "item" element, or the constructor throws.
-				foreach(XmlNode node2 in node.ChildNodes) {
-					EWalletItem walletItem = new EWalletItem(node2, this);
+				foreach(XmlNode childNode in node.ChildNodes) {
+					EWalletItem walletItem = new EWalletItem(childNode, this);
 					_items.Add(walletItem);
 				}
 			}
@@ -246,8 +246,8 @@ namespace ControlCenter
 				MenuItem record = new MenuItem();
 				record.Header = Name;
 				record.Icon = CreateImage(16);
-				foreach(EWalletItem record2 in RecordItems)
-					record2.BuildMenu(record, selector);
+				foreach(EWalletItem item in RecordItems)
+					item.BuildMenu(record, selector);
 				menu.Items.Add(record);
 			}
 
@@ -262,8 +262,8 @@ namespace ControlCenter
 				_records = new System.Collections.ObjectModel.ObservableCollection<EWalletRecord>();
 
 				// Every child node must be a "record" element, or the constructor throws.
-				foreach(XmlNode node2 in node.ChildNodes) {
-					EWalletRecord walletRecord = new EWalletRecord(node2, this);
+				foreach(XmlNode childNode in node.ChildNodes) {
+					EWalletRecord walletRecord = new EWalletRecord(childNode, this);
 					_records.Add(walletRecord);
 				}
 			}
@@ -336,9 +336,9 @@ namespace ControlCenter
 			EWalletItem wi = ctlWesel.SelectedEWalletItem;
 			if(wi != null) {
 				ctlWesel.SelectItem(wi);
-				string weg = String.Format("{0},{1},{2}", wi.Parent.Parent.ItemGuid.ToString(), wi.Parent.ItemGuid.ToString(), wi.ItemGuid.ToString());
-				if(weg != ctlWesel.SelectedEWalletGuid)
-					ctlWesel.SelectedEWalletGuid = weg;
+				string guidString = String.Format("{0},{1},{2}", wi.Parent.Parent.ItemGuid.ToString(), wi.Parent.ItemGuid.ToString(), wi.ItemGuid.ToString());
+				if(guidString != ctlWesel.SelectedEWalletGuid)
+					ctlWesel.SelectedEWalletGuid = guidString;
 			}
 			ctlWesel.OnPropertyChanged("IsValid");
 			ctlWesel.OnPropertyChanged("InvalidMessage");
@@ -349,13 +349,13 @@ namespace ControlCenter
 		/// </summary>
 		private void OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			if(_items == 0)
+			if(_itemCount == 0)
 				OnProblemClicked(e);
 		}
 
 		private void OnPreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			if(_items == 0 && (e.Key == Key.Return || e.Key == Key.Space))
+			if(_itemCount == 0 && (e.Key == Key.Return || e.Key == Key.Space))
 				OnProblemClicked(e);
 		}
 
@@ -366,7 +366,7 @@ namespace ControlCenter
 		protected void BuildMenu()
 		{
 			menu.Items.Clear();
-			_items = 0;
+			_itemCount = 0;
 			if(ItemsSource != null)
 				foreach(EWalletCategory category in ItemsSource)
 					category.BuildMenu(menu, this);
@@ -411,7 +411,7 @@ namespace ControlCenter
 				if(IsValid || ItemsSource == null)
 					return "";
 
-				if(_items == 0)
+				if(_itemCount == 0)
 					return InfraTools.GetString("EwsEmptyWallet");
 
 				if(SelectedEWalletItem == null)
@@ -438,7 +438,7 @@ namespace ControlCenter
 		/// <summary>
 		/// Number of item entries in the menu, counted during BuildMenu.
 		/// </summary>
-		public int _items = 0;
+		public int _itemCount = 0;
 
 	}
 
@@ -457,8 +457,8 @@ namespace ControlCenter
 			document.InnerXml = xml;
 			// loop the children
 			foreach(XmlNode node in document.DocumentElement.ChildNodes) {
-				EWalletSelector.EWalletCategory wec = new EWalletSelector.EWalletCategory(node);
-				Add(wec);
+				EWalletSelector.EWalletCategory category = new EWalletSelector.EWalletCategory(node);
+				Add(category);
 			}
 		}
 	}

@@ -211,21 +211,21 @@ namespace ControlCenter
         {
             double angle = angleAtCentre * Convert.ToDouble(position);
 
-            DoubleAnimation animation1 = new DoubleAnimation();
+            DoubleAnimation rotationAnimation = new DoubleAnimation();
             // The angle is negated to turn the ring opposite to the tile placement, which brings
             // tile 'position' to the front.
-            animation1.To = -angle;
-            animation1.Duration = new Duration(new TimeSpan(0, 0, 0, 1));
+            rotationAnimation.To = -angle;
+            rotationAnimation.Duration = new Duration(new TimeSpan(0, 0, 0, 1));
 
             
-            DoubleAnimation animation2 = new DoubleAnimation();
-            animation2.To = -sideOffsetFromCentre;
-            animation2.Duration = new Duration(new TimeSpan(0, 0, 0, 0, 100));
+            DoubleAnimation offsetAnimation = new DoubleAnimation();
+            offsetAnimation.To = -sideOffsetFromCentre;
+            offsetAnimation.Duration = new Duration(new TimeSpan(0, 0, 0, 0, 100));
 
-            rotation.BeginAnimation(AxisAngleRotation3D.AngleProperty, animation1);
-            rotationTransform.BeginAnimation(RotateTransform3D.CenterZProperty, animation2);
+            rotation.BeginAnimation(AxisAngleRotation3D.AngleProperty, rotationAnimation);
+            rotationTransform.BeginAnimation(RotateTransform3D.CenterZProperty, offsetAnimation);
             // IsStopped becomes true once this time has passed. It must match the one-second
-            // duration of animation1.
+            // duration of rotationAnimation.
             _stopTime = DateTime.Now.AddSeconds(1);
         }
 

@@ -376,7 +376,7 @@ Dispatcher _dispatcher;
 		}
 
 				
-		void OnAddFingerFinished(Exception __p1)
+		void OnAddFingerFinished(Exception error)
 		{
 			// The completion may come from a non-UI thread, so all state changes are posted to the
 			// UI dispatcher.
@@ -388,9 +388,9 @@ Dispatcher _dispatcher;
 				// Idle is restored before any error is shown, so the page stays usable after a
 				// failed capture.
 				AddFingerIdle = true;
-				if (__p1 != null)
+				if (error != null)
 				{
-					InfraTools.ShowError(Application.Current.MainWindow, __p1);
+					InfraTools.ShowError(Application.Current.MainWindow, error);
 				}
 				else
 				{

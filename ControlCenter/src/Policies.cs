@@ -304,11 +304,11 @@ namespace ControlCenter {
                             itemValue = int.Parse(value);
                         } else {
                             singlePolicy = true;
-                            UInt32 z = UInt32.Parse(GetAttributeDefault(policy, "user", "3"));
+                            UInt32 defaultValue = UInt32.Parse(GetAttributeDefault(policy, "user", "3"));
                             // The fixed user value is the default passed to GetPolicy, falling
                             // back to the fixed admin value when the user one is 3 (not fixed).
-                            if (z == 3) z = UInt32.Parse(GetAttributeDefault(policy, "admin", "3"));
-                            itemValue = InfraTools.GetPolicy<Int32>(value, (int)z);
+                            if (defaultValue == 3) defaultValue = UInt32.Parse(GetAttributeDefault(policy, "admin", "3"));
+                            itemValue = InfraTools.GetPolicy<Int32>(value, (int)defaultValue);
                         }
                         _items.Add(new TItem(_textItems[id].mName, _textItems[id].mDesc, itemValue, 
                             UInt32.Parse(GetAttributeDefault(policy, "user", "3")), 

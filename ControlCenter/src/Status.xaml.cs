@@ -175,8 +175,8 @@ namespace ControlCenter
 
 			// True when the domain equals the machine name, ignoring case, which means a local
 			// account rather than a domain account.
-			var machineName = (string.Compare(domain, Environment.MachineName, true) == 0);
-			if (Win7Tools.TestWinBioState(machineName) == Win7Tools.W7BioLogonState.On)
+			var isLocalAccount = (string.Compare(domain, Environment.MachineName, true) == 0);
+			if (Win7Tools.TestWinBioState(isLocalAccount) == Win7Tools.W7BioLogonState.On)
 				return true;
 
 			return false;

@@ -161,18 +161,18 @@ namespace ControlCenter
             if (oldDeviceList != null && SelectedReader >= 0 && SelectedReader < oldDeviceList.Count)
                 oldSelectedDevice = oldDeviceList[SelectedReader].Id;
             _deviceList = _scManager.Readers;
-            string[] DeviceStrings = new string[_deviceList.Count];
+            string[] deviceNames = new string[_deviceList.Count];
             int index = 0;
             int newSelectedDevice = 0;
             foreach (ReaderInfo reader in _deviceList)
             {
                 if (reader.Id == oldSelectedDevice)
                     newSelectedDevice = index;
-                DeviceStrings[index++] = reader.FriendlyName;
+                deviceNames[index++] = reader.FriendlyName;
             }
             // Assigning the list fires the change callback, which sets SelectedReader to 0; the
             // explicit assignments below must follow it.
-            this.SmartCardReaderList = DeviceStrings;
+            this.SmartCardReaderList = deviceNames;
             this.SelectedReader = newSelectedDevice;
             if (oldDeviceList != null)
             {
@@ -180,18 +180,18 @@ namespace ControlCenter
                 int pos = 0;
                 foreach (ReaderInfo reader in _deviceList)
                 {
-                    bool found = true;
+                    bool isNew = true;
                     foreach (ReaderInfo oldReader in oldDeviceList)
                     {
                         if (oldReader.Id == reader.Id)
                         {
-                            // found is inverted: it stays true only when the reader Id is absent
+                            // isNew stays true only when the reader Id is absent
                             // from the old list.
-                            found = false;
+                            isNew = false;
                             break;
                         }
                     }
-                    if (found)
+                    if (isNew)
                     {
                         newSelRdr = pos;
                         break;

@@ -153,7 +153,7 @@ namespace ControlCenter
 			return null;
 		}
 
-		public void LinkFired(byte nbumber)
+		public void LinkFired(byte number)
 		{
 
 		}

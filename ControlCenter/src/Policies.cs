@@ -533,7 +533,7 @@ namespace ControlCenter {
         private bool _canChangeUser;
         private bool _overridenAdmin;
         private bool _overridenUser;
-        private string _siglePolicy;
+        private string _singlePolicy;
 
         public int Index {
             get { return _index; }
@@ -587,7 +587,7 @@ namespace ControlCenter {
             _canChangeUser = canChangeUser;
             _overridenAdmin = overridenAdmin;
             _overridenUser = overridenUser;
-            _siglePolicy = singlePolicy;
+            _singlePolicy = singlePolicy;
         }
     }
 

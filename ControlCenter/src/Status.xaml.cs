@@ -606,7 +606,7 @@ namespace ControlCenter
 
         private void OnVisibilityChange(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(_dashborad);
+            FocusHelper.Focus(_dashboard);
         }
 
 	}

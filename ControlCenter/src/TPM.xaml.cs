@@ -171,7 +171,7 @@ namespace ControlCenter
         }
         #endregion
 
-        private void OnIntialize(object sender, RoutedEventArgs e)
+        private void OnInitialize(object sender, RoutedEventArgs e)
         {
             // Finishes any running status query first, so its result cannot overwrite the status
             // set after initialization.

@@ -189,7 +189,7 @@ namespace ControlCenter
             return null;
         }
 
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
             return;
         }

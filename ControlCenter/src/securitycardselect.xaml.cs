@@ -97,7 +97,7 @@ namespace ControlCenter
         /// The reader list must be built before subscribing, so UpdateDeviceList has _deviceList
         /// set before any status event can arrive.
         /// </summary>
-        public SecurityCardSelect(string userName, string domainName, bool allowPin, string cspName, string pin, byte[] signature, byte[] enclosedSingature)
+        public SecurityCardSelect(string userName, string domainName, bool allowPin, string cspName, string pin, byte[] signature, byte[] enclosedSignature)
         {
             _scManager = BioFrame.GetBioFrame().CreateSmartCardManager();
             _userName = userName;
@@ -105,7 +105,7 @@ namespace ControlCenter
             _oldCspName = cspName;
             _oldPin = pin;
             _oldSignature = signature;
-            _oldEnclosedSignature = enclosedSingature;
+            _oldEnclosedSignature = enclosedSignature;
             _allowPin = allowPin;
             this.InitializeComponent();
             InfraTools.PrepareForDragging(this);

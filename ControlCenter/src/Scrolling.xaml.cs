@@ -150,19 +150,19 @@ namespace ControlCenter
 
             // Both sliders range 0..10 with a tick at every integer and snap-to-tick, so only
             // whole values are saved.
-            slider.Minimum = 0;
-            slider.Maximum = 10;
-            System.Windows.Media.DoubleCollection tl = new System.Windows.Media.DoubleCollection();
+            speedSlider.Minimum = 0;
+            speedSlider.Maximum = 10;
+            System.Windows.Media.DoubleCollection speedTicks = new System.Windows.Media.DoubleCollection();
             for (double tick = 0; tick <= 10; tick++)
-                tl.Add(tick);
-            slider.Ticks = tl;
+                speedTicks.Add(tick);
+            speedSlider.Ticks = speedTicks;
 
-            slider1.Minimum = 0;
-            slider1.Maximum = 10;
-            System.Windows.Media.DoubleCollection t2 = new System.Windows.Media.DoubleCollection();
+            accelSlider.Minimum = 0;
+            accelSlider.Maximum = 10;
+            System.Windows.Media.DoubleCollection accelTicks = new System.Windows.Media.DoubleCollection();
             for (double tick = 0; tick <= 10; tick++)
-                t2.Add(tick);
-            slider1.Ticks = t2;
+                accelTicks.Add(tick);
+            accelSlider.Ticks = accelTicks;
         }
         public event PropertyChangedEventHandler PropertyChanged;
         public void OnPropertyChanged(PropertyChangedEventArgs e)
@@ -232,7 +232,7 @@ namespace ControlCenter
             DataSource ds = (DataSource)this.DataContext;
             ds.Elevate();
 			OnPropertyChanged(new PropertyChangedEventArgs("IsElevated"));
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
         private void OnApply(object sender, RoutedEventArgs e)
@@ -246,7 +246,7 @@ namespace ControlCenter
             hNavSetChgEvent.Set();
             hNavSetChgEvent.Close();
 
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
         private bool SaveSettings()
@@ -318,7 +318,7 @@ namespace ControlCenter
 
         private void OnVisibilityChanges(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
     }
 }

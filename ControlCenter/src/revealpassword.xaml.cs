@@ -132,7 +132,7 @@ namespace ControlCenter
             {
                 HelpProvider.SetHelpKeyword(this, "backupPassword.html");
             }
-            FocusHelper.Focus(Button_2);
+            FocusHelper.Focus(CloseButton);
         }
 
     #region INotifyPropertyChanged Members

@@ -81,11 +81,11 @@ namespace ControlCenter
 
         public System.Windows.Media.Imaging.BitmapSource GetIcon()
         {
-            System.Windows.Media.Imaging.BitmapImage _icon = new System.Windows.Media.Imaging.BitmapImage();
-            _icon.BeginInit();
-            _icon.UriSource = new Uri(Skin.GetSkinPath() + "/csettina.png", UriKind.RelativeOrAbsolute);
-            _icon.EndInit();
-            return _icon;
+            System.Windows.Media.Imaging.BitmapImage icon = new System.Windows.Media.Imaging.BitmapImage();
+            icon.BeginInit();
+            icon.UriSource = new Uri(Skin.GetSkinPath() + "/csettina.png", UriKind.RelativeOrAbsolute);
+            icon.EndInit();
+            return icon;
         }
         public System.Windows.Media.Imaging.BitmapSource GetIcon2()
         {

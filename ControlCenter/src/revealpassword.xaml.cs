@@ -28,8 +28,8 @@ namespace ControlCenter
             InitializeComponent();
             InfraTools.PrepareForDragging(this);
         }
-        private bool _windows;
-        public bool IsWindowsPwd { get { return _windows; } set { _windows = value; } }
+        private bool _isWindowsPwd;
+        public bool IsWindowsPwd { get { return _isWindowsPwd; } set { _isWindowsPwd = value; } }
         private bool _revealed;
         public bool Revealed
         {
@@ -114,7 +114,7 @@ namespace ControlCenter
             if (usr == null)
                 return;
             usr.Dispose();
-            if (_windows)
+            if (_isWindowsPwd)
                 Password = ds.IdentifiedUser.WindowsPassword;
             else
                 Password = ds.IdentifiedUser.BackupPassword;
@@ -124,7 +124,7 @@ namespace ControlCenter
         {
             // IsWindowsPwd is set after construction, so the help keyword is picked here, when the
             // window becomes visible, rather than in the constructor.
-            if (_windows)
+            if (_isWindowsPwd)
             {
                 HelpProvider.SetHelpKeyword(this, "revealPassword.html");
             }

@@ -55,9 +55,8 @@ namespace ControlCenter
         public void LinkFired(byte number)
         {
             DataSource ds = (DataSource)this.DataContext;
-            // The cast goes through object because the collection is typed as UIElement.
             if (_presenters.Count > number)
-                ds.CurrentPage = ((PagePresenter)(object)_presenters[number]).ChildPage;
+                ds.CurrentPage = ((PagePresenter)_presenters[number]).ChildPage;
         }
 
         public bool IsChangePossible(ref object page)
@@ -101,7 +100,7 @@ namespace ControlCenter
             {
                 _pagePresenters.Remove(target);
             });
-            _pagePresenters.Add((IPagePresenter)presenter);
+            _pagePresenters.Add(presenter);
             return presenter;
         }
         /// <summary>

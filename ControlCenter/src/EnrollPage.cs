@@ -139,8 +139,7 @@ namespace ControlCenter
 
 		public System.Array GetLinks()
 		{
-			string[] urls = new string[10];
-			return urls;
+			return new string[10];
 		}
 
 		public System.Windows.Media.Imaging.BitmapSource GetIcon()

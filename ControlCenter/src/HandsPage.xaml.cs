@@ -886,10 +886,9 @@ Dispatcher _dispatcher;
 
             foreach (uint id in fps)
             {
-                uint i = id;
                 // Finger ids are narrowed to byte, which assumes ids stay within 0 to 9, matching
                 // the ToolTips indexes.
-                fl.Add((byte)i);
+                fl.Add((byte)id);
             }
             Fingers = fl;
 
@@ -905,8 +904,7 @@ Dispatcher _dispatcher;
 
             foreach (uint id in fps)
             {
-                uint i = id;
-                fl.Add((byte)i);
+                fl.Add((byte)id);
             }
             TBXFingers = fl;
 

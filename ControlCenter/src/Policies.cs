@@ -108,8 +108,7 @@ namespace ControlCenter {
         }
 
         public Array GetLinks() {
-            string[] links = new string[10];
-            return links;
+            return new string[10];
         }
 
         public BitmapSource GetIcon() {

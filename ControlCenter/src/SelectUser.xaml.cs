@@ -189,8 +189,7 @@ namespace ControlCenter
         }
         public Array GetLinks()
         {
-            string[] l = new string[10];
-            return l;
+            return new string[10];
         }
         public System.Windows.Media.Imaging.BitmapSource GetIcon()
         {

@@ -99,8 +99,7 @@ namespace ControlCenter
         /// </summary>
         public Array GetLinks()
         {
-            string[] ar = new string[10];
-            return ar;
+            return new string[10];
         }
 
         public System.Windows.Media.Imaging.BitmapSource GetIcon()

@@ -57,8 +57,7 @@ namespace ControlCenter
 
         public Array GetLinks()
         {
-            string[] res = new string[10];
-            return res;
+            return new string[10];
         }
 
         public BitmapSource GetIcon()

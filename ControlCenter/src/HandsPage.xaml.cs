@@ -376,7 +376,7 @@ Dispatcher _dispatcher;
 		}
 
 				
-		void OnAddFingerFinished(Exception __p1)
+		void OnAddFingerFinished(Exception error)
 		{
 			// The completion may come from a non-UI thread, so all state changes are posted to the
 			// UI dispatcher.
@@ -388,9 +388,9 @@ Dispatcher _dispatcher;
 				// Idle is restored before any error is shown, so the page stays usable after a
 				// failed capture.
 				AddFingerIdle = true;
-				if (__p1 != null)
+				if (error != null)
 				{
-					InfraTools.ShowError(Application.Current.MainWindow, __p1);
+					InfraTools.ShowError(Application.Current.MainWindow, error);
 				}
 				else
 				{
@@ -886,10 +886,9 @@ Dispatcher _dispatcher;
 
             foreach (uint id in fps)
             {
-                uint i = id;
                 // Finger ids are narrowed to byte, which assumes ids stay within 0 to 9, matching
                 // the ToolTips indexes.
-                fl.Add((byte)i);
+                fl.Add((byte)id);
             }
             Fingers = fl;
 
@@ -905,8 +904,7 @@ Dispatcher _dispatcher;
 
             foreach (uint id in fps)
             {
-                uint i = id;
-                fl.Add((byte)i);
+                fl.Add((byte)id);
             }
             TBXFingers = fl;
 

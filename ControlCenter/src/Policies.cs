@@ -108,8 +108,7 @@ namespace ControlCenter {
         }
 
         public Array GetLinks() {
-            string[] links = new string[10];
-            return links;
+            return new string[10];
         }
 
         public BitmapSource GetIcon() {
@@ -304,11 +303,11 @@ namespace ControlCenter {
                             itemValue = int.Parse(value);
                         } else {
                             singlePolicy = true;
-                            UInt32 z = UInt32.Parse(GetAttributeDefault(policy, "user", "3"));
+                            UInt32 defaultValue = UInt32.Parse(GetAttributeDefault(policy, "user", "3"));
                             // The fixed user value is the default passed to GetPolicy, falling
                             // back to the fixed admin value when the user one is 3 (not fixed).
-                            if (z == 3) z = UInt32.Parse(GetAttributeDefault(policy, "admin", "3"));
-                            itemValue = InfraTools.GetPolicy<Int32>(value, (int)z);
+                            if (defaultValue == 3) defaultValue = UInt32.Parse(GetAttributeDefault(policy, "admin", "3"));
+                            itemValue = InfraTools.GetPolicy<Int32>(value, (int)defaultValue);
                         }
                         _items.Add(new TItem(_textItems[id].mName, _textItems[id].mDesc, itemValue, 
                             UInt32.Parse(GetAttributeDefault(policy, "user", "3")), 
@@ -533,7 +532,7 @@ namespace ControlCenter {
         private bool _canChangeUser;
         private bool _overridenAdmin;
         private bool _overridenUser;
-        private string _siglePolicy;
+        private string _singlePolicy;
 
         public int Index {
             get { return _index; }
@@ -587,7 +586,7 @@ namespace ControlCenter {
             _canChangeUser = canChangeUser;
             _overridenAdmin = overridenAdmin;
             _overridenUser = overridenUser;
-            _siglePolicy = singlePolicy;
+            _singlePolicy = singlePolicy;
         }
     }
 

@@ -124,17 +124,16 @@ namespace ControlCenter
         }
         public Array GetLinks()
         {
-            string[] l = new string[10];
-            return l;
+            return new string[10];
         }
         
         public System.Windows.Media.Imaging.BitmapSource GetIcon()
         {
-            System.Windows.Media.Imaging.BitmapImage _icon = new System.Windows.Media.Imaging.BitmapImage();
-            _icon.BeginInit();
-            _icon.UriSource = new Uri(Skin.GetSkinPath() + "/csscrol.png", UriKind.RelativeOrAbsolute);
-            _icon.EndInit();
-            return _icon;
+            System.Windows.Media.Imaging.BitmapImage icon = new System.Windows.Media.Imaging.BitmapImage();
+            icon.BeginInit();
+            icon.UriSource = new Uri(Skin.GetSkinPath() + "/csscrol.png", UriKind.RelativeOrAbsolute);
+            icon.EndInit();
+            return icon;
         }
         public System.Windows.Media.Imaging.BitmapSource GetIcon2()
         {
@@ -150,19 +149,19 @@ namespace ControlCenter
 
             // Both sliders range 0..10 with a tick at every integer and snap-to-tick, so only
             // whole values are saved.
-            slider.Minimum = 0;
-            slider.Maximum = 10;
-            System.Windows.Media.DoubleCollection tl = new System.Windows.Media.DoubleCollection();
+            speedSlider.Minimum = 0;
+            speedSlider.Maximum = 10;
+            System.Windows.Media.DoubleCollection speedTicks = new System.Windows.Media.DoubleCollection();
             for (double tick = 0; tick <= 10; tick++)
-                tl.Add(tick);
-            slider.Ticks = tl;
+                speedTicks.Add(tick);
+            speedSlider.Ticks = speedTicks;
 
-            slider1.Minimum = 0;
-            slider1.Maximum = 10;
-            System.Windows.Media.DoubleCollection t2 = new System.Windows.Media.DoubleCollection();
+            accelSlider.Minimum = 0;
+            accelSlider.Maximum = 10;
+            System.Windows.Media.DoubleCollection accelTicks = new System.Windows.Media.DoubleCollection();
             for (double tick = 0; tick <= 10; tick++)
-                t2.Add(tick);
-            slider1.Ticks = t2;
+                accelTicks.Add(tick);
+            accelSlider.Ticks = accelTicks;
         }
         public event PropertyChangedEventHandler PropertyChanged;
         public void OnPropertyChanged(PropertyChangedEventArgs e)
@@ -232,7 +231,7 @@ namespace ControlCenter
             DataSource ds = (DataSource)this.DataContext;
             ds.Elevate();
 			OnPropertyChanged(new PropertyChangedEventArgs("IsElevated"));
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
         private void OnApply(object sender, RoutedEventArgs e)
@@ -246,7 +245,7 @@ namespace ControlCenter
             hNavSetChgEvent.Set();
             hNavSetChgEvent.Close();
 
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
         private bool SaveSettings()
@@ -318,7 +317,7 @@ namespace ControlCenter
 
         private void OnVisibilityChanges(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(FocusHelperButton);
         }
     }
 }

@@ -189,8 +189,7 @@ namespace ControlCenter
         }
         public Array GetLinks()
         {
-            string[] l = new string[10];
-            return l;
+            return new string[10];
         }
         public System.Windows.Media.Imaging.BitmapSource GetIcon()
         {
@@ -200,7 +199,7 @@ namespace ControlCenter
         {
             return null; 
         }
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
         }
         public PagePresenter GetPresenter()

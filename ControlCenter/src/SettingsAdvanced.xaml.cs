@@ -55,9 +55,8 @@ namespace ControlCenter
         public void LinkFired(byte number)
         {
             DataSource ds = (DataSource)this.DataContext;
-            // The cast goes through object because the collection is typed as UIElement.
             if (_presenters.Count > number)
-                ds.CurrentPage = ((PagePresenter)(object)_presenters[number]).ChildPage;
+                ds.CurrentPage = ((PagePresenter)_presenters[number]).ChildPage;
         }
 
         public bool IsChangePossible(ref object page)
@@ -81,11 +80,11 @@ namespace ControlCenter
 
         public System.Windows.Media.Imaging.BitmapSource GetIcon()
         {
-            System.Windows.Media.Imaging.BitmapImage _icon = new System.Windows.Media.Imaging.BitmapImage();
-            _icon.BeginInit();
-            _icon.UriSource = new Uri(Skin.GetSkinPath() + "/csettina.png", UriKind.RelativeOrAbsolute);
-            _icon.EndInit();
-            return _icon;
+            System.Windows.Media.Imaging.BitmapImage icon = new System.Windows.Media.Imaging.BitmapImage();
+            icon.BeginInit();
+            icon.UriSource = new Uri(Skin.GetSkinPath() + "/csettina.png", UriKind.RelativeOrAbsolute);
+            icon.EndInit();
+            return icon;
         }
         public System.Windows.Media.Imaging.BitmapSource GetIcon2()
         {
@@ -101,7 +100,7 @@ namespace ControlCenter
             {
                 _pagePresenters.Remove(target);
             });
-            _pagePresenters.Add((IPagePresenter)presenter);
+            _pagePresenters.Add(presenter);
             return presenter;
         }
         /// <summary>

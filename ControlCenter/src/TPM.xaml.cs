@@ -57,8 +57,7 @@ namespace ControlCenter
 
         public Array GetLinks()
         {
-            string[] res = new string[10];
-            return res;
+            return new string[10];
         }
 
         public BitmapSource GetIcon()
@@ -171,7 +170,7 @@ namespace ControlCenter
         }
         #endregion
 
-        private void OnIntialize(object sender, RoutedEventArgs e)
+        private void OnInitialize(object sender, RoutedEventArgs e)
         {
             // Finishes any running status query first, so its result cannot overwrite the status
             // set after initialization.

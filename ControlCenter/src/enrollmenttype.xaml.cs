@@ -175,8 +175,7 @@ namespace ControlCenter
 
         public Array GetLinks()
         {
-            string[] res = new string[10];
-            return res;
+            return new string[10];
         }
 
         public BitmapSource GetIcon()
@@ -189,7 +188,7 @@ namespace ControlCenter
             return null;
         }
 
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
             return;
         }

@@ -53,10 +53,10 @@ namespace ControlCenter
         {
             base.OnApplyTemplate();
 
-            object is_list = Template.FindName("ItemsNest", this);
-            if (is_list is ItemsControl)
+            object itemsNest = Template.FindName("ItemsNest", this);
+            if (itemsNest is ItemsControl)
             {
-                _list = is_list as ItemsControl;
+                _list = itemsNest as ItemsControl;
                 // Presenters set before the template existed were skipped by OnChanged, so they
                 // are subscribed here.
                 if (Presenters == null)

@@ -95,7 +95,7 @@ namespace ControlCenter
             }
             return null;
         }
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
         }
         public PagePresenter GetPresenter()

@@ -61,6 +61,6 @@ namespace ControlCenter
 	{
 		void Release();
 
-		void SetLinks( string[] ar );
+		void SetLinks( string[] links );
 	}
 }

@@ -84,10 +84,10 @@ namespace ControlCenter
 				_compiledInfo.Add(pages[i, 0], new CompiledPageRecord(pages[i, 0], pages[i, 1], assembly, isAlwaysAvailable));
 		}
 
-		static void AddInfo(AssemblyInfo.AssemblyType assembly, string[,] aaPages, string[,] naaPages)
+		static void AddInfo(AssemblyInfo.AssemblyType assembly, string[,] alwaysAvailablePages, string[,] otherPages)
 		{
-			AddInfo(assembly, aaPages, true);
-			AddInfo(assembly, naaPages, false);
+			AddInfo(assembly, alwaysAvailablePages, true);
+			AddInfo(assembly, otherPages, false);
 		}
 
 		static PageCache()
@@ -705,19 +705,19 @@ namespace ControlCenter
 					// Requested pages always win: while any page is requested, that queue is
 					// drained before the enumerated ones, so RequestPage and PriorityPreload jump
 					// ahead of standard preloading.
-					Dictionary<string, PageRecord> rh = _requestedPages.Count > 0 ? _requestedPages : _enumeratedPages;
+					Dictionary<string, PageRecord> queue = _requestedPages.Count > 0 ? _requestedPages : _enumeratedPages;
 					PageRecord record = null;
 
-					lock ( rh )
+					lock ( queue )
 					{
 						// A Dictionary gives no order, so "first" here means whichever entry the
 						// enumerator yields; only the priority split above is guaranteed.
-						Dictionary<string, PageRecord>.Enumerator en = rh.GetEnumerator();
+						Dictionary<string, PageRecord>.Enumerator en = queue.GetEnumerator();
 
 						if ( en.MoveNext() )
 						{
 							record = en.Current.Value;
-							rh.Remove( en.Current.Key );
+							queue.Remove( en.Current.Key );
 						}
 					}
 

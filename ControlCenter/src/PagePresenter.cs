@@ -258,11 +258,11 @@ namespace ControlCenter
             pp.PageIcon2 = page.GetIcon2();
             // GetLinks must return at least ten elements, each a string or null. Fewer elements
             // make GetValue throw, and a null entry clears that link.
-            Array ar = page.GetLinks();
+            Array links = page.GetLinks();
             //Write the buttons.
             for (byte i = 0; i < 10; i++)
             {
-                pp.SetValue(PageLinkProperty[i], (string)ar.GetValue(i));
+                pp.SetValue(PageLinkProperty[i], (string)links.GetValue(i));
             }
         }
 
@@ -307,13 +307,13 @@ namespace ControlCenter
         /// <summary>
         /// Sets new links
         /// </summary>
-        /// <param name="ar"></param>
-        public virtual void SetLinks(string[] ar)
+        /// <param name="links"></param>
+        public virtual void SetLinks(string[] links)
         {
             // Same ten-element rule as in OnPageChanged.
             for (byte i = 0; i < 10; i++)
             {
-                SetValue(PageLinkProperty[i], (string)ar.GetValue(i));
+                SetValue(PageLinkProperty[i], (string)links.GetValue(i));
             }
         }
 

@@ -293,7 +293,7 @@ namespace ControlCenter
         {
             // The command parameter is the link index, numeric or a numeric string such as "3".
             // Null converts to 0, and a value outside 0..255 throws OverflowException.
-            ChildPage.LinkFired((byte)Convert.ToByte(e.Parameter));
+            ChildPage.LinkFired(Convert.ToByte(e.Parameter));
         }
 
         ///<summary>

@@ -69,24 +69,24 @@ namespace ControlCenter
             {
                 using (UnmanagedLibrary dll = new UnmanagedLibrary("tvt_gina_api.dll"))
                 {
-                    var isYGDive = dll.GetUnmanagedFunction<TVT_IsGinaInChainingList>(
+                    var isInChainingList = dll.GetUnmanagedFunction<TVT_IsGinaInChainingList>(
                         "TVT_IsGinaInChainingList"
                         );
 
-                    var isCSSDive = dll.GetUnmanagedFunction<TVT_IsGinaInPluginList>(
+                    var isInPluginList = dll.GetUnmanagedFunction<TVT_IsGinaInPluginList>(
                         "TVT_IsGinaInPluginList"
                         );
 
-                    var GinaActive = dll.GetUnmanagedFunction<TVT_IsTVTGinaActive>(
+                    var isGinaActive = dll.GetUnmanagedFunction<TVT_IsTVTGinaActive>(
                         "TVT_IsTVTGinaActive"
                         );
 
                     // All three exports must resolve. Either list membership is enough, but the
                     // logon component must also be active.
-                    if (isYGDive != null && isCSSDive != null && GinaActive != null)
-                        if (isYGDive("tvt_gina.dll") ||
-                            isCSSDive("css_gina_plugin.dll"))
-                            if (GinaActive())
+                    if (isInChainingList != null && isInPluginList != null && isGinaActive != null)
+                        if (isInChainingList("tvt_gina.dll") ||
+                            isInPluginList("css_gina_plugin.dll"))
+                            if (isGinaActive())
                                 return true;
                 }
             }
@@ -111,8 +111,8 @@ namespace ControlCenter
                     rk.Close();
                     if (installationFolderKey != null)
                     {
-                        string cssCreadManager = System.IO.Path.Combine((string)installationFolderKey, "css_credprov_manager.dll");
-                        using (UnmanagedLibrary dll = new UnmanagedLibrary(cssCreadManager))
+                        string cssCredProvManager = System.IO.Path.Combine((string)installationFolderKey, "css_credprov_manager.dll");
+                        using (UnmanagedLibrary dll = new UnmanagedLibrary(cssCredProvManager))
                         {
                             // The delegate is called without a null check, so a library that lacks
                             // this export fails here rather than returning false.

@@ -55,8 +55,6 @@ namespace ControlCenter
 
 		void OnRevealPassword(object sender, ExecutedRoutedEventArgs e)
 		{
-			DataSource ds = (DataSource) DataContext;
-
 			var win = new RevealPassword(DataContext as DataSource) { Owner = Application.Current.MainWindow, IsWindowsPwd = true };
 			win.ShowDialog();
 		}
@@ -139,7 +137,6 @@ namespace ControlCenter
 			fdlg.Filter = InfraTools.GetString("FilterVTS");
 			fdlg.DefaultExt = ".vts";
 			fdlg.ValidateNames = true;
-			var path = string.Empty;
 			if (fdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
 				var stream = fdlg.OpenFile() as FileStream;
@@ -395,7 +392,6 @@ namespace ControlCenter
 			fdlg.Filter = InfraTools.GetString("Filter");
 			fdlg.DefaultExt = ".vtp";
 			fdlg.ValidateNames = true;
-			var path = string.Empty;
 			if (fdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
 				var stream = fdlg.OpenFile() as FileStream;

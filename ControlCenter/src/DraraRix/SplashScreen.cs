@@ -514,7 +514,7 @@ namespace DraraRix
             Marshal.ReleaseComObject(resourceStream); // frees the file's copy too
 
              // Create a pattern brush out of the bitmap described by the resource stream
-             IntPtr pattern = CreateDIBPatternBrush(_hGlobal, 1);
+             IntPtr pattern = CreateDIBPatternBrush(_hGlobal, (int)DibColorTableType.DIB_PAL_COLORS);
             WNDCLASSEX wndClass = new WNDCLASSEX();
 
             wndClass.style = CS_HREDRAW | CS_VREDRAW; // 3

@@ -15,7 +15,7 @@ namespace ControlCenter
 	{
 		public SelectSkin()
 		{
-			_presenters = new ObservableCollection<TSkinItem>();
+			_skins = new ObservableCollection<TSkinItem>();
 			_isDirty = false;
 			InitializeComponent();
 		}
@@ -25,11 +25,11 @@ namespace ControlCenter
 			return false;
 		}
 		#region Properties
-		ObservableCollection<TSkinItem> _presenters;
-		public ObservableCollection<TSkinItem> Presenters
+		ObservableCollection<TSkinItem> _skins;
+		public ObservableCollection<TSkinItem> Skins
 		{
-			get { return _presenters; }
-			set { _presenters = value; OnPropertyChanged(new PropertyChangedEventArgs("Presenters")); }
+			get { return _skins; }
+			set { _skins = value; OnPropertyChanged(new PropertyChangedEventArgs("Skins")); }
 		}
 		bool _isDirty;
 		public bool IsDirty
@@ -127,9 +127,9 @@ namespace ControlCenter
 
 			// Replacing the collection and setting the selection raise SelectionChanged, which
 			// marks the page dirty, so the flag is reset at the end.
-			Presenters = Skin.GetAvailableSkins();
+			Skins = Skin.GetAvailableSkins();
 			string path = Skin.GetSkinPath();
-			foreach (TSkinItem sk in Presenters) //compare paths
+			foreach (TSkinItem sk in Skins) //compare paths
 			{	
 				if (sk.Path == path)
 				{

@@ -354,7 +354,7 @@ namespace ControlCenter
 
 			public void LoadStrings()
 			{
-				LoadPhase1( true );
+				LoadAssemblyAndStrings( true );
 			}
 
 			#endregion
@@ -366,7 +366,7 @@ namespace ControlCenter
 			/// scanning. Strings still count as not loaded when canTouchGui is false, so a later
 			/// GUI-thread call can finish them.
 			/// </summary>
-			private bool LoadPhase1( bool canTouchGui )
+			private bool LoadAssemblyAndStrings( bool canTouchGui )
 			{
 				if ( IsLoaded )
 					return false;
@@ -388,7 +388,7 @@ namespace ControlCenter
 				// scans the types while the other waits.
 				lock ( this )
 				{
-					if ( !LoadPhase1( canTouchGui ) )
+					if ( !LoadAssemblyAndStrings( canTouchGui ) )
 						return;
 
 					if ( _assemblyTypes == null || _assemblyPages == null )

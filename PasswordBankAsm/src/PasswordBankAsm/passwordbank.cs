@@ -464,7 +464,7 @@ namespace PasswordBankAsm
 
         private void OnRefresh(object sender, RoutedEventArgs e)
         {
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         private void OnReplay(object sender, ExecutedRoutedEventArgs e)
@@ -824,7 +824,7 @@ namespace PasswordBankAsm
 
             // The list is reloaded before asking, so the keep-or-replace question reflects the
             // stored state.
-            MakeStuff();
+            ReloadRegistrations();
             MessageBoxResult mbr;
             if (Registrations.Root.Children.Count > 0)
                 mbr = MessageBox.Show(InfraTools.GetString("PbKeepRegistrations"), InfraTools.GetString("DefaultCaption"),
@@ -1110,7 +1110,7 @@ namespace PasswordBankAsm
         private void OnRevert(object sender, RoutedEventArgs e)
         {
             Revert();
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         static private System.Nullable<bool> _shouldRefreshFavIcons;
@@ -1361,7 +1361,7 @@ namespace PasswordBankAsm
             // Clearing the cache makes ShouldRefreshFavIcons evaluate the policies again during
             // this reload.
             _shouldRefreshFavIcons = null;
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         public virtual bool WillActivate()
@@ -1374,7 +1374,7 @@ namespace PasswordBankAsm
             if (param == "SetUser")
             {
                 DataSource ds = (DataSource)DataContext;
-                // SetUser applies the same passport rule as MakeStuff without rebuilding the list.
+                // SetUser applies the same passport rule as ReloadRegistrations without rebuilding the list.
                 _pbHelper._pbclr.SetPassport(GetCurrentPassport(ds));
             }
             else if (param == "RefreshFavIcons")
@@ -1384,7 +1384,7 @@ namespace PasswordBankAsm
                 if (_templates.Count == 0)
                     ImportTemplates();
                 _shouldRefreshFavIcons = null;
-                MakeStuff();
+                ReloadRegistrations();
             }
         }
 
@@ -1501,7 +1501,7 @@ namespace PasswordBankAsm
         }
         #endregion
 
-        private void MakeStuff()
+        private void ReloadRegistrations()
         {
             DataSource ds = (DataSource)DataContext;
             

@@ -60,7 +60,7 @@ namespace PasswordBankAsm
             // Applying clears the template flag, so the entry is stored as a regular one. The
             // wrapper is updated before WriteChanges persists it.
             Registration.mFlags &= ~RegFlags.IS_TEMPLATE;
-            RegistrationStuff.Update(Registration);
+            RegistrationItem.Update(Registration);
             _pbclr.WriteChanges();
 
             // Export runs after the write so it sees the saved state.
@@ -200,7 +200,7 @@ namespace PasswordBankAsm
             IntPtr passport = PasswordBank.GetCurrentPassport(ds);
             _pbclr.SetPassport(passport);
 
-            // This value is replaced when RegistrationStuff is set below. When it is null the page
+            // This value is replaced when RegistrationItem is set below. When it is null the page
             // is not shown.
             Registration = _pbclr.GetRegistration(param);
             if (Registration is null)
@@ -215,7 +215,7 @@ namespace PasswordBankAsm
             PbRegistration found = items.Root.FindRegistration(param);
             PbFolder folder = (PbFolder)found.Parent;
             // The entry sits one level below its folder.
-            RegistrationStuff = new PbRegistration(helper, items, _registration, folder, folder.Level + 1);
+            RegistrationItem = new PbRegistration(helper, items, _registration, folder, folder.Level + 1);
 
             // The page switches only after the entry and its wrapper are fully loaded.
             ds.CurrentPage = this;
@@ -287,11 +287,11 @@ namespace PasswordBankAsm
             }
         }
 
-        public PbRegistration RegistrationStuff
+        public PbRegistration RegistrationItem
         {
-            get { return _registrationStuff; }
+            get { return _registrationItem; }
             // Keeps Registration in step with the wrapper. A null wrapper clears it.
-            set { _registrationStuff = value; Registration = _registrationStuff is null ? null : _registrationStuff.PbClrRegistration; OnPropertyChanged("RegistrationStuff"); }
+            set { _registrationItem = value; Registration = _registrationItem is null ? null : _registrationItem.PbClrRegistration; OnPropertyChanged("RegistrationItem"); }
         }
 
         public PbClr PbClr
@@ -315,7 +315,7 @@ namespace PasswordBankAsm
                 string legalname = value;
 
                 // legalname may come back rewritten to an acceptable name.
-                PasswordBankClr.ValidationResult rc = _pbclr.GetValidRegistrationName(RegistrationStuff.ParentGuid, _registration.mName, ref legalname);
+                PasswordBankClr.ValidationResult rc = _pbclr.GetValidRegistrationName(RegistrationItem.ParentGuid, _registration.mName, ref legalname);
 
                 if (PbHelper.ProcessValidationResult(rc, null, value, legalname))
                 {
@@ -524,7 +524,7 @@ namespace PasswordBankAsm
 
         PasswordBankClr.PbClr _pbclr;
         Registration _registration;
-        PbRegistration _registrationStuff;
+        PbRegistration _registrationItem;
         bool _dirty;
 
     }

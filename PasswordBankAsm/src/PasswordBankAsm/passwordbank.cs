@@ -503,7 +503,7 @@ namespace PasswordBankAsm
             DataSource ds = (DataSource)DataContext;
             PasswordBankRegistration page = (PasswordBankRegistration)ds.GetPageNoProxy("PasswordBankRegistration");
             page.PbClr = _pbHelper._pbclr;
-            page.RegistrationStuff = reg;
+            page.RegistrationItem = reg;
             ds.CurrentPage = page;
         }
 

@@ -494,7 +494,7 @@ namespace PasswordBankAsm
 
         }
 
-        private void OnRadioGrp1Change(object sender, RoutedEventArgs e)
+        private void OnFrameGroupChange(object sender, RoutedEventArgs e)
         {
             // IsChecked is bool?, so null counts as not checked. Only the frameset button has
             // handlers: checking the frame button unchecks it and lands here through Unchecked.
@@ -502,7 +502,7 @@ namespace PasswordBankAsm
             OnRegistrationChanged(sender, e);
         }
 
-        private void OnRadioGrp2Change(object sender, RoutedEventArgs e)
+        private void OnSubmitGroupChange(object sender, RoutedEventArgs e)
         {
             // Only the Enter button has handlers, so selecting the custom button reaches here
             // through its Unchecked event.

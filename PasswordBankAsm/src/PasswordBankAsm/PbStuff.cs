@@ -231,7 +231,7 @@ namespace PasswordBankAsm
                         XmlElement rectElem = doc.CreateElement("Rect");
                         // The rectangle is written as left, top, width and height, not as right
                         // and bottom.
-                        var rect = (System.Drawing.Rectangle)dlgField.mRect;
+                        var rect = dlgField.mRect;
                         rectElem.SetAttribute("Left", rect.Left.ToString());
                         rectElem.SetAttribute("Top", rect.Top.ToString());
                         rectElem.SetAttribute("Width", rect.Width.ToString());

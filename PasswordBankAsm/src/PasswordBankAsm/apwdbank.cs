@@ -766,7 +766,7 @@ namespace PasswordBankAsm {
 					DlgField df = (DlgField) rf;
 					elDialogData.SetAttribute("DlgCode", df.mDlgCode.ToString());
 					XmlElement elRect = doc.CreateElement("Rect");
-					Rectangle rect = (Rectangle) df.mRect;
+					Rectangle rect = df.mRect;
 					elRect.SetAttribute("Left", rect.Left.ToString());
 					elRect.SetAttribute("Top", rect.Top.ToString());
 					elRect.SetAttribute("Width", rect.Width.ToString());

@@ -255,17 +255,17 @@ namespace PasswordBankAsm
             foreach (PbRegistration r in regs)
             {
                 if (r.Parent == target)
-                    r.Move(target == dropTarget ? ((PbFolder)target).Registrations.Count - 1 : targetIdx);
+                    r.Move(target == dropTarget ? target.Registrations.Count - 1 : targetIdx);
                 else
                 {
                     // A registration from another folder is detached first, then added to the
                     // target, and only then moved, so its position is counted inside the new
                     // parent.
                     r.Delete();
-                    ((PbFolder)target).AddRegistration(r);
+                    target.AddRegistration(r);
                     // Count - 1 is read after AddRegistration, so it is the slot of the item just
                     // added, i.e. the last one.
-                    r.Move(target == dropTarget ? ((PbFolder)target).Registrations.Count - 1 : targetIdx);
+                    r.Move(target == dropTarget ? target.Registrations.Count - 1 : targetIdx);
                 }
             }
             listbox.RestoreSelectedItems();

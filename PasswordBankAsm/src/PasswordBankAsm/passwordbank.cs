@@ -1034,7 +1034,7 @@ namespace PasswordBankAsm
                 uint customFChar = UInt32.Parse(fieldX.Attributes["CustomFieldId"].Value);
                 // Only custom field ids 0 and 1 are kept. Anything larger falls back to 0, so 5
                 // becomes 0 while 1 stays 1.
-                field.mCustomFieldId = customFChar > 1 ? (CustomFieldType)0 : (CustomFieldType)customFChar;
+                field.mCustomFieldId = customFChar > 1 ? CustomFieldType.CF_NONE : (CustomFieldType)customFChar;
                 field.mFillType = (FillType)Enum.Parse(typeof(FillType), fieldX.Attributes["FillType"].Value);
                 reg.mFields.Add(field);
             }

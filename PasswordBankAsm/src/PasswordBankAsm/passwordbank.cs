@@ -544,8 +544,8 @@ namespace PasswordBankAsm
         {
             List<IPbItem> items = GetPbItemsForCommand(e);
 
-            int totalNrik = 0;
-            int totalNrfol = 0;
+            int regCount = 0;
+            int folderCount = 0;
             foreach (IPbItem item in items)
             {
                 PbFolder folder = item as PbFolder;
@@ -553,15 +553,15 @@ namespace PasswordBankAsm
                 {
                     // A folder adds itself plus its subfolders to the folder count, and its
                     // registrations to the registration count.
-                    totalNrfol += 1 + folder.GetTotalSubItems(false, true);
-                    totalNrik += folder.GetTotalSubItems(true, false);
+                    folderCount += 1 + folder.GetTotalSubItems(false, true);
+                    regCount += folder.GetTotalSubItems(true, false);
                 }
-                else totalNrik++;
+                else regCount++;
             }
 
             // Confirmation is asked only when registrations would be removed, so deleting empty
             // folders needs none. No and Cancel both abort.
-            if (totalNrik > 0 && MessageBoxResult.Yes !=
+            if (regCount > 0 && MessageBoxResult.Yes !=
                 MessageBox.Show(InfraTools.GetString("PbDelete"), InfraTools.GetString("PbMainName"),
                 MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes))
                 return;
@@ -1031,10 +1031,10 @@ namespace PasswordBankAsm
                 field.mFieldText = fieldX.Attributes["Text"].Value;
                 field.mChecked = (CheckBoxState)Enum.Parse(typeof(CheckBoxState), fieldX.Attributes["Checked"].Value);
                 field.mFieldType = (FieldType)Enum.Parse(typeof(FieldType), fieldX.Attributes["FieldType"].Value);
-                uint customFChar = UInt32.Parse(fieldX.Attributes["CustomFieldId"].Value);
+                uint customFieldId = UInt32.Parse(fieldX.Attributes["CustomFieldId"].Value);
                 // Only custom field ids 0 and 1 are kept. Anything larger falls back to 0, so 5
                 // becomes 0 while 1 stays 1.
-                field.mCustomFieldId = customFChar > 1 ? CustomFieldType.CF_NONE : (CustomFieldType)customFChar;
+                field.mCustomFieldId = customFieldId > 1 ? CustomFieldType.CF_NONE : (CustomFieldType)customFieldId;
                 field.mFillType = (FillType)Enum.Parse(typeof(FillType), fieldX.Attributes["FillType"].Value);
                 reg.mFields.Add(field);
             }
@@ -1246,11 +1246,11 @@ namespace PasswordBankAsm
                 // Templates without icon bytes get no icon.
                 if (webReg.mIcon != null)
                 {
-                    System.Windows.Media.Imaging.BitmapImage bi3 = new System.Windows.Media.Imaging.BitmapImage();
-                    bi3.BeginInit();
-                    bi3.StreamSource = new MemoryStream(webReg.mIcon);
-                    bi3.EndInit();
-                    newData.Icon = bi3;
+                    System.Windows.Media.Imaging.BitmapImage icon = new System.Windows.Media.Imaging.BitmapImage();
+                    icon.BeginInit();
+                    icon.StreamSource = new MemoryStream(webReg.mIcon);
+                    icon.EndInit();
+                    newData.Icon = icon;
                 }
                 newData.Registration = webReg;
                 _templates.Add(newData);

@@ -453,8 +453,8 @@ namespace PasswordBankAsm
       int coef = Math.Sign(targetIndex - sourceIndex);
       for (int i = 1; i <= Math.Abs(targetIndex - sourceIndex); i++)
       {
-        PbFolder tmpFld = parentPbFolder.Subfolders[sourceIndex + coef * i];
-        shift += 1 + tmpFld.GetTotalSubItems(true, true);
+        PbFolder sibling = parentPbFolder.Subfolders[sourceIndex + coef * i];
+        shift += 1 + sibling.GetTotalSubItems(true, true);
       }
       shift *= coef;
 
@@ -464,10 +464,10 @@ namespace PasswordBankAsm
       MoveInArrayList(parentPbFolder.PbClrFolder.mSubfolders, sourceIndex, targetIndex);
 
       //update MoveToMenu a bit differently, because this module adds more operations than just the folders
-      int opoInd = GetMoveToFolderOpIndex();
+      int opIndex = GetMoveToFolderOpIndex();
       // The menu also holds non-folder operations, so the position is found by TargetId and
       // shifted by the sibling distance.
-      _pbHelper._moveToFolderOps.Move(opoInd, opoInd + targetIndex - sourceIndex);
+      _pbHelper._moveToFolderOps.Move(opIndex, opIndex + targetIndex - sourceIndex);
 
       //update MasterCollection (mainly Notify() in UI)
       ShiftInMasterCollection(this.GetItemList(), shift);
@@ -525,9 +525,9 @@ namespace PasswordBankAsm
     {
       int i = 0;
 
-      foreach (EnhancedListBoxOperation folder in _pbHelper._moveToFolderOps)
+      foreach (EnhancedListBoxOperation op in _pbHelper._moveToFolderOps)
       {
-        if (folder.TargetId == this.Id)
+        if (op.TargetId == this.Id)
           return i;
 
         ++i;

@@ -148,33 +148,33 @@ namespace PasswordBankAsm {
 					new OperationSeparator(), _opExport, _opImport
 			};
 
-			var commonWrs = new List<EnhancedListBoxOperation>() {
+			var commonItems = new List<EnhancedListBoxOperation>() {
 				new OperationSeparator(), _opNewFolder, _opMoveUp, _opMoveDown, _opMoveToFolder
 			};
 
 			// Web registrations get Replay plus a separator ahead of the shared items. Dialog
 			// registrations get the same list without Replay.
-			var registrationWrs = new List<EnhancedListBoxOperation>();
-			registrationWrs.Add(_opReplay);
-			registrationWrs.Add(new OperationSeparator());
-			registrationWrs.AddRange(mainItems);
-			registrationWrs.AddRange(commonWrs);
-			registrationWrs.AddRange(exportItems);
+			var webRegItems = new List<EnhancedListBoxOperation>();
+			webRegItems.Add(_opReplay);
+			webRegItems.Add(new OperationSeparator());
+			webRegItems.AddRange(mainItems);
+			webRegItems.AddRange(commonItems);
+			webRegItems.AddRange(exportItems);
 
-			_webRegOps = new Operations(_commandTarget, registrationWrs);
+			_webRegOps = new Operations(_commandTarget, webRegItems);
 
-			var wrs = new List<EnhancedListBoxOperation>();
-			wrs.AddRange(mainItems);
-			wrs.AddRange(commonWrs);
-			wrs.AddRange(exportItems);
+			var dlgRegItems = new List<EnhancedListBoxOperation>();
+			dlgRegItems.AddRange(mainItems);
+			dlgRegItems.AddRange(commonItems);
+			dlgRegItems.AddRange(exportItems);
 
-			_dlgRegOps = new Operations(_commandTarget, wrs);
+			_dlgRegOps = new Operations(_commandTarget, dlgRegItems);
 
 			var folderItems = new List<EnhancedListBoxOperation>() { 
 				_opRename, _opDelete, _opClone,
 			};
 
-			folderItems.AddRange(commonWrs);
+			folderItems.AddRange(commonItems);
 			// Folders share the common list but cannot be moved into another folder, so
 			// MoveToFolder is removed after the AddRange.
 			folderItems.Remove(_opMoveToFolder);

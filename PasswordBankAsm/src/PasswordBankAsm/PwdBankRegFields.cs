@@ -496,21 +496,21 @@ namespace PasswordBankAsm
 				//
 				// Set the option corresponding to the fieldtype
 				//
-				UserOptions option2 = UserOptions.FillAsShown;
+				UserOptions selectedOption = UserOptions.FillAsShown;
 
 				switch (_f.mFillType)
 				{
 					case FillType.FILL_SAME:
-						option2 = UserOptions.DontRemember;
+						selectedOption = UserOptions.DontRemember;
 						break;
 					case FillType.FILL_UNIQUE:
-						option2 = UserOptions.FillAsShown;
+						selectedOption = UserOptions.FillAsShown;
 						PasswordsData passwords = SpgSelector.GetUserPasswords(_ds.IdentifiedUser);
 						foreach (SpgSelector.PasswordInfo pi in passwords)
 						{
 							if (pi.Password == _f.mFieldText)
 							{
-								option2 = UserOptions.GeneratedPassword;
+								selectedOption = UserOptions.GeneratedPassword;
 								// In this chain IsSpg's setter runs first and selects _lastSpgSel
 								// (0 here), writing that password into Value. The next line then
 								// selects the matching index, e.g. 0 and then 2.
@@ -523,11 +523,11 @@ namespace PasswordBankAsm
 					case FillType.FILL_USERNAME:
 						IsSpecial = IsVariable = true;
 						if (_f.mFieldText == "username")
-							option2 = UserOptions.WindowsUsername;
+							selectedOption = UserOptions.WindowsUsername;
 						else if (_f.mFieldText == "domain")
-							option2 = UserOptions.WindowsDomain;
+							selectedOption = UserOptions.WindowsDomain;
 						else if (_f.mFieldText == "password")
-							option2 = UserOptions.WindowsPassword;
+							selectedOption = UserOptions.WindowsPassword;
 						break;
 					case FillType.FILL_OTP:
 						TokenInfoData tokens = OtpSelector.GetOtpTokens(_ds.IdentifiedUser);
@@ -535,7 +535,7 @@ namespace PasswordBankAsm
 						{
 							if (ti.OtpToken.Id.ToString() == _f.mFieldText)
 							{
-								option2 = UserOptions.OtpCode;
+								selectedOption = UserOptions.OtpCode;
 								// As with SPG: the IsOtp setter first selects token 0, then the
 								// matching index replaces it.
 								IsSpecial = IsOtp = true;
@@ -549,7 +549,7 @@ namespace PasswordBankAsm
 						// here so the option lookup below can still select it.
 						if (!IsOtp)
 						{
-							option2 = UserOptions.OtpCode;
+							selectedOption = UserOptions.OtpCode;
 							// This must come before IsOtpValid is cleared. The IsOtp setter
 							// selects token 0, and that marks the field valid whenever the user
 							// has any token.
@@ -574,7 +574,7 @@ namespace PasswordBankAsm
 					case FillType.FILL_EWALLET:
 						IsSpecial = IsEWallet = true;
 						EWalletSelectedGuid = _f.mFieldText;
-						option2 = UserOptions.EwalletField;
+						selectedOption = UserOptions.EwalletField;
 						break;
 					case FillType.FILL_PROMPT:
 						// The question is set before IsTemplate, so the IsTemplate setter restores
@@ -582,10 +582,10 @@ namespace PasswordBankAsm
 						// into Value and mFieldText before they are read here.
 						TemplateQuestion = _f.mFieldText;
 						IsSpecial = IsTemplate = true;
-						option2 = UserOptions.AskText;
+						selectedOption = UserOptions.AskText;
 						break;
 					case FillType.FILL_PROMPT_OTP:
-						option2 = UserOptions.AskOtp;
+						selectedOption = UserOptions.AskOtp;
 						break;
 					default:
 						// Any other fill type fails construction.
@@ -597,10 +597,10 @@ namespace PasswordBankAsm
 				//
 				for (int i = 0; i < _options.Count; i++)
 				{
-					// If option2 is not in _options (for example AskOtp when the user has no
+					// If selectedOption is not in _options (for example AskOtp when the user has no
 					// tokens, or a text-only option on a selectable field), _optionSel keeps its
 					// default 0, the first option.
-					if (_options[i].Option == option2)
+					if (_options[i].Option == selectedOption)
 					{
 						_optionSel = i;
 						break;

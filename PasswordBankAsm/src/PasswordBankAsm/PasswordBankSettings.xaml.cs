@@ -222,7 +222,7 @@ namespace PasswordBankAsm
             return null;
         }
 
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
         }
 

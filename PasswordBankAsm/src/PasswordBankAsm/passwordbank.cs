@@ -1241,7 +1241,6 @@ namespace PasswordBankAsm
             foreach (PasswordBankClr.Registration webReg in root.mRegistrations)
             {
                 TemplateData newData = new TemplateData();
-                newData = new TemplateData();
                 newData.Name = webReg.mName;
                 // Templates without icon bytes get no icon.
                 if (webReg.mIcon != null)

@@ -255,17 +255,17 @@ namespace PasswordBankAsm
             foreach (PbRegistration r in regs)
             {
                 if (r.Parent == target)
-                    r.Move(target == dropTarget ? ((PbFolder)target).Registrations.Count - 1 : targetIdx);
+                    r.Move(target == dropTarget ? target.Registrations.Count - 1 : targetIdx);
                 else
                 {
                     // A registration from another folder is detached first, then added to the
                     // target, and only then moved, so its position is counted inside the new
                     // parent.
                     r.Delete();
-                    ((PbFolder)target).AddRegistration(r);
+                    target.AddRegistration(r);
                     // Count - 1 is read after AddRegistration, so it is the slot of the item just
                     // added, i.e. the last one.
-                    r.Move(target == dropTarget ? ((PbFolder)target).Registrations.Count - 1 : targetIdx);
+                    r.Move(target == dropTarget ? target.Registrations.Count - 1 : targetIdx);
                 }
             }
             listbox.RestoreSelectedItems();
@@ -464,7 +464,7 @@ namespace PasswordBankAsm
 
         private void OnRefresh(object sender, RoutedEventArgs e)
         {
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         private void OnReplay(object sender, ExecutedRoutedEventArgs e)
@@ -503,7 +503,7 @@ namespace PasswordBankAsm
             DataSource ds = (DataSource)DataContext;
             PasswordBankRegistration page = (PasswordBankRegistration)ds.GetPageNoProxy("PasswordBankRegistration");
             page.PbClr = _pbHelper._pbclr;
-            page.RegistrationStuff = reg;
+            page.RegistrationItem = reg;
             ds.CurrentPage = page;
         }
 
@@ -544,8 +544,8 @@ namespace PasswordBankAsm
         {
             List<IPbItem> items = GetPbItemsForCommand(e);
 
-            int totalNrik = 0;
-            int totalNrfol = 0;
+            int regCount = 0;
+            int folderCount = 0;
             foreach (IPbItem item in items)
             {
                 PbFolder folder = item as PbFolder;
@@ -553,15 +553,15 @@ namespace PasswordBankAsm
                 {
                     // A folder adds itself plus its subfolders to the folder count, and its
                     // registrations to the registration count.
-                    totalNrfol += 1 + folder.GetTotalSubItems(false, true);
-                    totalNrik += folder.GetTotalSubItems(true, false);
+                    folderCount += 1 + folder.GetTotalSubItems(false, true);
+                    regCount += folder.GetTotalSubItems(true, false);
                 }
-                else totalNrik++;
+                else regCount++;
             }
 
             // Confirmation is asked only when registrations would be removed, so deleting empty
             // folders needs none. No and Cancel both abort.
-            if (totalNrik > 0 && MessageBoxResult.Yes !=
+            if (regCount > 0 && MessageBoxResult.Yes !=
                 MessageBox.Show(InfraTools.GetString("PbDelete"), InfraTools.GetString("PbMainName"),
                 MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes))
                 return;
@@ -824,7 +824,7 @@ namespace PasswordBankAsm
 
             // The list is reloaded before asking, so the keep-or-replace question reflects the
             // stored state.
-            MakeStuff();
+            ReloadRegistrations();
             MessageBoxResult mbr;
             if (Registrations.Root.Children.Count > 0)
                 mbr = MessageBox.Show(InfraTools.GetString("PbKeepRegistrations"), InfraTools.GetString("DefaultCaption"),
@@ -1031,10 +1031,10 @@ namespace PasswordBankAsm
                 field.mFieldText = fieldX.Attributes["Text"].Value;
                 field.mChecked = (CheckBoxState)Enum.Parse(typeof(CheckBoxState), fieldX.Attributes["Checked"].Value);
                 field.mFieldType = (FieldType)Enum.Parse(typeof(FieldType), fieldX.Attributes["FieldType"].Value);
-                uint customFChar = UInt32.Parse(fieldX.Attributes["CustomFieldId"].Value);
+                uint customFieldId = UInt32.Parse(fieldX.Attributes["CustomFieldId"].Value);
                 // Only custom field ids 0 and 1 are kept. Anything larger falls back to 0, so 5
                 // becomes 0 while 1 stays 1.
-                field.mCustomFieldId = customFChar > 1 ? (CustomFieldType)0 : (CustomFieldType)customFChar;
+                field.mCustomFieldId = customFieldId > 1 ? CustomFieldType.CF_NONE : (CustomFieldType)customFieldId;
                 field.mFillType = (FillType)Enum.Parse(typeof(FillType), fieldX.Attributes["FillType"].Value);
                 reg.mFields.Add(field);
             }
@@ -1110,7 +1110,7 @@ namespace PasswordBankAsm
         private void OnRevert(object sender, RoutedEventArgs e)
         {
             Revert();
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         static private System.Nullable<bool> _shouldRefreshFavIcons;
@@ -1241,16 +1241,15 @@ namespace PasswordBankAsm
             foreach (PasswordBankClr.Registration webReg in root.mRegistrations)
             {
                 TemplateData newData = new TemplateData();
-                newData = new TemplateData();
                 newData.Name = webReg.mName;
                 // Templates without icon bytes get no icon.
                 if (webReg.mIcon != null)
                 {
-                    System.Windows.Media.Imaging.BitmapImage bi3 = new System.Windows.Media.Imaging.BitmapImage();
-                    bi3.BeginInit();
-                    bi3.StreamSource = new MemoryStream(webReg.mIcon);
-                    bi3.EndInit();
-                    newData.Icon = bi3;
+                    System.Windows.Media.Imaging.BitmapImage icon = new System.Windows.Media.Imaging.BitmapImage();
+                    icon.BeginInit();
+                    icon.StreamSource = new MemoryStream(webReg.mIcon);
+                    icon.EndInit();
+                    newData.Icon = icon;
                 }
                 newData.Registration = webReg;
                 _templates.Add(newData);
@@ -1361,7 +1360,7 @@ namespace PasswordBankAsm
             // Clearing the cache makes ShouldRefreshFavIcons evaluate the policies again during
             // this reload.
             _shouldRefreshFavIcons = null;
-            MakeStuff();
+            ReloadRegistrations();
         }
 
         public virtual bool WillActivate()
@@ -1374,7 +1373,7 @@ namespace PasswordBankAsm
             if (param == "SetUser")
             {
                 DataSource ds = (DataSource)DataContext;
-                // SetUser applies the same passport rule as MakeStuff without rebuilding the list.
+                // SetUser applies the same passport rule as ReloadRegistrations without rebuilding the list.
                 _pbHelper._pbclr.SetPassport(GetCurrentPassport(ds));
             }
             else if (param == "RefreshFavIcons")
@@ -1384,7 +1383,7 @@ namespace PasswordBankAsm
                 if (_templates.Count == 0)
                     ImportTemplates();
                 _shouldRefreshFavIcons = null;
-                MakeStuff();
+                ReloadRegistrations();
             }
         }
 
@@ -1501,7 +1500,7 @@ namespace PasswordBankAsm
         }
         #endregion
 
-        private void MakeStuff()
+        private void ReloadRegistrations()
         {
             DataSource ds = (DataSource)DataContext;
             

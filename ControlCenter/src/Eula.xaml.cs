@@ -197,7 +197,7 @@ namespace ControlCenter
             return null;
         }
 
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {}
 
         public PagePresenter GetPresenter()

@@ -435,14 +435,14 @@ namespace ControlCenter
         /// the flag. Slot N of 2 or more is disk password N-1, for example index 2 gives disk 1 and
         /// index 4 gives disk 3.
         /// </summary>
-        public static string GetPasswordCaption(int index, bool isSupervisorSlotAbsent)
+        public static string GetPasswordCaption(int index, bool isSupervisorUnassigned)
         {
             switch (index)
             {
                 case 0:
                     return InfraTools.GetString("TBXPasswordPwdSupervisor");
                 case 1:
-                    return isSupervisorSlotAbsent ? InfraTools.GetString("TBXPasswordPwdPowerOn") : InfraTools.GetString("TBXPasswordPwdUser");
+                    return isSupervisorUnassigned ? InfraTools.GetString("TBXPasswordPwdPowerOn") : InfraTools.GetString("TBXPasswordPwdUser");
                 default:
                     return String.Format(InfraTools.GetString("TBXPasswordPwdDisk"), index - 1);
             }
